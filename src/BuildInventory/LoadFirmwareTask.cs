@@ -1,0 +1,222 @@
+using RA.CFPlus.ActiveXWrapper;
+using RA.CFPlus.CommonLibrary;
+using TELVEVIO.InfoPlatform.Core;
+using TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+
+namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
+{
+    /// <summary>
+    /// This is one background worker. It owns an STA thread and a COM wrapper that is created
+    /// lazily and freed whenever the thread is idle.
+    /// </summary>
+    public class LoadFirmwareTask:IDisposable
+    {
+        private Thread _thread;
+        private CCFActiveXWrapper _activeXWrapper;
+        private CancellationTokenSource _resource = new CancellationTokenSource();
+        private FirmwareInventory _firmwareInventory;
+        private bool _isDisposed;
+
+        private void FreeWrapper()
+        {
+            _activeXWrapper?.destroyInstance();
+            _activeXWrapper = null;
+        }
+        public void Initialize(FirmwareInventory inventory)
+        {
+            _firmwareInventory = inventory;
+            _thread = new Thread(TaskRun);
+            _thread.SetApartmentState(ApartmentState.STA);
+            _thread.Start();
+        }
+        private void TaskRun()
+        {
+            var token = _resource.Token;
+            while (!token.IsCancellationRequested)
+            {
+                // If nothing is signaled within 100 ms, the wrapper is released so that no COM
+                // instance is held while idle.
+                if (!_firmwareInventory.LoadingEvent.Wait(100))
+                {
+                    FreeWrapper();
+                    continue;
+                }
+                var file = _firmwareInventory.GetUnloadedFile();
+                if (file == null)
+                {
+                    FreeWrapper();
+                }
+                else
+                {
+                    if (_activeXWrapper == null)
+                    {
+                        _activeXWrapper = CFConnector.Instance.GetWrapper();
+                    }
+
+                    // LoadFile catches its own errors, so a file that fails to parse is still
+                    // marked Loaded and does not block the done signal.
+                    var scripts = LoadFile(_activeXWrapper, file.FilePath, file.IsInFudsFolder);
+                    // The status is set to Loaded before the scripts are added.
+                    file.LoadStatus = Status.Loaded;
+
+                    if (scripts != null)
+                    {
+                        file.RelatedScripts.AddRange(scripts);
+                    }
+                }
+            }
+
+            FreeWrapper();
+        }
+        private List<NVSScript> LoadFile(CCFActiveXWrapper wrapper, string filePath, bool bInFudsFolder)
+        {
+            var scripts = new List<NVSScript>();
+            try
+            {
+                if (string.IsNullOrWhiteSpace(filePath))
+                {
+                    return scripts;
+                }
+
+                scripts = CreateScriptFromFile(wrapper, filePath, bInFudsFolder);
+            }
+            catch (Exception ex)
+            {
+                LogHelper.OutputLog(ex.Message, LogEventLevel.Information);
+            }
+
+            return scripts;
+        }
+
+        /// <summary>
+        /// Create NVSScript
+        /// </summary>
+        /// <param name="wrapper"></param>
+        /// <param name="file">Full path</param>
+        /// <param name="bInFudsFolder"></param>
+        /// <returns></returns>
+        public static List<NVSScript> CreateScriptFromFile(CCFActiveXWrapper wrapper, string file, bool bInFudsFolder)
+        {
+            if (wrapper == null)
+            {
+                throw new ArgumentNullException(nameof(wrapper));
+            }
+            if (file == null)
+            {
+                throw new ArgumentNullException(nameof(file));
+            }
+
+            var scripts = new List<NVSScript>();
+
+            if (!File.Exists(file))
+            {
+                return scripts;
+            }
+
+            var ext = Path.GetExtension(file).ToLowerInvariant();
+
+            switch (ext)
+            {
+                case ".dmk":
+                    {
+                        //The archive file is valid both in 'FUDS' folder and Inbox file.
+                        var dmkScripts = wrapper.GetNVSScriptsFromFile(file);
+                        // If reading the .dmk as a plain script file gives nothing, it is read
+                        // again as a bundle.
+                        if (dmkScripts == null || dmkScripts.Count <= 0)
+                        {
+                            dmkScripts = wrapper.GetNVSScriptsFromBundle(file);
+                        }
+
+                        if (dmkScripts != null)
+                        {
+                            foreach (var dmkScript in dmkScripts)
+                            {
+                                // Each .dmk script frees its unmanaged part before it is added.
+                                // Callers get only the managed data.
+                                dmkScript.FreeUnmanagedScript();
+                                scripts.Add(dmkScript);
+                            }
+                        }
+                    }
+                    break;
+                case ".nvs":
+                    {
+                        var unscripts = wrapper.GetNVSScriptsFromFile(file);
+                        if (unscripts == null)
+                        {
+                            break;
+                        }
+                        foreach (var unscript in unscripts)
+                        {
+                            if (bInFudsFolder)
+                            {
+                                // Scripts in FUDS folders are filtered to installed identities and
+                                // kept only if they pass validation. Scripts from other folders
+                                // are kept as they are.
+                                unscript.FilterIdentitiesForInstalledFile();
+                                if (unscript.ValidateInstalledScript())
+                                {
+                                    scripts.Add(unscript);
+                                }
+                            }
+                            else
+                            {
+                                scripts.Add(unscript);
+                            }
+                            // Every script frees its unmanaged part, even one that is not kept,
+                            // and it stays in the result list after being freed.
+                            unscript.FreeUnmanagedScript();
+                        }
+                    }
+                    break;
+            }
+            return scripts;
+        }
+
+        #region IDisposable
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Cancel first and then join, so the worker loop can exit. Its final FreeWrapper runs on
+        /// the worker thread.
+        /// </summary>
+        private void Dispose(bool disposing)
+        {
+            _resource?.Cancel();
+            DisposeHelper();
+            _thread?.Join();
+            if (_isDisposed)
+            {
+                return;
+            }
+
+            _isDisposed = true;
+        }
+
+        ~LoadFirmwareTask()
+        {
+            Dispose(false);
+        }
+
+        private void DisposeHelper()
+        {
+            if (_resource != null)
+            {
+                _resource.Dispose();
+                _resource = null;
+            }
+        }
+
+        #endregion
+    }
+}

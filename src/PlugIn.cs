@@ -32,7 +32,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
         internal static readonly string DataFile = Path.Combine(TargetFolder(), "cfplus.icp");
         internal static readonly string DataFileIpj = Path.Combine(TargetFolder(), "cfplus.ipj");
         private static readonly string VendorFileIpj = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vendor.ipj");
-        internal static readonly string ConfigFolderFqn = Namespace.FQN.AppendNamePart(BaseFolderName, ConfigFolderName);
+        internal static readonly string ConfigFolderFqn = Core.Namespace.FQN.AppendNamePart(BaseFolderName, ConfigFolderName);
         public static readonly string FirmwaresFile = Path.Combine(TargetFolder(), "firmwares.icp");
         public static readonly string FirmwaresBacFile = Path.Combine(TargetFolder(), "firmwares.bac");
         internal static bool IsTest = false;
@@ -79,12 +79,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
             plugin.Properties["LocalFWDBExist"].Value = File.Exists(FirmwaresFile) || File.Exists(FirmwaresBacFile);
 
             // Templates and Configuration folders are created once and kept on later loads.
-            if (Item.GetInstance(Namespace.FQN.AppendNamePart(BaseFolderName, TemplatesFolderName)) == null)
+            if (Item.GetInstance(Core.Namespace.FQN.AppendNamePart(BaseFolderName, TemplatesFolderName)) == null)
             {
                 PackageCreator.TemplatesDirItemType.CreateItem(Property.GetProperty(BaseFolderName), TemplatesFolderName);
             }
 
-            if (Item.GetInstance(Namespace.FQN.AppendNamePart(BaseFolderName, ConfigFolderName)) == null)
+            if (Item.GetInstance(Core.Namespace.FQN.AppendNamePart(BaseFolderName, ConfigFolderName)) == null)
             {
                 WellKnownItemTypes.Folder.CreateItem(Property.GetProperty(BaseFolderName), ConfigFolderName);
             }
@@ -139,7 +139,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
 
         private void SetLogSwitchValue()
         {
-            var logFqn = Namespace.FQN.AppendNamePart(ConfigFolderFqn, "EnableLog");
+            var logFqn = Core.Namespace.FQN.AppendNamePart(ConfigFolderFqn, "EnableLog");
             var value = InfoPlatformHelper.GetItemPropertyValue(logFqn, string.Empty);
             // A value that does not parse as a boolean, including the empty default, leaves the
             // registry log switch unchanged.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using RA.CFPlus.ActiveXWrapper;
+using TELVEVIO.CFPlus.ActiveXWrapper;
 
 namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
 {

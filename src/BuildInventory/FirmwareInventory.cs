@@ -1,5 +1,5 @@
-using RA.CFPlus.ActiveXWrapper;
-using RA.CFPlus.CommonLibrary;
+using TELVEVIO.CFPlus.ActiveXWrapper;
+using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler;
 using System;

@@ -6,7 +6,7 @@ using Microsoft.Win32.SafeHandles;
 using TELVEVIO.CFPlus.ActiveXWrapper;
 using TELVEVIO.InfoPlatform.Core;
 using TELVEVIO.InfoPlatform.PlugIn.RSLinxEnt;
-using PackageContent = TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.PackageContent;
+using PackageContent = TELVEVIO.InfoPlatform.PlugIn.CFPlus.PackageContent;
 
 namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
 {

@@ -543,7 +543,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                 var path = FileHelper.GetFullPath(script.nvsScriptPath.Trim());
                 var fileEigenValue = FileHelper.GetFileCreationTimeUtc(path) + @" + " + FileHelper.GetFileLastWriteTimeUtc(path);
                 var fwDataVersion = item.Properties["FwDataVersion"]?.Value?.ToString();
-                if (runningMode == RunningMode.Normal)
+                if (runningMode == RunningMode.Standard)
                 {
                     var scriptPath = item.Properties["FilePath"]?.Value?.ToString();
                     if (string.Compare(scriptPath, path, StringComparison.OrdinalIgnoreCase) == 0)

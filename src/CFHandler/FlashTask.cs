@@ -399,7 +399,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             var runningMode = PlugIn.GetApplicationRunningMode();
             // Device compatibility is enforced only in Production mode. Other modes flash without
             // this check.
-            if (runningMode == RunningMode.Production && !scriptSlimList[targetRevisionIndex].CheckCompatibilityOfDevice(eKey))
+            if (runningMode == RunningMode.Standard && !scriptSlimList[targetRevisionIndex].CheckCompatibilityOfDevice(eKey))
             {
                 ProgressInfo = "Flash device failed - firmware is not compatible with chosen device";
                 _activeXWrapper.destroyInstance();

@@ -1,4 +1,4 @@
-using RA.CFPlus.CommonLibrary;
+using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
 using TELVEVIO.InfoPlatform.Services.TaskManager;
 using System;

@@ -114,7 +114,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         private static string GetVendorName(string vendorId)
         {
             var vendorNode = Item.GetInstance(
-                Namespace.FQN.AppendNamePart("Vendors", vendorId));
+                Core.Namespace.FQN.AppendNamePart("Vendors", vendorId));
             var vendorValue = vendorNode?.Properties["value"]?.Value.ToString();
             // Falls back to the numeric ID text when no vendor node or name exists.
             return vendorValue ?? vendorId;

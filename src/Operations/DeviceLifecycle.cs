@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TELVEVIO.InfoPlatform.Core;
 using TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes;
-using TELVEVIO.CFPlus.AppCore.Service.Impl.PublicServices.TaskService;
 
 namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 {

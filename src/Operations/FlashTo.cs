@@ -1,9 +1,7 @@
 using TELVEVIO.CFPlus.ActiveXWrapper;
-using TELVEVIO.CFPlus.AppCore.Service.Impl.PublicServices.TaskService;
 using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler;
-using TELVEVIO.InfoPlatform.PlugIn.CFPlus.Service;
 using TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes;
 using System;
 using System.Collections.Concurrent;

@@ -4,14 +4,15 @@ using TELVEVIO.InfoPlatform.PlugIn.RSLinxEnt;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using RA.CFPlus.CommonLibrary;
+using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler;
-using TELVEVIO.InfoPlatform.PlugIn.CFPlus.ViewModels;
 
 namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 {
     class ManageFirmwares
     {
+        internal enum Vendor { Fenlevio = 1 }
+
         readonly Dictionary<string, Device> _devices;
 
         public ManageFirmwares(bool requirePcdcData, string firmwarePath = "", bool isLocked = false)

@@ -1,6 +1,6 @@
 using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
-using TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.FetchRevisions;
+using static TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.FetchRevisions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

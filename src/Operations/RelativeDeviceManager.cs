@@ -1,8 +1,5 @@
-using TELVEVIO.CFPlus.AppCore.Service.Impl.PublicServices.TaskService;
 using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
-using TELVEVIO.InfoPlatform.PlugIn.CFPlus.Result;
-using TELVEVIO.InfoPlatform.PlugIn.CFPlus.Service;
 using RSLEWrapper;
 using System;
 using System.Collections.Generic;

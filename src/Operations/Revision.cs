@@ -4,8 +4,8 @@ using System.Diagnostics;
 using System.Linq;
 using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
-using TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes.ProductsResponse;
-using TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes.VersionsResponse;
+using static TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes.ProductsResponse;
+using static TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes.VersionsResponse;
 using Version = TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes.VersionsResponse.Version;
 
 namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations

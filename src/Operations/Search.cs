@@ -108,9 +108,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             }
 
             // _devices is passed by ref and may be replaced or extended with online revisions.
-            var limited = PcdcService.SearchUpdate(ref _devices, catalog, productKey, requireLocalData);
+            var limited = Limited = PcdcService.SearchUpdate(ref _devices, catalog, productKey, requireLocalData);
             string message = $"Search PCDC with limit as '{limited}'";
-            LogHelper.OutputLog(message, LogEventLevel.Info, null, true);
+            LogHelper.OutputLog(message, LogEventLevel.Information, null, true);
 
             // Must run after the PCDC merge, since only online revisions lacking SRIDs are dropped
             // here.

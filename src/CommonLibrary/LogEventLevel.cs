@@ -1,0 +1,11 @@
+namespace TELVEVIO.CFPlus.CommonLibrary
+{
+    public enum LogEventLevel
+    {
+        Debug,
+        Information,
+        Warning,
+        Error,
+        Fatal
+    }
+}

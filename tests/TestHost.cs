@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using TELVEVIO.InfoPlatform.PlugIn.CFPlus;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the plug-in the way the example host does, on a clean state: no data files, no kit
+    /// locations, no FUDS folder, standard mode.
+    /// </summary>
+    internal static class TestHost
+    {
+        public static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+        public static readonly string Network = Path.Combine(Data, "network.json");
+        public static readonly string Catalog = Path.Combine(Data, "catalog.json");
+        private const string FudsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\ControlFLASH.exe";
+        private const string ProductKey = @"Software\Fenlevio\ControlFLASH Plus\Settings";
+
+        public static PlugIn Start(bool engineeringMode = false, params string[] args)
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            foreach (var file in new[] { "cfplus.ipj", "cfplus.icp", "firmwares.icp", "firmwares.bac" })
+            {
+                File.Delete(file);
+            }
+
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH\Monitored Folders", false);
+            Registry.CurrentUser.CreateSubKey(ProductKey).SetValue("EngineeringMode", engineeringMode ? 1 : 0);
+            Registry.SetValue(FudsKey, "Path", string.Empty);
+            return Example.Program.Start(args);
+        }
+
+        public static string Run(string line) => Example.Program.Execute(line);
+
+        /// <summary>
+        /// Copies the sample kits into a new folder and returns it as a '/' path.
+        /// </summary>
+        public static string CopyKits()
+        {
+            var target = Path.Combine(Path.GetTempPath(), "kits-" + Guid.NewGuid().ToString("N"));
+            foreach (var file in Directory.GetFiles(Path.Combine(Data, "kits"), "*", SearchOption.AllDirectories))
+            {
+                var copy = target + file.Substring(Path.Combine(Data, "kits").Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+
+            return target.Replace('\\', '/');
+        }
+
+        /// <summary>
+        /// Points the FUDS folder (the flash tool's install path) at a folder.
+        /// </summary>
+        public static void SetFuds(string folder) => Registry.SetValue(FudsKey, "Path", folder);
+    }
+}

@@ -31,6 +31,7 @@ namespace Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH\Monitored Folders", false);
             Registry.CurrentUser.CreateSubKey(ProductKey).SetValue("EngineeringMode", engineeringMode ? 1 : 0);
             Registry.SetValue(FudsKey, "Path", string.Empty);
+            TELVEVIO.InfoPlatform.PlugIn.PCDC.Connector.Request.CatalogFile = null;
             return Example.Program.Start(args);
         }
 

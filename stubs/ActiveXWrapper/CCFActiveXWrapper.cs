@@ -1,4 +1,4 @@
-// Stand-in for the device engine (ControlFLASH ActiveX wrapper): reads firmware kit files
+// Stand-in for the device engine: reads firmware kit files
 // (NvsFile), lists the kits installed in the FUDS folder, checks device keys against kit
 // identities, reads device status and flashes devices of the simulated network
 // (TELVEVIO.InfoPlatform.PlugIn.RSLinxEnt.Network).

@@ -1,4 +1,4 @@
-// Stand-in for the device engine's (ControlFLASH ActiveX wrapper) exception, thrown when a
+// Stand-in for the device engine's exception, thrown when a
 // wrapper instance cannot be created.
 using System;
 

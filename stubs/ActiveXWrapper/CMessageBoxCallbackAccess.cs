@@ -1,4 +1,4 @@
-// Stand-in for the device engine's (ControlFLASH ActiveX wrapper) message box callback: the
+// Stand-in for the device engine's message box callback: the
 // engine puts a prompt here and waits for the user's answer (Win32 IDOK..IDNO value). The
 // stand-in engine completes every flash without asking, so the prompt stays empty.
 namespace TELVEVIO.CFPlus.ActiveXWrapper

@@ -1,4 +1,4 @@
-// Stand-in for the device engine's (ControlFLASH ActiveX wrapper) electronic key type:
+// Stand-in for the device engine's electronic key type:
 // the identity of a device (vendor, product type, product code with masks, firmware and
 // hardware revision) as the plug-in passes it to the engine.
 namespace TELVEVIO.CFPlus.ActiveXWrapper

@@ -1,4 +1,4 @@
-// Stand-in for the device engine's (ControlFLASH ActiveX wrapper) firmware kit scripts: NVSScript
+// Stand-in for the device engine's firmware kit scripts: NVSScript
 // (everything a kit file says), NVSScriptSlim (what a flash needs) and their element types.
 // They are made by NvsFile (see its header for the .nvs text format).
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the device engine's (ControlFLASH ActiveX wrapper) kit file reader.
+// Stand-in for the device engine's kit file reader.
 //
 // A kit (.nvs) is a plain text file of its own format:
 //   - one "key = value" per line; blank lines and lines starting with '#' or ';' are ignored;

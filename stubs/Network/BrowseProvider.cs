@@ -1,4 +1,4 @@
-// Stand-in for the network driver's (RSLinx Enterprise) browse provider: reachability and
+// Stand-in for the network driver's browse provider: reachability and
 // properties of a device by path, the CIP paths of the browsed devices, and relative CIP path
 // resolution. It answers from the loaded network (TELVEVIO.InfoPlatform.PlugIn.RSLinxEnt.Network).
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the network driver (RSLinx Enterprise) and the devices on the network: a
+// Stand-in for the network driver and the devices on the network: a
 // simulated network read from a JSON description, browsed into device node items under "RSLE".
 // The same devices answer BrowseProvider (reachability, CIP paths) and the device engine
 // (CCFActiveXWrapper: status, flash). A flash changes the device's revision and its node item.

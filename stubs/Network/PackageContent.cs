@@ -1,4 +1,4 @@
-// Stand-in for the network driver's (RSLinx Enterprise plug-in) package content: the name and
+// Stand-in for the network driver's package content: the name and
 // FQN of the device node item type its browse creates under "RSLE".
 using TELVEVIO.InfoPlatform.Core;
 

@@ -3,7 +3,7 @@
 // The file is JSON (names match without regard to case):
 // {
 //   "products": [ {
-//     "productId": 1001, "name": "1756-L85E", "description": "ControlLogix controller",
+//     "productId": 1001, "name": "FX-C500", "description": "Controller",
 //     "lifecycle": { "status": "Active" },
 //     "cipKeys": [ { "typeId": 14, "codeId": 168 } ],
 //     "series": [ { "name": "B", "versions": [ {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus;
 using Xunit;
@@ -31,7 +32,25 @@ namespace Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH\Monitored Folders", false);
             Registry.CurrentUser.CreateSubKey(ProductKey).SetValue("EngineeringMode", engineeringMode ? 1 : 0);
             Registry.SetValue(FudsKey, "Path", string.Empty);
-            return Example.Program.Start(args);
+            var plugIn = Example.Program.Start(args);
+            ResetKitStatics();
+            return plugIn;
+        }
+
+        /// <summary>
+        /// The plug-in keeps its kit reader and kit caches in statics that outlive a host: a fresh
+        /// host gets them afresh, as a fresh process would (the caches refill from the empty model).
+        /// </summary>
+        private static void ResetKitStatics()
+        {
+            var assembly = typeof(PlugIn).Assembly;
+            const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic;
+            assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.FetchRevisions").GetField("_instance", statics).SetValue(null, null);
+            foreach (var cache in new[] { "Search", "FlashTo" })
+            {
+                assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + cache)
+                    .GetMethod("FillCache", statics, null, Type.EmptyTypes, null).Invoke(null, null);
+            }
         }
 
         public static string Run(string line) => Example.Program.Execute(line);

@@ -407,7 +407,14 @@ namespace TELVEVIO.InfoPlatform.Core
         internal readonly ItemNode Owner; // null for the root
         internal readonly List<ItemNode> Items = new List<ItemNode>();
         internal readonly bool HoldsChildrenDirectly; // the root and a folder's children
-        internal object StoredValue;
+        private object _storedValue;
+
+        /// <summary>The value as the property's type holds it (see PropertyTypeNode.Coerce).</summary>
+        internal object StoredValue
+        {
+            get => _storedValue;
+            set => _storedValue = PropertyType is PropertyTypeNode type ? type.Coerce(value) : value;
+        }
 
         internal PropertyNode(ItemNode owner, string name, IPropertyType propertyType, bool isCollection)
         {

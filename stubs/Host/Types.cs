@@ -202,7 +202,7 @@ namespace TELVEVIO.InfoPlatform.Core
         {
             IPropertyType propertyType = typeof(ICollectionPropertyType).IsAssignableFrom(typeof(T))
                 ? (IPropertyType)new CollectionPropertyTypeNode(name)
-                : new PropertyTypeNode(name, defaultValue);
+                : new PropertyTypeNode(name, defaultValue, typeof(T));
             lock (Model.Sync)
             {
                 OwnProperties.RemoveAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -264,10 +264,33 @@ namespace TELVEVIO.InfoPlatform.Core
 
     internal sealed class PropertyTypeNode : IStringPropertyType, IInt32PropertyType, IInt64PropertyType, IBooleanPropertyType
     {
-        internal PropertyTypeNode(string name, object defaultValue)
+        private readonly Type _valueType;
+
+        internal PropertyTypeNode(string name, object defaultValue, Type kind = null)
         {
             Name = name;
             DefaultValue = defaultValue;
+            _valueType = kind == typeof(IInt32PropertyType) ? typeof(int)
+                : kind == typeof(IInt64PropertyType) ? typeof(long)
+                : kind == typeof(IBooleanPropertyType) ? typeof(bool) : null;
+        }
+
+        /// <summary>
+        /// A value for an Int32, Int64 or Boolean property is held as that type, as the host holds
+        /// it (e.g. a ushort or a long read from a package becomes an int); a value that does not
+        /// convert, and any value of other properties, is held as given.
+        /// </summary>
+        internal object Coerce(object value)
+        {
+            if (_valueType == null || !(value is IConvertible) || value.GetType() == _valueType) return value;
+            try
+            {
+                return Convert.ChangeType(value, _valueType, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+            {
+                return value;
+            }
         }
 
         public string Name { get; }

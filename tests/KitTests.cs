@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using TELVEVIO.InfoPlatform.Core;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The kit jobs: kit locations, reading kits from disk, the kit catalogue and its operations.
+    /// </summary>
+    public class KitTests
+    {
+        private const string LocationsFqn = "System.Applications.ControlFLASH Plus.FwKitLocations";
+        private const string C500Old = "FX-C500_32.011.nvs", C500New = "FX-C500_33.011.nvs", C810 = "FX-C810S_34.011.nvs";
+
+        private static RegistryKey Monitored() => Registry.CurrentUser.CreateSubKey(@"Software\ControlFLASH\Monitored Folders");
+
+        /// <summary>A fresh host whose FUDS folder is a copy of the sample kits; returns that folder.</summary>
+        private static string StartWithFuds(bool engineeringMode = false, params string[] args)
+        {
+            TestHost.Start(engineeringMode, args);
+            var kits = TestHost.CopyKits();
+            TestHost.SetFuds(kits);
+            return kits;
+        }
+
+        private static JObject Json(string text) => JObject.Parse(text);
+
+        private static List<string> Kits() =>
+            Item.GetInstance("FirmWares")?.EnumerateItems().Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal).ToList()
+            ?? new List<string>();
+
+        private static string Fqns(params string[] kits) =>
+            JsonConvert.SerializeObject(kits.Select(k => $"FirmWares.[{k}]")).Replace(" ", string.Empty);
+
+        /// <summary>Catalog and versions of each device a Search/ManageFirmwares result lists (its first line).</summary>
+        private static List<string> Devices(string result) =>
+            JArray.Parse(result.Split('\n')[0]).Select(d => d["Name"] + " " + string.Join(",", d["Revisions"].Select(r => (string)r["Version"]).OrderBy(v => v)))
+                .OrderBy(d => d, StringComparer.Ordinal).ToList();
+
+        private static string C500Path(string kits, string kit) => $"{kits}/1/14/150/{kit}";
+
+        [Fact]
+        public void KitLocationItemsKeepRegistryInStep()
+        {
+            TestHost.Start();
+            Assert.Equal(LocationsFqn + ".kits", TestHost.Run("add FwKitLocations kits /data/kits"));
+            Assert.Equal("/data/kits", Monitored().GetValue("kits"));
+            TestHost.Run($"set \"{LocationsFqn}.kits\" /data/other");
+            Assert.Equal("/data/other", Monitored().GetValue("kits"));
+            TestHost.Run($"delete \"{LocationsFqn}.kits\"");
+            Assert.Null(Monitored().GetValue("kits"));
+        }
+
+        [Fact]
+        public void LoadFwKitDynamicLocationsRebuildsItemsFromRegistry()
+        {
+            TestHost.Start();
+            TestHost.Run("add FwKitLocations kept /data/kept");
+            Monitored().SetValue("fromRegistry", "/data/new");
+            Assert.Equal("{\"result\":true,\"detail\":null}", TestHost.Run("LoadFwKitDynamicLocations"));
+            Assert.Equal("/data/kept", TestHost.Run($"get \"{LocationsFqn}.kept\""));
+            Assert.Equal("/data/new", TestHost.Run($"get \"{LocationsFqn}.fromRegistry\""));
+            Assert.Equal(new[] { "fromRegistry", "kept" }, Monitored().GetValueNames().OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void GetFudsLocationGivesTheAppPathWithoutTrailingBackslash()
+        {
+            TestHost.Start();
+            Assert.Equal("{\"result\":true,\"detail\":\"\"}", TestHost.Run("GetFUDSLocation"));
+            TestHost.SetFuds(@"/opt/fuds\");
+            Assert.Equal("{\"result\":true,\"detail\":\"/opt/fuds\"}", TestHost.Run("GetFUDSLocation"));
+        }
+
+        [Fact]
+        public void GetFwKitStaticLocationsListsFudsThenDownloads()
+        {
+            TestHost.Start();
+            TestHost.SetFuds(@"/opt/fuds\");
+            var downloads = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + @"\Downloads\TELVEVIO";
+            var detail = Json(TestHost.Run("GetFwKitStaticLocations"));
+            Assert.True((bool)detail["result"]);
+            Assert.Equal(new[] { "/opt/fuds", downloads }, JsonConvert.DeserializeObject<string[]>((string)detail["detail"]));
+        }
+
+        [Fact]
+        public void LoadAllRevisionsOnDiskCountsAndFollowsFileChanges()
+        {
+            var kits = StartWithFuds();
+            Assert.Equal("{\"result\":true,\"detail\":\"Revisions Load from disk: 5\"}", TestHost.Run("LoadAllRevisionsOnDisk"));
+            Assert.Equal(new[] { "FX-C500_32.011.nvs", "FX-C500_33.011.nvs", "FX-C810S_34.011.nvs", "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" }, Kits());
+
+            File.SetLastWriteTimeUtc(C500Path(kits, C500Old), DateTime.UtcNow.AddMinutes(1));
+            File.Copy(C500Path(kits, C500New), C500Path(kits, "FX-C500_33.012.nvs"));
+            File.Delete($"{kits}/1/14/211/{C810}");
+            Assert.Equal("{\"result\":true,\"detail\":\"Revisions Load from disk: 5\"}", TestHost.Run("LoadAllRevisionsOnDisk"));
+            // The changed file is stored anew under a generated name and its old item is deleted.
+            Assert.Equal(new[] { "FX-C500_32.011.nvs*", "FX-C500_33.011.nvs", "FX-C500_33.012.nvs", "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" }, Kits());
+        }
+
+        [Fact]
+        public void DetectRevisionsChangesSeesAddedChangedAndRemovedKits()
+        {
+            var kits = StartWithFuds();
+            Assert.Equal("{\"result\":true,\"detail\":null}", TestHost.Run("DetectRevisionsChanges"));
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal("{\"result\":false,\"detail\":null}", TestHost.Run("DetectRevisionsChanges"));
+
+            // A new file that holds no kit is no change; a new kit, a changed and a removed file are.
+            File.WriteAllText($"{kits}/broken.nvs", "not a kit");
+            Assert.False((bool)Json(TestHost.Run("DetectRevisionsChanges"))["result"]);
+            File.Copy(C500Path(kits, C500New), C500Path(kits, "FX-C500_33.012.nvs"));
+            Assert.True((bool)Json(TestHost.Run("DetectRevisionsChanges"))["result"]);
+            File.Delete(C500Path(kits, "FX-C500_33.012.nvs"));
+            File.SetLastWriteTimeUtc(C500Path(kits, C500Old), DateTime.UtcNow.AddMinutes(1));
+            Assert.True((bool)Json(TestHost.Run("DetectRevisionsChanges"))["result"]);
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            File.Delete($"{kits}/1/14/211/{C810}");
+            Assert.True((bool)Json(TestHost.Run("DetectRevisionsChanges"))["result"]);
+        }
+
+        [Fact]
+        public void CheckNewRevisionsOnDiskLoadsFudsKitsOfOneProduct()
+        {
+            StartWithFuds();
+            Assert.Equal("{\"result\":true,\"detail\":\"2\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150"));
+            Assert.Equal(new[] { C500Old, C500New }, Kits());
+            Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=0 ProductCode=150"));
+            Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=x ProductType=14 ProductCode=150"));
+        }
+
+        [Fact]
+        public void AddNewRevisionsFromFileStoresNvsAndDmkKits()
+        {
+            TestHost.Start();
+            var kits = TestHost.CopyKits();
+            var silent = Json(TestHost.Run($"AddNewRevisionsFromFile FilePath={C500Path(kits, C500New)} SilentMode=true"));
+            Assert.True((bool)silent["result"]);
+            Assert.Equal($"FirmWares.[{C500New}]", (string)silent["detail"]);
+
+            var bundle = Json(TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/FX-EN_Modules.dmk"));
+            Assert.True((bool)bundle["result"]);
+            Assert.Equal(new[] { "FX-EN200 6.001", "FX-EN300 12.001" }, Devices((string)bundle["detail"]));
+            Assert.Equal(new[] { C500New, "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" }, Kits());
+        }
+
+        [Fact]
+        public void AddNewRevisionsFromFileRefusesMissingAndUnsupportedFiles()
+        {
+            TestHost.Start();
+            var kits = TestHost.CopyKits();
+            File.WriteAllText($"{kits}/notes.txt", "text");
+            Assert.Equal($"{{\"result\":false,\"detail\":\"Unsupported firmware file extension '.txt' detected.\"}}",
+                TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/notes.txt"));
+            Assert.Equal($"{{\"result\":false,\"detail\":\"Selected firmware file '{kits}/none.nvs' does not exist.\"}}",
+                TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/none.nvs"));
+            Assert.Equal("{\"result\":false,\"detail\":\"Missing Firmware file path\"}", TestHost.Run("AddNewRevisionsFromFile"));
+            Assert.Empty(Kits());
+        }
+
+        [Fact]
+        public void LoadRevisionsFromLocalFwdbLoadsTheStoredKits()
+        {
+            StartWithFuds();
+            Assert.Equal("{\"result\":false,\"detail\":\"Failed to initialize revisions! Revisions initialized from disk: 0\"}",
+                TestHost.Run("LoadRevisionsFromLocalFWDB"));
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            var stored = Path.GetTempFileName();
+            ContentPackageImportExporter.Export(stored, new[] { "FirmWares" }, ImportDirective.OverwriteExisting);
+
+            TestHost.Start();
+            File.Copy(stored, TELVEVIO.InfoPlatform.PlugIn.CFPlus.PlugIn.FirmwaresFile);
+            Assert.Equal("{\"result\":true,\"detail\":\"Revisions initialized from disk: 5\"}", TestHost.Run("LoadRevisionsFromLocalFWDB"));
+            Assert.Equal(new[] { "FX-C500 32.011,33.011" }, Devices(TestHost.Run("Search Catalog=FX-C500")));
+        }
+
+        [Fact]
+        public void ManageFirmwaresListsEachDeviceWithItsRevisions()
+        {
+            StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal(new[] { "FX-C500 32.011,33.011", "FX-C810S 34.011", "FX-C8SP 34.011", "FX-EN200 6.001", "FX-EN300 12.001" },
+                Devices(TestHost.Run("ManageFirmwares")));
+        }
+
+        [Fact]
+        public void SearchFindsKitsByCatalogAndByIdentity()
+        {
+            StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal(new[] { "FX-C500 32.011,33.011" }, Devices(TestHost.Run("Search Catalog=fx-c5")));
+            Assert.Equal(new[] { "FX-C8SP 34.011" }, Devices(TestHost.Run("Search Catalog= Vendor=1 ProductType=14 ProductCode=171")));
+            Assert.Equal("{\"result\":false,\"detail\":\"Missing Catalog parameter\"}", TestHost.Run("Search Vendor=1"));
+        }
+
+        [Fact]
+        public void CheckDeleteListsTheCatalogRevisionsOfTheKitFiles()
+        {
+            StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal("[\"FX-C500 33.011\",\"FX-EN200 6.001\",\"FX-EN300 12.001\"]",
+                TestHost.Run($"CheckDelete FirmwareFqns={Fqns(C500New, "FX-EN300_12.001.nvs")}"));
+            Assert.Equal("{\"Filename\":\"FX-C810S_34.011.nvs\",\"Firmwares\":[\"FX-C810S 34.011\",\"FX-C8SP 34.011\"]}",
+                TestHost.Run($"@FirmWares.[{C810}] CheckDelete"));
+        }
+
+        [Fact]
+        public void DeleteFirmwaresOnDiskRemovesFileItemAndCacheEntries()
+        {
+            var kits = StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal("{}", TestHost.Run($"DeleteFirmwaresOnDisk FirmwareFqns={Fqns(C500New)}"));
+            Assert.False(File.Exists(C500Path(kits, C500New)));
+            Assert.DoesNotContain(C500New, Kits());
+            Assert.Equal(new[] { "FX-C500 32.011" }, Devices(TestHost.Run("Search Catalog=FX-C500")));
+        }
+
+        [Fact]
+        public void DeleteOnDiskOnABundleKitDeletesTheBundleAndAllItsKits()
+        {
+            var kits = StartWithFuds(false, "--network", TestHost.Network);
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal("True", TestHost.Run("@FirmWares.[FX-EN200_6.001.nvs] DeleteOnDisk"));
+            Assert.False(File.Exists($"{kits}/FX-EN_Modules.dmk"));
+            Assert.Equal(new[] { C500Old, C500New, C810 }, Kits());
+            Assert.Empty(Devices(TestHost.Run("Search Catalog=FX-EN")));
+        }
+
+        [Fact]
+        public void EmptyRevisionsForEngineeringModeOnlyInEngineeringMode()
+        {
+            StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal("(no result)", TestHost.Run("EmptyRevisionsForEngineeringMode"));
+            Assert.Equal(5, Kits().Count);
+
+            StartWithFuds(true);
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal("(no result)", TestHost.Run("EmptyRevisionsForEngineeringMode"));
+            Assert.Empty(Kits());
+            Assert.Empty(Devices(TestHost.Run("Search Catalog=")));
+        }
+    }
+}

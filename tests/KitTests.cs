@@ -17,6 +17,7 @@ namespace Tests
     {
         private const string LocationsFqn = "System.Applications.ControlFLASH Plus.FwKitLocations";
         private const string C500Old = "FX-C500_32.011.nvs", C500New = "FX-C500_33.011.nvs", C810 = "FX-C810S_34.011.nvs";
+        private const string PlcMain = "RSLE.Line1.Devices.PLC_Main";
 
         private static RegistryKey Monitored() => Registry.CurrentUser.CreateSubKey(@"Software\ControlFLASH\Monitored Folders");
 
@@ -36,7 +37,7 @@ namespace Tests
             ?? new List<string>();
 
         private static string Fqns(params string[] kits) =>
-            JsonConvert.SerializeObject(kits.Select(k => $"FirmWares.[{k}]")).Replace(" ", string.Empty);
+            JsonConvert.SerializeObject(kits.Select(k => $"FirmWares.[{k}]"));
 
         /// <summary>Catalog and versions of each device a Search/ManageFirmwares result lists (its first line).</summary>
         private static List<string> Devices(string result) =>
@@ -62,10 +63,13 @@ namespace Tests
         {
             TestHost.Start();
             TestHost.Run("add FwKitLocations kept /data/kept");
+            TestHost.Run("add FwKitLocations gone /data/gone");
+            Monitored().DeleteValue("gone");
             Monitored().SetValue("fromRegistry", "/data/new");
             Assert.Equal("{\"result\":true,\"detail\":null}", TestHost.Run("LoadFwKitDynamicLocations"));
             Assert.Equal("/data/kept", TestHost.Run($"get \"{LocationsFqn}.kept\""));
             Assert.Equal("/data/new", TestHost.Run($"get \"{LocationsFqn}.fromRegistry\""));
+            Assert.Null(Item.GetInstance(LocationsFqn + ".gone"));
             Assert.Equal(new[] { "fromRegistry", "kept" }, Monitored().GetValueNames().OrderBy(n => n, StringComparer.Ordinal));
         }
 
@@ -131,6 +135,7 @@ namespace Tests
             StartWithFuds();
             Assert.Equal("{\"result\":true,\"detail\":\"2\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150"));
             Assert.Equal(new[] { C500Old, C500New }, Kits());
+            Assert.Equal("{\"result\":true,\"detail\":\"1\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211"));
             Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=0 ProductCode=150"));
             Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=x ProductType=14 ProductCode=150"));
         }
@@ -204,8 +209,9 @@ namespace Tests
         {
             StartWithFuds();
             TestHost.Run("LoadAllRevisionsOnDisk");
-            Assert.Equal("[\"FX-C500 33.011\",\"FX-EN200 6.001\",\"FX-EN300 12.001\"]",
-                TestHost.Run($"CheckDelete FirmwareFqns={Fqns(C500New, "FX-EN300_12.001.nvs")}"));
+            // Each catalog once per version, by catalog and newest first; a bundle lists all its kits.
+            Assert.Equal("[\"FX-C500 33.011\",\"FX-C500 32.011\",\"FX-EN200 6.001\",\"FX-EN300 12.001\"]",
+                TestHost.Run($"CheckDelete FirmwareFqns={Fqns(C500Old, C500New, "FX-EN300_12.001.nvs")}"));
             Assert.Equal("{\"Filename\":\"FX-C810S_34.011.nvs\",\"Firmwares\":[\"FX-C810S 34.011\",\"FX-C8SP 34.011\"]}",
                 TestHost.Run($"@FirmWares.[{C810}] CheckDelete"));
         }
@@ -213,12 +219,13 @@ namespace Tests
         [Fact]
         public void DeleteFirmwaresOnDiskRemovesFileItemAndCacheEntries()
         {
-            var kits = StartWithFuds();
+            var kits = StartWithFuds(false, "--network", TestHost.Network);
             TestHost.Run("LoadAllRevisionsOnDisk");
             Assert.Equal("{}", TestHost.Run($"DeleteFirmwaresOnDisk FirmwareFqns={Fqns(C500New)}"));
             Assert.False(File.Exists(C500Path(kits, C500New)));
             Assert.DoesNotContain(C500New, Kits());
             Assert.Equal(new[] { "FX-C500 32.011" }, Devices(TestHost.Run("Search Catalog=FX-C500")));
+            Assert.Equal(new[] { "32.011" }, JArray.Parse(TestHost.Run($"FlashTo DeviceFqn={PlcMain}")).Select(r => (string)r["Version"]));
         }
 
         [Fact]
@@ -245,6 +252,87 @@ namespace Tests
             Assert.Equal("(no result)", TestHost.Run("EmptyRevisionsForEngineeringMode"));
             Assert.Empty(Kits());
             Assert.Empty(Devices(TestHost.Run("Search Catalog=")));
+        }
+
+        [Fact]
+        public void LoadAllTakesNvsKitsOnlyFromFudsAndOnlyWhenTheirFilesAreThere()
+        {
+            TestHost.Start();
+            var location = TestHost.CopyKits();
+            TestHost.Run($"add FwKitLocations kits {location}");
+            var fuds = TestHost.CopyKits();
+            TestHost.SetFuds(fuds);
+            File.Delete($"{fuds}/FX-EN_Modules.dmk");
+            File.Delete(C500Path(fuds, "FX-C500_32.011.bin"));
+            File.WriteAllText($"{fuds}/broken.nvs", "not a kit");
+            Assert.Equal("{\"result\":true,\"detail\":\"Revisions Load from disk: 4\"}", TestHost.Run("LoadAllRevisionsOnDisk"));
+            Assert.Equal(new[] { C500New, C810, "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" }, Kits());
+            Assert.Equal($"{location}/FX-EN_Modules.dmk", TestHost.Run("get FirmWares.[FX-EN200_6.001.nvs].FilePath"));
+        }
+
+        [Fact]
+        public void UnchangedKitsAreNotStoredTwice()
+        {
+            var kits = StartWithFuds();
+            TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150");
+            Assert.Equal("{\"result\":true,\"detail\":\"2\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150"));
+            Assert.Equal(new[] { C500Old, C500New }, Kits());
+
+            TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/FX-EN_Modules.dmk");
+            var again = Json(TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/FX-EN_Modules.dmk"));
+            Assert.Equal(new[] { "FX-EN200 6.001", "FX-EN300 12.001" }, Devices((string)again["detail"]));
+            Assert.Equal(4, Kits().Count);
+        }
+
+        [Fact]
+        public void ExactSearchNeedsTheCatalogAndAZeroPartMakesItAWildcard()
+        {
+            StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            Assert.Equal(new[] { "FX-C8SP 34.011" }, Devices(TestHost.Run("Search Catalog=fx-c8sp Vendor=1 ProductType=14 ProductCode=171")));
+            Assert.Empty(Devices(TestHost.Run("Search Catalog=FX-C8 Vendor=1 ProductType=14 ProductCode=171")));
+            Assert.Empty(Devices(TestHost.Run("Search Catalog=FX-C8SP Vendor=1 ProductType=14 ProductCode=211")));
+            Assert.Equal(new[] { "FX-C810S 34.011", "FX-C8SP 34.011" }, Devices(TestHost.Run("Search Catalog=FX-C8 Vendor=1 ProductType=14 ProductCode=0")));
+        }
+
+        [Fact]
+        public void ChangedDownloadManagerFolderIsKeptAsAKitLocation()
+        {
+            const string nos = @"Software\NOS\{FFAD8DA9-ED41-494d-AC8E-63D861D0A733}", settings = @"Software\ControlFLASH\Settings";
+            TestHost.Start();
+            Monitored().SetValue("0", "/data/taken");
+            Registry.CurrentUser.CreateSubKey(nos).SetValue("Path", @"/dl/one\");
+            Assert.Contains("/dl/one", JsonConvert.DeserializeObject<string[]>((string)Json(TestHost.Run("GetFwKitStaticLocations"))["detail"]));
+            Assert.Null(Monitored().GetValue("1"));
+
+            Registry.CurrentUser.CreateSubKey(nos).SetValue("Path", "/dl/two");
+            TestHost.Run("GetFwKitStaticLocations");
+            Assert.Equal("/dl/one", Monitored().GetValue("1"));
+            Assert.Equal("/dl/two", Registry.CurrentUser.OpenSubKey(settings).GetValue("LastDownloadManagerPath"));
+        }
+
+        [Fact]
+        public void KitsStoredByAnOlderDataVersionAreAllReloaded()
+        {
+            StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            TestHost.Run($"set FirmWares.[{C810}].FwDataVersion 1.3");
+            Assert.Equal("{\"result\":true,\"detail\":null}", TestHost.Run("DetectRevisionsChanges"));
+            Assert.Equal("{\"result\":true,\"detail\":\"Revisions Load from disk: 5\"}", TestHost.Run("LoadAllRevisionsOnDisk"));
+            Assert.All(Kits(), kit => Assert.EndsWith("*", kit));
+            Assert.Equal(5, Kits().Count(kit => TestHost.Run($"get FirmWares.[{kit}].FwDataVersion") == "1.4"));
+        }
+
+        [Fact]
+        public void DeletingAKitWhoseFileIsAlreadyGoneStillRemovesIt()
+        {
+            var kits = StartWithFuds();
+            TestHost.Run("LoadAllRevisionsOnDisk");
+            File.Delete($"{kits}/1/14/211/{C810}");
+            Assert.Equal("True", TestHost.Run($"@FirmWares.[{C810}] DeleteOnDisk"));
+            Directory.Delete($"{kits}/1/14/150", true);
+            Assert.Equal("{}", TestHost.Run($"DeleteFirmwaresOnDisk FirmwareFqns={Fqns(C500Old)}"));
+            Assert.Equal(new[] { C500New, "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" }, Kits());
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Tests
 {
     /// <summary>
     /// Starts the plug-in the way the example host does, on a clean state: no data files, no kit
-    /// locations, no FUDS folder, standard mode.
+    /// locations or download manager folder, no FUDS folder, standard mode.
     /// </summary>
     internal static class TestHost
     {
@@ -29,7 +29,8 @@ namespace Tests
                 File.Delete(file);
             }
 
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH\Monitored Folders", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\NOS", false);
             Registry.CurrentUser.CreateSubKey(ProductKey).SetValue("EngineeringMode", engineeringMode ? 1 : 0);
             Registry.SetValue(FudsKey, "Path", string.Empty);
             var plugIn = Example.Program.Start(args);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus;
 using Xunit;
@@ -10,7 +11,7 @@ namespace Tests
 {
     /// <summary>
     /// Starts the plug-in the way the example host does, on a clean state: no data files, no kit
-    /// locations, no FUDS folder, standard mode.
+    /// locations or download manager folder, no FUDS folder, standard mode.
     /// </summary>
     internal static class TestHost
     {
@@ -28,11 +29,30 @@ namespace Tests
                 File.Delete(file);
             }
 
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH\Monitored Folders", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\NOS", false);
             Registry.CurrentUser.CreateSubKey(ProductKey).SetValue("EngineeringMode", engineeringMode ? 1 : 0);
             Registry.SetValue(FudsKey, "Path", string.Empty);
             TELVEVIO.InfoPlatform.PlugIn.PCDC.Connector.Request.CatalogFile = null;
-            return Example.Program.Start(args);
+            var plugIn = Example.Program.Start(args);
+            ResetKitStatics();
+            return plugIn;
+        }
+
+        /// <summary>
+        /// The plug-in keeps its kit reader and kit caches in statics that outlive a host: a fresh
+        /// host gets them afresh, as a fresh process would (the caches refill from the empty model).
+        /// </summary>
+        private static void ResetKitStatics()
+        {
+            var assembly = typeof(PlugIn).Assembly;
+            const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic;
+            assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.FetchRevisions").GetField("_instance", statics).SetValue(null, null);
+            foreach (var cache in new[] { "Search", "FlashTo" })
+            {
+                assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + cache)
+                    .GetMethod("FillCache", statics, null, Type.EmptyTypes, null).Invoke(null, null);
+            }
         }
 
         public static string Run(string line) => Example.Program.Execute(line);

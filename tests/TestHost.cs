@@ -29,7 +29,12 @@ namespace Tests
             }
 
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlFLASH\Monitored Folders", false);
-            Registry.CurrentUser.CreateSubKey(ProductKey).SetValue("EngineeringMode", engineeringMode ? 1 : 0);
+            // Closed at once: Mono keeps an open key's values cached and writes them back later,
+            // over what the example host's own process wrote meanwhile.
+            using (var key = Registry.CurrentUser.CreateSubKey(ProductKey))
+            {
+                key.SetValue("EngineeringMode", engineeringMode ? 1 : 0);
+            }
             Registry.SetValue(FudsKey, "Path", string.Empty);
             TELVEVIO.InfoPlatform.PlugIn.PCDC.Connector.Request.CatalogFile = null;
             return Example.Program.Start(args);

@@ -296,15 +296,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             {
                 DeviceLifecycleData deviceLifecycleData = deviceLifecycleDataList[index];
 
-                // The cache is keyed without series, so this lookup uses the full catalog number
-                // as stored on the device. Devices whose number carries a series suffix are not
-                // matched here.
-                if (!IsLifecycleInvalid(deviceLifecycleData.Lifecycle) || String.IsNullOrEmpty(deviceLifecycleData.CatalogNumber) || !DeviceLifecycleCache.ContainsKey(deviceLifecycleData.CatalogNumber))
+                // The cache is keyed without series, so the device's catalog number is looked up
+                // with its series removed.
+                if (!IsLifecycleInvalid(deviceLifecycleData.Lifecycle) || String.IsNullOrEmpty(deviceLifecycleData.CatalogNumber) || !DeviceLifecycleCache.ContainsKey(StringHelper.GetCatalogNumberWithoutSeries(deviceLifecycleData.CatalogNumber)))
                 {
                     continue;
                 }
 
-                deviceLifecycleData.Lifecycle = DeviceLifecycleCache[deviceLifecycleData.CatalogNumber];
+                deviceLifecycleData.Lifecycle = DeviceLifecycleCache[StringHelper.GetCatalogNumberWithoutSeries(deviceLifecycleData.CatalogNumber)];
             }
 
             return deviceLifecycleDataList;

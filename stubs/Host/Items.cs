@@ -216,7 +216,7 @@ namespace TELVEVIO.InfoPlatform.Core
                 item = new ItemNode(type, name, displayName ?? name, description ?? string.Empty, parent);
                 if (values != null)
                 {
-                    foreach (var pair in values) item.GetProperty(pair.Key, true).StoredValue = pair.Value;
+                    foreach (var pair in values) item.GetProperty(pair.Key, true).Store(pair.Value);
                 }
 
                 parent.Items.Add(item);
@@ -232,7 +232,7 @@ namespace TELVEVIO.InfoPlatform.Core
 
             lock (Sync)
             {
-                property.StoredValue = value;
+                property.Store(value);
                 property.Owner.ModifiedOn = DateTime.Now;
             }
 
@@ -432,6 +432,8 @@ namespace TELVEVIO.InfoPlatform.Core
             get => StoredValue;
             set => Model.SetValue(this, value);
         }
+
+        internal void Store(object value) => StoredValue = (PropertyType as PropertyTypeNode)?.Coerce(value) ?? value;
 
         internal ItemNode Find(string name)
         {

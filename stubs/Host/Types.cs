@@ -202,7 +202,7 @@ namespace TELVEVIO.InfoPlatform.Core
         {
             IPropertyType propertyType = typeof(ICollectionPropertyType).IsAssignableFrom(typeof(T))
                 ? (IPropertyType)new CollectionPropertyTypeNode(name)
-                : new PropertyTypeNode(name, defaultValue);
+                : new PropertyTypeNode(name, defaultValue, typeof(T) == typeof(IInt32PropertyType) ? typeof(int) : typeof(T) == typeof(IInt64PropertyType) ? typeof(long) : null);
             lock (Model.Sync)
             {
                 OwnProperties.RemoveAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -264,15 +264,22 @@ namespace TELVEVIO.InfoPlatform.Core
 
     internal sealed class PropertyTypeNode : IStringPropertyType, IInt32PropertyType, IInt64PropertyType, IBooleanPropertyType
     {
-        internal PropertyTypeNode(string name, object defaultValue)
+        internal PropertyTypeNode(string name, object defaultValue, Type numberType)
         {
             Name = name;
             DefaultValue = defaultValue;
+            _numberType = numberType;
         }
+
+        private readonly Type _numberType;
 
         public string Name { get; }
         public string Description { get; set; }
         public object DefaultValue { get; }
+
+        /// <summary>A number put in an Int32 or Int64 property is stored as that type (other values as they are).</summary>
+        internal object Coerce(object value) =>
+            _numberType != null && value is IConvertible && !(value is string) ? Convert.ChangeType(value, _numberType) : value;
     }
 
     internal sealed class CollectionPropertyTypeNode : ICollectionPropertyType, ICollectionDataType

@@ -296,15 +296,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             {
                 DeviceLifecycleData deviceLifecycleData = deviceLifecycleDataList[index];
 
-                // The cache is keyed without series, so this lookup uses the full catalog number
-                // as stored on the device. Devices whose number carries a series suffix are not
-                // matched here.
-                if (!IsLifecycleInvalid(deviceLifecycleData.Lifecycle) || String.IsNullOrEmpty(deviceLifecycleData.CatalogNumber) || !DeviceLifecycleCache.ContainsKey(deviceLifecycleData.CatalogNumber))
+                // The dictionary is keyed by the catalog numbers as the devices hold them.
+                if (!IsLifecycleInvalid(deviceLifecycleData.Lifecycle) || String.IsNullOrEmpty(deviceLifecycleData.CatalogNumber) || !lifecycleDictionary.ContainsKey(deviceLifecycleData.CatalogNumber))
                 {
                     continue;
                 }
 
-                deviceLifecycleData.Lifecycle = DeviceLifecycleCache[deviceLifecycleData.CatalogNumber];
+                deviceLifecycleData.Lifecycle = lifecycleDictionary[deviceLifecycleData.CatalogNumber];
             }
 
             return deviceLifecycleDataList;

@@ -25,7 +25,6 @@ namespace Tests
         public void LoadProductsAndLoadCompatibilityRefuseMissingKeysLoadNothingOfflineAndFillTheCachesOnline()
         {
             TestHost.Start(false, "--network", TestHost.Network);
-            ClearCaches();
             Assert.Equal(Refused, TestHost.Run("LoadProducts"));
             Assert.Equal(Refused, TestHost.Run("LoadCompatibility"));
 
@@ -112,7 +111,6 @@ namespace Tests
                                        "{\"name\":\"Other\",\"path\":\"O\",\"cipPath\":\"2,O\",\"vendor\":7,\"productType\":12,\"productCode\":200,\"catalog\":\"FX-EN200\"}]}");
             TestHost.Start(false, "--network", network, "--catalog", TestHost.Catalog);
             File.Delete(network);
-            ClearCaches();
             Assert.Equal("Active Mature Discontinued", string.Join(" ", Detail("GetDeviceLifecycle DeviceFQNs=[\"RSLE.Partner\",\"RSLE.Other\"]").Select(e => e["lifecycle"])));
         }
 
@@ -205,7 +203,6 @@ namespace Tests
         private static void StartOnline(bool engineeringMode = false)
         {
             TestHost.Start(engineeringMode, "--network", TestHost.Network, "--catalog", TestHost.Catalog);
-            ClearCaches();
         }
 
         /// <summary>Starts online with the sample kits in the catalogue: FX-C500 32.011 and 33.011, FX-C810S 34.011, FX-EN300 12.001, FX-EN200 6.001.</summary>
@@ -217,14 +214,6 @@ namespace Tests
             TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150");
             TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211");
             TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/FX-EN_Modules.dmk");
-        }
-
-        /// <summary>The plug-in's catalogue caches outlive host restarts: each test starts them empty.</summary>
-        private static void ClearCaches()
-        {
-            Cache("PcdcService", "ProductsCache").Clear();
-            Cache("CrossCompatibility", "CompatibilityCache").Clear();
-            Cache("DeviceLifecycle", "DeviceLifecycleCache").Clear();
         }
 
         private static IDictionary Cache(string type, string field) =>

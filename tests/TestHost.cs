@@ -45,7 +45,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// The plug-in keeps its kit reader and kit caches in statics that outlive a host: a fresh
+        /// The plug-in keeps its kit reader, kit caches and catalogue caches in statics that outlive a host: a fresh
         /// host gets them afresh, as a fresh process would (the caches refill from the empty model).
         /// </summary>
         private static void ResetKitStatics()
@@ -57,6 +57,12 @@ namespace Tests
             {
                 assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + cache)
                     .GetMethod("FillCache", statics, null, Type.EmptyTypes, null).Invoke(null, null);
+            }
+            foreach (var cache in new[] { "PcdcService.ProductsCache", "CrossCompatibility.CompatibilityCache", "DeviceLifecycle.DeviceLifecycleCache" })
+            {
+                var name = cache.Split('.');
+                ((System.Collections.IDictionary)assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + name[0])
+                    .GetField(name[1], statics).GetValue(null)).Clear();
             }
         }
 

@@ -241,18 +241,8 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
                 return 0;
             }
 
-            var device = Network.Find(devicePath, subDeviceIndex);
-            if (device == null)
-            {
-                Fail(ErrorUnknownDevice, $"Device '{devicePath}' was not found in the network.");
-                return 0;
-            }
-
-            if (!device.Online)
-            {
-                Fail(ErrorDeviceOffline, $"Device '{devicePath}' is offline.");
-                return 0;
-            }
+            var device = FindOnline(devicePath, subDeviceIndex);
+            if (device == null) return 0;
 
             if (postponeReset)
             {
@@ -302,20 +292,25 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
         {
             Begin();
             if (!Ready()) return null;
-            var device = Network.Find(devicePath, 1);
+            var device = FindOnline(devicePath, 1);
+            return device == null ? null : new DeviceInfo { deviceStatus = device.DeviceStatus, deviceStatusEx = device.DeviceStatusEx };
+        }
+
+        /// <summary>The online device at devicePath; null (with ErrorMessage) for an unknown or offline one.</summary>
+        private NetworkDevice FindOnline(string devicePath, ushort subDeviceIndex)
+        {
+            var device = Network.Find(devicePath, subDeviceIndex);
             if (device == null)
             {
                 Fail(ErrorUnknownDevice, $"Device '{devicePath}' was not found in the network.");
-                return null;
             }
-
-            if (!device.Online)
+            else if (!device.Online)
             {
                 Fail(ErrorDeviceOffline, $"Device '{devicePath}' is offline.");
                 return null;
             }
 
-            return new DeviceInfo { deviceStatus = device.DeviceStatus, deviceStatusEx = device.DeviceStatusEx };
+            return device;
         }
 
         private void Complete(NetworkDevice device, NVSScript script)

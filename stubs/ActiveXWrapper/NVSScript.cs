@@ -7,27 +7,6 @@ using System.Linq;
 
 namespace TELVEVIO.CFPlus.ActiveXWrapper
 {
-    /// <summary>A device identity a kit applies to.</summary>
-    public class NVSIdentity
-    {
-        public string Name;
-        public string catalogName;
-        public ushort vendor;
-        public ushort vendorMask = 0xFFFF;
-        public ushort productType;
-        public ushort productTypeMask = 0xFFFF;
-        public ushort productCode;
-        public ushort productCodeMask = 0xFFFF;
-        /// <summary>Device firmware / hardware revision this identity is for; 0.0 means any.</summary>
-        public byte forFirmwareMajor;
-        public byte forFirmwareMinor;
-        public byte forHWMajor;
-        public byte forHWMinor;
-
-        /// <summary>Full path of the firmware image this identity needs, or null.</summary>
-        internal string imageFile;
-    }
-
     /// <summary>The identity of a relative device (CIP key with masks).</summary>
     public class RelativeNVSIdentity
     {
@@ -37,6 +16,21 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
         public ushort productTypeMask = 0xFFFF;
         public ushort productCode;
         public ushort productCodeMask = 0xFFFF;
+    }
+
+    /// <summary>A device identity a kit applies to: a CIP key with masks, and more.</summary>
+    public class NVSIdentity : RelativeNVSIdentity
+    {
+        public string Name;
+        public string catalogName;
+        /// <summary>Device firmware / hardware revision this identity is for; 0.0 means any.</summary>
+        public byte forFirmwareMajor;
+        public byte forFirmwareMinor;
+        public byte forHWMajor;
+        public byte forHWMinor;
+
+        /// <summary>Full path of the firmware image this identity needs, or null.</summary>
+        internal string imageFile;
     }
 
     /// <summary>A kit that a relative device (reached by a CIP path relative to the flashed one) needs.</summary>

@@ -173,16 +173,11 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
                         }
                         break;
                     case "identity":
+                        if (SetKeyField(identity, k, value, where)) break;
                         switch (k)
                         {
                             case "name": identity.Name = value; break;
                             case "catalogname": identity.catalogName = value; break;
-                            case "vendor": identity.vendor = UShort(value, where); break;
-                            case "vendormask": identity.vendorMask = UShort(value, where); break;
-                            case "producttype": identity.productType = UShort(value, where); break;
-                            case "producttypemask": identity.productTypeMask = UShort(value, where); break;
-                            case "productcode": identity.productCode = UShort(value, where); break;
-                            case "productcodemask": identity.productCodeMask = UShort(value, where); break;
                             case "forfirmwaremajor": identity.forFirmwareMajor = (byte)Number(value, where, byte.MaxValue); break;
                             case "forfirmwareminor": identity.forFirmwareMinor = (byte)Number(value, where, byte.MaxValue); break;
                             case "forhwmajor": identity.forHWMajor = (byte)Number(value, where, byte.MaxValue); break;
@@ -207,16 +202,7 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
                         }
                         break;
                     case "relativeidentity":
-                        switch (k)
-                        {
-                            case "vendor": relativeIdentity.vendor = UShort(value, where); break;
-                            case "vendormask": relativeIdentity.vendorMask = UShort(value, where); break;
-                            case "producttype": relativeIdentity.productType = UShort(value, where); break;
-                            case "producttypemask": relativeIdentity.productTypeMask = UShort(value, where); break;
-                            case "productcode": relativeIdentity.productCode = UShort(value, where); break;
-                            case "productcodemask": relativeIdentity.productCodeMask = UShort(value, where); break;
-                            default: throw Unknown(where, key);
-                        }
+                        if (!SetKeyField(relativeIdentity, k, value, where)) throw Unknown(where, key);
                         break;
                 }
             }
@@ -231,6 +217,24 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
             }
 
             return script;
+        }
+
+        /// <summary>
+        /// Sets one of the CIP key fields that kit and relative identities share; false for any
+        /// other key.
+        /// </summary>
+        private static bool SetKeyField(RelativeNVSIdentity identity, string k, string value, string where)
+        {
+            switch (k)
+            {
+                case "vendor": identity.vendor = UShort(value, where); return true;
+                case "vendormask": identity.vendorMask = UShort(value, where); return true;
+                case "producttype": identity.productType = UShort(value, where); return true;
+                case "producttypemask": identity.productTypeMask = UShort(value, where); return true;
+                case "productcode": identity.productCode = UShort(value, where); return true;
+                case "productcodemask": identity.productCodeMask = UShort(value, where); return true;
+                default: return false;
+            }
         }
 
         private static Exception Unknown(string where, string key)

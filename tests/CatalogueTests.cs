@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus;
@@ -34,16 +32,16 @@ namespace Tests
                 Request.CatalogFile = file;
                 Assert.Equal(Done, TestHost.Run("LoadProducts " + AllKeys));
                 Assert.Equal(Done, TestHost.Run("LoadCompatibility " + AllKeys));
-                Assert.Empty(Cache("PcdcService", "ProductsCache"));
-                Assert.Empty(Cache("CrossCompatibility", "CompatibilityCache"));
+                Assert.Empty(TestHost.Cache("PcdcService", "ProductsCache"));
+                Assert.Empty(TestHost.Cache("CrossCompatibility", "CompatibilityCache"));
             }
 
             Request.CatalogFile = TestHost.Catalog;
             Assert.Equal(Done, TestHost.Run("LoadProducts " + AllKeys));
-            Assert.Equal(new[] { "12:100", "12:200", "14:150", "14:211" }, Cache("PcdcService", "ProductsCache").Keys.Cast<string>().OrderBy(k => k));
+            Assert.Equal(new[] { "12:100", "12:200", "14:150", "14:211" }, TestHost.Cache("PcdcService", "ProductsCache").Keys.Cast<string>().OrderBy(k => k));
             Assert.Equal(Done, TestHost.Run("LoadCompatibility " + AllKeys));
             // Only pairs that are not compatible are kept: 5003-5302 has no known issues.
-            var compatibility = Cache("CrossCompatibility", "CompatibilityCache");
+            var compatibility = TestHost.Cache("CrossCompatibility", "CompatibilityCache");
             Assert.Equal("[{\"VersionId\":5301,\"Status\":1}]", JsonConvert.SerializeObject(compatibility[5003]));
             Assert.Equal("[{\"VersionId\":5004,\"Status\":2}]", JsonConvert.SerializeObject(compatibility[5302]));
         }
@@ -55,8 +53,8 @@ namespace Tests
             TestHost.Run("LoadCompatibility " + AllKeys);
             Assert.Equal(Refused, TestHost.Run("CheckCrossCompatibility"));
             // 0 compatible, 1 not compatible, 2 may be compatible; only pairs within the request count.
-            Assert.Equal("{\"5004\":2,\"5302\":2,\"5003\":0,\"9999\":0}", Detail("CheckCrossCompatibility VersionIds=[5004,5302,5003,5004,9999]").ToString(Formatting.None));
-            Assert.Equal("{\"5004\":1,\"5302\":2,\"5301\":1}", Detail("CheckCrossCompatibility VersionIds=[5004,5302,5301]").ToString(Formatting.None));
+            Assert.Equal("{\"5004\":2,\"5302\":2,\"5003\":0,\"9999\":0}", TestHost.Detail("CheckCrossCompatibility VersionIds=[5004,5302,5003,5004,9999]").ToString(Formatting.None));
+            Assert.Equal("{\"5004\":1,\"5302\":2,\"5301\":1}", TestHost.Detail("CheckCrossCompatibility VersionIds=[5004,5302,5301]").ToString(Formatting.None));
         }
 
         [Fact]
@@ -67,7 +65,7 @@ namespace Tests
             Assert.Equal(Refused, TestHost.Run("GetCompatibilityChoices"));
             // Selectable versions run newest first. PLC and PLC2 are grouped through the locked COMM,
             // SAFETY and LINE form a second group.
-            var choices = Detail("GetCompatibilityChoices CompatibilityEntities=[" +
+            var choices = TestHost.Detail("GetCompatibilityChoices CompatibilityEntities=[" +
                                  Entity("PLC", 5004, false, 5004, 5003, 5002) + "," + Entity("PLC2", 5002, false, 5004, 5003, 5002) + "," +
                                  Entity("COMM", 5302, true, 5302, 5301) + "," + Entity("SAFETY", 5101, false, 5102, 5101) + "," +
                                  Entity("LINE", 5401, false, 5402, 5401) + "]");
@@ -83,7 +81,7 @@ namespace Tests
         {
             StartOnline();
             TestHost.Run("LoadCompatibility " + AllKeys);
-            var choices = Detail("GetCompatibilityChoices CompatibilityEntities=[" + Entity("PLC", 5003, false, 5004, 5003, 5002) + "]");
+            var choices = TestHost.Detail("GetCompatibilityChoices CompatibilityEntities=[" + Entity("PLC", 5003, false, 5004, 5003, 5002) + "]");
             Assert.Equal("PLC=5003/0", Choices(choices["Current"]));
             Assert.Equal("PLC=5003/0", Choices(choices["Closest"]));
             Assert.Equal("PLC=5004/0", Choices(choices["Latest"]));
@@ -97,9 +95,9 @@ namespace Tests
             // Safety_Partner's CIP key 14:171 is in no product: its catalog number FX-C8SP is.
             const string line = "GetDeviceLifecycle DeviceFQNs=[\"RSLE.Line1\",\"RSLE.Line1.Devices.PLC_Main\",\"RSLE.Line1.Devices.COMM_Slot1\",\"RSLE.Line1.Devices.Safety_Partner\"]";
             const string expected = "Discontinued Active Active Mature Active Mature";
-            Assert.Equal(expected, string.Join(" ", Detail(line).Select(e => e["lifecycle"])));
+            Assert.Equal(expected, string.Join(" ", TestHost.Detail(line).Select(e => e["lifecycle"])));
             Request.CatalogFile = null;
-            Assert.Equal(expected, string.Join(" ", Detail(line).Select(e => e["lifecycle"])));
+            Assert.Equal(expected, string.Join(" ", TestHost.Detail(line).Select(e => e["lifecycle"])));
         }
 
         [Fact]
@@ -111,7 +109,7 @@ namespace Tests
                                        "{\"name\":\"Other\",\"path\":\"O\",\"cipPath\":\"2,O\",\"vendor\":7,\"productType\":12,\"productCode\":200,\"catalog\":\"FX-EN200\"}]}");
             TestHost.Start(false, "--network", network, "--catalog", TestHost.Catalog);
             File.Delete(network);
-            Assert.Equal("Active Mature Discontinued", string.Join(" ", Detail("GetDeviceLifecycle DeviceFQNs=[\"RSLE.Partner\",\"RSLE.Other\"]").Select(e => e["lifecycle"])));
+            Assert.Equal("Active Mature Discontinued", string.Join(" ", TestHost.Detail("GetDeviceLifecycle DeviceFQNs=[\"RSLE.Partner\",\"RSLE.Other\"]").Select(e => e["lifecycle"])));
         }
 
         [Fact]
@@ -215,12 +213,6 @@ namespace Tests
             TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211");
             TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/FX-EN_Modules.dmk");
         }
-
-        private static IDictionary Cache(string type, string field) =>
-            (IDictionary)typeof(PlugIn).Assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + type)
-                .GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-
-        private static JToken Detail(string line) => JToken.Parse((string)JObject.Parse(TestHost.Run(line))["detail"]);
 
         private static JToken Device(string line, string name) => JArray.Parse(TestHost.Run(line)).Single(d => (string)d["Name"] == name);
 

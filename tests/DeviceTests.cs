@@ -38,8 +38,6 @@ namespace Tests
 
         private static string Result(bool result, string detail) => JsonConvert.SerializeObject(new { result, detail });
 
-        private static JToken Detail(string line) => JToken.Parse((string)JObject.Parse(TestHost.Run(line))["detail"]);
-
         private static string NewFolder(string name) => Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>Points the auto-save location at a new folder (not created) and returns it.</summary>
@@ -78,7 +76,7 @@ namespace Tests
         {
             Start(kits: false);
             var fqns = new[] { "RSLE.Line1", Plc, "RSLE.Line1.Devices.Safety_Primary", "RSLE.Line1.Devices.Safety_Partner", "RSLE.PLC_Offline" };
-            var status = Detail($"LoadDeviceStatus DeviceFQNs={JsonConvert.SerializeObject(fqns)}")
+            var status = TestHost.Detail($"LoadDeviceStatus DeviceFQNs={JsonConvert.SerializeObject(fqns)}")
                 .Select(s => $"{s["deviceFqn"]} {s["remoteRunStatus"]} {s["safetyLockStatus"]}").OrderBy(s => s);
             Assert.Equal(new[] { $"{Plc} True False", "RSLE.Line1.Devices.Safety_Partner True True", "RSLE.Line1.Devices.Safety_Primary True True" }, status);
         }
@@ -87,7 +85,7 @@ namespace Tests
         public void GetDeviceLifecycleWithoutCatalogueGivesEntriesWithoutLifecycle()
         {
             Start(kits: false);
-            var entries = Detail($"GetDeviceLifecycle DeviceFQNs=[\"{Plc}\",\"{Comm}\"]");
+            var entries = TestHost.Detail($"GetDeviceLifecycle DeviceFQNs=[\"{Plc}\",\"{Comm}\"]");
             Assert.Equal(new[] { $"{Plc}:", $"{Comm}:" }, entries.Select(e => $"{e["deviceFqn"]}:{e["lifecycle"]}"));
         }
 
@@ -95,10 +93,10 @@ namespace Tests
         public void GetRelativeDevicesFindsTheModuleTheKitPointsAt()
         {
             Start();
-            var relatives = Detail($"GetRelativeDevices Devices=[{{\"deviceFqn\":\"{Plc}\",\"fwKitFqn\":\"{Kit33}\"}}]");
+            var relatives = TestHost.Detail($"GetRelativeDevices Devices=[{{\"deviceFqn\":\"{Plc}\",\"fwKitFqn\":\"{Kit33}\"}}]");
             Assert.Equal(new[] { $"{Plc} {Comm} 12.001" },
                 relatives.Select(r => $"{r["primaryDeviceFqn"]} {r["relativeDeviceFqn"]} {r["relativeRevision"]}"));
-            Assert.Empty(Detail($"GetRelativeDevices Devices=[{{\"deviceFqn\":\"{Plc}\",\"fwKitFqn\":\"FirmWares.[FX-C500_32.011.nvs]\"}}]"));
+            Assert.Empty(TestHost.Detail($"GetRelativeDevices Devices=[{{\"deviceFqn\":\"{Plc}\",\"fwKitFqn\":\"FirmWares.[FX-C500_32.011.nvs]\"}}]"));
             Assert.Equal(Result(false, "Missing parameter"), TestHost.Run("GetRelativeDevices"));
         }
 
@@ -333,11 +331,11 @@ namespace Tests
         {
             Start(engineeringMode: true, kits: false);
             var kits = TestHost.CopyKits();
-            var chosen = Detail($"GetRevisionFromFileForEngineeringMode FilePath={kits}/1/14/150/FX-C500_33.011.nvs DeviceFqn={Plc} DeviceKey=K1");
+            var chosen = TestHost.Detail($"GetRevisionFromFileForEngineeringMode FilePath={kits}/1/14/150/FX-C500_33.011.nvs DeviceFqn={Plc} DeviceKey=K1");
             Assert.Equal($"{Kit33} True", $"{chosen["Fqn"]} {chosen["Compatibility"]}");
             Assert.Equal("K1", Item.GetInstance(Kit33)["ReferenceKey"]);
             // From a bundle the kit compatible with the device is chosen, not the first one.
-            chosen = Detail($"GetRevisionFromFileForEngineeringMode FilePath={kits}/FX-EN_Modules.dmk DeviceFqn=RSLE.Line1 DeviceKey=K2");
+            chosen = TestHost.Detail($"GetRevisionFromFileForEngineeringMode FilePath={kits}/FX-EN_Modules.dmk DeviceFqn=RSLE.Line1 DeviceKey=K2");
             Assert.Equal("FirmWares.[FX-EN200_6.001.nvs] True", $"{chosen["Fqn"]} {chosen["Compatibility"]}");
             Assert.Equal("K2", Item.GetInstance("FirmWares.[FX-EN300_12.001.nvs]")["ReferenceKey"]);
             Assert.Equal(Result(false, "Unsupported firmware file extension '.bin' detected."),
@@ -430,7 +428,7 @@ namespace Tests
                 "[relativeIdentity]", "vendor = 1", "productType = 12", "productCode = 999"
             });
             TestHost.Run($"AddNewRevisionsFromFile FilePath={kit} SilentMode=true");
-            var relatives = Detail($"GetRelativeDevices Devices=[{{\"deviceFqn\":\"{Plc}\",\"fwKitFqn\":\"FirmWares.[FX-C500_33.012.nvs]\"}}]");
+            var relatives = TestHost.Detail($"GetRelativeDevices Devices=[{{\"deviceFqn\":\"{Plc}\",\"fwKitFqn\":\"FirmWares.[FX-C500_33.012.nvs]\"}}]");
             Assert.Equal(new[] { $"{Comm} 12.001" }, relatives.Select(r => $"{r["relativeDeviceFqn"]} {r["relativeRevision"]}"));
         }
     }

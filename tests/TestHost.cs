@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using TELVEVIO.InfoPlatform.PlugIn.CFPlus;
 using Xunit;
 
@@ -50,21 +52,27 @@ namespace Tests
         /// </summary>
         private static void ResetKitStatics()
         {
-            var assembly = typeof(PlugIn).Assembly;
-            const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic;
-            assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.FetchRevisions").GetField("_instance", statics).SetValue(null, null);
+            typeof(PlugIn).Assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler.FetchRevisions").GetField("_instance", Statics).SetValue(null, null);
             foreach (var cache in new[] { "Search", "FlashTo" })
             {
-                assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + cache)
-                    .GetMethod("FillCache", statics, null, Type.EmptyTypes, null).Invoke(null, null);
+                typeof(PlugIn).Assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + cache)
+                    .GetMethod("FillCache", Statics, null, Type.EmptyTypes, null).Invoke(null, null);
             }
-            foreach (var cache in new[] { "PcdcService.ProductsCache", "CrossCompatibility.CompatibilityCache", "DeviceLifecycle.DeviceLifecycleCache" })
-            {
-                var name = cache.Split('.');
-                ((System.Collections.IDictionary)assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + name[0])
-                    .GetField(name[1], statics).GetValue(null)).Clear();
-            }
+
+            Cache("PcdcService", "ProductsCache").Clear();
+            Cache("CrossCompatibility", "CompatibilityCache").Clear();
+            Cache("DeviceLifecycle", "DeviceLifecycleCache").Clear();
         }
+
+        private const BindingFlags Statics = BindingFlags.Static | BindingFlags.NonPublic;
+
+        /// <summary>One of the plug-in's static caches in its Operations namespace.</summary>
+        public static IDictionary Cache(string type, string field) =>
+            (IDictionary)typeof(PlugIn).Assembly.GetType("TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations." + type)
+                .GetField(field, Statics).GetValue(null);
+
+        /// <summary>The "detail" text of an operation's JSON result, parsed as JSON.</summary>
+        public static JToken Detail(string line) => JToken.Parse((string)JObject.Parse(Run(line))["detail"]);
 
         public static string Run(string line) => Example.Program.Execute(line);
 

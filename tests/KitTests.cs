@@ -54,8 +54,11 @@ namespace Tests
             Assert.Equal("/data/kits", Monitored().GetValue("kits"));
             TestHost.Run($"set \"{LocationsFqn}.kits\" /data/other");
             Assert.Equal("/data/other", Monitored().GetValue("kits"));
-            TestHost.Run($"delete \"{LocationsFqn}.kits\"");
-            Assert.Null(Monitored().GetValue("kits"));
+            // Deleting one of two locations on the same folder removes only its own value.
+            TestHost.Run("add FwKitLocations same /data/other");
+            TestHost.Run($"delete \"{LocationsFqn}.same\"");
+            Assert.Null(Monitored().GetValue("same"));
+            Assert.Equal("/data/other", Monitored().GetValue("kits"));
         }
 
         [Fact]
@@ -138,6 +141,7 @@ namespace Tests
             Assert.Equal("{\"result\":true,\"detail\":\"1\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211"));
             Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=0 ProductCode=150"));
             Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=x ProductType=14 ProductCode=150"));
+            Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14"));
         }
 
         [Fact]
@@ -156,17 +160,25 @@ namespace Tests
         }
 
         [Fact]
-        public void AddNewRevisionsFromFileRefusesMissingAndUnsupportedFiles()
+        public void AddNewRevisionsFromFileRefusesMissingUnsupportedAndKitlessFiles()
         {
-            TestHost.Start();
-            var kits = TestHost.CopyKits();
+            var kits = StartWithFuds();
             File.WriteAllText($"{kits}/notes.txt", "text");
+            File.WriteAllText($"{kits}/broken.nvs", "not a kit");
+            File.WriteAllText($"{kits}/broken.dmk", "not a zip");
             Assert.Equal($"{{\"result\":false,\"detail\":\"Unsupported firmware file extension '.txt' detected.\"}}",
                 TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/notes.txt"));
             Assert.Equal($"{{\"result\":false,\"detail\":\"Selected firmware file '{kits}/none.nvs' does not exist.\"}}",
                 TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/none.nvs"));
             Assert.Equal("{\"result\":false,\"detail\":\"Missing Firmware file path\"}", TestHost.Run("AddNewRevisionsFromFile"));
+            // A file that holds no kit fails with the device engine's reason.
+            Assert.Equal($"{{\"result\":false,\"detail\":\"{kits}/broken.nvs, line 1: expected 'key = value'\"}}",
+                TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/broken.nvs"));
+            Assert.Equal($"{{\"result\":false,\"detail\":\"{kits}/broken.dmk: Central Directory corrupt.\"}}",
+                TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/broken.dmk"));
             Assert.Empty(Kits());
+            // The failure does not stick to the next kit operation.
+            Assert.Equal("{\"result\":true,\"detail\":\"2\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150"));
         }
 
         [Fact]

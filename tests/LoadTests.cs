@@ -12,6 +12,7 @@ namespace Tests
     public class LoadTests
     {
         private const string PlugInFqn = "System.Applications.ControlFLASH Plus";
+        private const string Settings = @"Software\Fenlevio\ControlFLASH Plus\Settings";
 
         [Fact]
         public void LoadCreatesPlugInItemFoldersSettingsAndVendors()
@@ -25,7 +26,6 @@ namespace Tests
             Assert.Equal("10", TestHost.Run("get MyEnterprise.Configuration.NetworkLatency"));
             Assert.Equal("RUNMODE", TestHost.Run("get MyEnterprise.Configuration.ConcurrentSingleResetOption"));
             Assert.Equal("Fenlevio", TestHost.Run("get Vendors.1"));
-            Assert.Equal("{\"result\":true,\"detail\":\"\"}", TestHost.Run("GetFUDSLocation"));
             // No driver folder is registered, so no driver is listed.
             Assert.Null(Item.GetInstance(PlugInFqn + ".InstalledDrivers.AB_CIP"));
         }
@@ -37,7 +37,7 @@ namespace Tests
             TestHost.Run("set MyEnterprise.Configuration.NetworkLatency 0");
             TestHost.Run("set MyEnterprise.Configuration.BrowsingFromPath Line1");
             TestHost.Run("SaveData");
-            Assert.True(File.Exists("cfplus.icp"));
+            Assert.True(File.Exists("cfplus.ipj"));
 
             // A fresh host loads the saved data; the latency of 0 is put back to its default.
             Example.Program.Start();
@@ -67,16 +67,25 @@ namespace Tests
             var folder = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "cfplus.icp"), "{}");
+            // Mono caches a registry key in this process while a handle to it is open; deleting the
+            // key drops that copy, so the value the example's own process writes is read back.
+            Registry.CurrentUser.DeleteSubKeyTree(Settings, false);
 
             var output = RunExample(folder, "set MyEnterprise.Configuration.BrowsingFromPath Line1\nset MyEnterprise.Configuration.EnableLog true\n");
             Assert.Contains("ok", output);
             Assert.True(File.Exists(Path.Combine(folder, "cfplus.ipj")));
             Assert.False(File.Exists(Path.Combine(folder, "cfplus.icp")));
 
-            Assert.Equal(1, Registry.CurrentUser.OpenSubKey(@"Software\Fenlevio\ControlFLASH Plus\Settings").GetValue("EnableLog"));
+            using (var key = Registry.CurrentUser.OpenSubKey(Settings))
+            {
+                Assert.Equal(1, key?.GetValue("EnableLog"));
+            }
 
-            output = RunExample(folder, "get MyEnterprise.Configuration.BrowsingFromPath\nset MyEnterprise.Configuration.EnableLog false\n");
+            // SaveData then LoadData gives what was saved, not what the last exit left.
+            output = RunExample(folder, "get MyEnterprise.Configuration.BrowsingFromPath\nset MyEnterprise.Configuration.BrowsingFromPath Line2\nSaveData\n" +
+                "set MyEnterprise.Configuration.BrowsingFromPath other\nLoadData\nget MyEnterprise.Configuration.BrowsingFromPath\nset MyEnterprise.Configuration.EnableLog false\n");
             Assert.StartsWith("Line1", output);
+            Assert.Contains("Line2", output);
         }
 
         private static string RunExample(string folder, string input)

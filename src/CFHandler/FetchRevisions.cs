@@ -246,6 +246,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             FirmwaresReaderWriterLock.EnterWriteLock();
             try
             {
+                _result = true;
                 Start(vendorInt, productCodeInt, productTypeInt);
                 count = _count;
                 FlashTo.FillCache();
@@ -796,6 +797,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             FirmwaresReaderWriterLock.EnterWriteLock();
             try
             {
+                _result = true;
                 var startTime = DateTimeOffset.UtcNow;
                 count = 0;
                 // Fails only when both files are missing. When the backup file exists, the main

@@ -33,6 +33,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             {
                 api = GetCFActiveXWrapper();
                 var scripts = LoadFirmwareTask.CreateScriptFromFile(api, filePath, false);
+                if (scripts.Count == 0)
+                {
+                    _result = false;
+                    _info = api.ErrorMessage;
+                    return;
+                }
+
                 var kits = new List<IItem>();
                 Persistence.ExecuteInTransaction(() =>
                 {

@@ -101,17 +101,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return;
             }
 
-            // The registry entry is found by its folder value, not by the item name. If several
-            // entries share a path, only the first match is removed.
-            string value = e.DeletedItem.Properties[0].Value.ToString();
-            string keyName = FindKeyByValue(value);
-
-            if (keyName == null)
-            {
-                return;
-            }
-
-            DynamicMonitoredFoldersKey.DeleteValue(keyName);
+            // The registry value is named after the item (see CreateOrChange).
+            DynamicMonitoredFoldersKey.DeleteValue(e.DeletedItem.Name, false);
         }
 
         internal static bool CreateOrChange(string name, string path)
@@ -123,14 +114,6 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             DynamicMonitoredFoldersKey.SetValue(name, path);
 
             return true;
-        }
-
-        private static string FindKeyByValue(string value)
-        {
-            var valueNames = DynamicMonitoredFoldersKey?.GetValueNames();
-            // Comparison is exact and case-sensitive, unlike the OrdinalIgnoreCase checks used
-            // when the folder lists are built.
-            return valueNames?.FirstOrDefault(record => DynamicMonitoredFoldersKey.GetValue(record).ToString() == value);
         }
 
         public static string GetFudsFolder()

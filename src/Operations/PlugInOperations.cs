@@ -42,9 +42,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
       switch (operation.Name) {
         case "CheckNewRevisionsOnDisk": {
           var result = FetchRevisions.Instance.LoadOne(
-              parameterValues["Vendor"].ToString(),
-              parameterValues["ProductType"].ToString(),
-              parameterValues["ProductCode"].ToString(), out var count);
+              parameterValues["Vendor"]?.ToString(),
+              parameterValues["ProductType"]?.ToString(),
+              parameterValues["ProductCode"]?.ToString(), out var count);
           return new JsonOperationResult(result, count.ToString(), operation);
         }
 
@@ -112,7 +112,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
         }
 
         case "SaveData": {
-          FileHelper.SaveIpj(PlugIn.DataFile, "MyEnterprise");
+          FileHelper.SaveIpj(PlugIn.DataFileIpj, "MyEnterprise");
           return null;
         }
 

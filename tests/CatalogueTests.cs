@@ -140,9 +140,7 @@ namespace Tests
         public void SearchOnlineKeepsCatalogueRevisionsWithSridsAndDropsThoseWithout()
         {
             StartWithKits();
-            var lines = TestHost.Run("Search Catalog=FX-C500 RequirePCDCData=true RequireLocalData=false").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
-            Assert.Equal("IsLimited=False", lines[1]);
-            var device = JArray.Parse(lines[0]).Single();
+            var device = JArray.Parse(FirstLine("Search Catalog=FX-C500 RequirePCDCData=true RequireLocalData=false")).Single();
             // 31.011 has no SRID and is not on disk; 34.011 is only in the catalogue.
             Assert.Equal("Active True 32.011/5002/SRID-C500-32011 33.011/5003/SRID-C500-33011 34.011/5004/SRID-C500-34011", Summary(device));
             Assert.Equal(new[] { true, true, false }, device["Revisions"].Select(r => (bool)r["OnDisk"]));
@@ -152,8 +150,13 @@ namespace Tests
         public void SearchAsksTheCatalogueByCipKeyOrBySeriesAndFindsNothingWithoutLocalDataOffline()
         {
             StartWithKits();
+            // A catalogue that says its answers are cut down makes the search by CIP key say so.
+            Request.CatalogFile = Path.GetTempFileName();
+            File.WriteAllText(Request.CatalogFile, "{\"limited\":true," + File.ReadAllText(TestHost.Catalog).TrimStart().Substring(1));
+            var lines = TestHost.Run("Search Catalog=FX-C810S Vendor=1 ProductType=14 ProductCode=211 RequirePCDCData=true").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            Assert.Equal("IsLimited=True", lines[1]);
             // An export restricted firmware download counts as firmware.
-            var device = JArray.Parse(FirstLine("Search Catalog=FX-C810S Vendor=1 ProductType=14 ProductCode=211 RequirePCDCData=true")).Single();
+            var device = JArray.Parse(lines[0]).Single();
             Assert.Equal("Active True 34.011/5102/SRID-C810S-34011 33.011/5101/SRID-C810S-33011", Summary(device));
             device = JArray.Parse(FirstLine("Search Catalog=FX-C810S/A RequirePCDCData=true")).Single();
             Assert.Equal("FX-C810S/A Active True 33.011/5101/SRID-C810S-33011 34.011/5102/SRID-C810S-34011", device["Name"] + " " + Summary(device));

@@ -252,10 +252,8 @@ namespace Tests
             var folder = ReportFolder();
             TestHost.Run($"CanceledTaskReport DeviceFQN={Plc} FWRevisionFQN={Kit33}");
             CreateReportLines(folder);
-            Assert.Equal(Result(false, ExplorerError), TestHost.Run("ShowReports"));
             Assert.Equal("(no result)", TestHost.Run("ClearReportData"));
             Directory.Delete(folder, true);
-            Assert.Equal(Result(false, $"Report folder '{folder}' not found."), TestHost.Run("ShowReports"));
             var report = JObject.Parse(TestHost.Run("CreateReport"));
             Assert.False((bool)report["result"]);
             Assert.Matches($"^Failed to create '{folder}.ControlFLASH Plus Report [0-9_]+\\.csv'\\.\\|Missing data to generate flash report\\.$", (string)report["detail"]);

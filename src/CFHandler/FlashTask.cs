@@ -397,7 +397,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             };
 
             var runningMode = PlugIn.GetApplicationRunningMode();
-            // Device compatibility is enforced only in Production mode. Other modes flash without
+            // Device compatibility is enforced only in Standard mode. Other modes flash without
             // this check.
             if (runningMode == RunningMode.Standard && !scriptSlimList[targetRevisionIndex].CheckCompatibilityOfDevice(eKey))
             {

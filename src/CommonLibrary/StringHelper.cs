@@ -38,7 +38,7 @@ namespace TELVEVIO.CFPlus.CommonLibrary
         }
 
         /// <summary>
-        /// A catalog number with a series is written "product/series" (e.g. "1756-L73/B"); this
+        /// A catalog number with a series is written "product/series" (e.g. "FX-C500/B"); this
         /// returns the part before the first '/'. Null and numbers without a series are returned
         /// unchanged.
         /// </summary>

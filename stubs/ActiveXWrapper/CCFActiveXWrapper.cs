@@ -347,18 +347,12 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
 
             foreach (var file in Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
-                string ext = Path.GetExtension(file);
-                if (ext.Equals(".nvs", StringComparison.OrdinalIgnoreCase))
+                // Kits are installed as .nvs files; the plug-in reads the .dmk bundles itself.
+                if (!Path.GetExtension(file).Equals(".nvs", StringComparison.OrdinalIgnoreCase)) continue;
+                foreach (var script in GetNVSScriptsFromFile(file))
                 {
-                    foreach (var script in GetNVSScriptsFromFile(file))
-                    {
-                        script.FilterIdentitiesForInstalledFile();
-                        if (script.ValidateInstalledScript()) list.Add(script);
-                    }
-                }
-                else if (ext.Equals(".dmk", StringComparison.OrdinalIgnoreCase))
-                {
-                    list.AddRange(GetNVSScriptsFromBundle(file));
+                    script.FilterIdentitiesForInstalledFile();
+                    if (script.ValidateInstalledScript()) list.Add(script);
                 }
             }
 

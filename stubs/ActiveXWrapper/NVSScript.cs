@@ -116,8 +116,8 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
     /// <summary>
     /// Identity matching. Validate mask bits: 0x01 vendor, 0x02 product type, 0x04 product code,
     /// 0x08 device firmware revision (identity's forFirmwareMajor/Minor, 0.0 = any), 0x10 device
-    /// hardware revision (forHWMajor/Minor, 0.0 = any). Each ID field is compared under the
-    /// identity's own mask.
+    /// hardware revision (forHWMajor/Minor, 0.0 = any). An ID field fits when the device's value,
+    /// under the identity's mask, equals the identity's value, as in the plug-in.
     /// </summary>
     internal static class KeyMatch
     {
@@ -145,7 +145,7 @@ namespace TELVEVIO.CFPlus.ActiveXWrapper
 
         internal static bool Masked(ushort value, ushort id, ushort mask)
         {
-            return (value & mask) == (id & mask);
+            return (value & mask) == id;
         }
 
         private static bool Revision(byte major, byte minor, byte forMajor, byte forMinor)

@@ -21,7 +21,6 @@ namespace TELVEVIO.InfoPlatform.Core
     {
         string Name { get; }
         string DisplayName { get; }
-        string Description { get; }
         string FullyQualifiedName { get; }
         IItemType ItemType { get; }
         IItem Parent { get; }
@@ -35,20 +34,17 @@ namespace TELVEVIO.InfoPlatform.Core
         IEnumerable<IItem> SearchForAll(string query);
     }
 
-    public interface IPropertyCollection : IEnumerable<IProperty>
+    public interface IPropertyCollection
     {
         /// <summary>Case-insensitive; null for an unknown name.</summary>
         IProperty this[string name] { get; }
 
         /// <summary>Index 0 is the Value property.</summary>
         IProperty this[int index] { get; }
-
-        int Count { get; }
     }
 
     public interface IProperty
     {
-        string Name { get; }
         string FullyQualifiedName { get; }
 
         /// <summary>The owning item (null for the root).</summary>
@@ -57,7 +53,6 @@ namespace TELVEVIO.InfoPlatform.Core
         /// <summary>Null for the Value property, added properties and a folder's children.</summary>
         IPropertyType PropertyType { get; }
 
-        bool IsCollection { get; }
         object Value { get; set; }
         IItem CreateItem(IItemType itemType, string name, string displayName, string description, NamedValueBag values, object a6 = null, object a7 = null);
     }
@@ -467,19 +462,5 @@ namespace TELVEVIO.InfoPlatform.Core
         {
             get { lock (Model.Sync) return _item.Props[index]; }
         }
-
-        public int Count
-        {
-            get { lock (Model.Sync) return _item.Props.Count; }
-        }
-
-        public IEnumerator<IProperty> GetEnumerator()
-        {
-            List<IProperty> properties;
-            lock (Model.Sync) properties = _item.Props.ToList<IProperty>();
-            return properties.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -90,10 +90,7 @@ namespace TELVEVIO.InfoPlatform.Core.Collections
         public object this[string name]
         {
             get => _values.TryGetValue(name, out var value) ? value : null;
-            set => _values[name] = value;
         }
-
-        public int Count => _values.Count;
 
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _values.GetEnumerator();
 

@@ -120,8 +120,6 @@ namespace TELVEVIO.InfoPlatform.Core.Plugin
             return handlers;
         }
 
-        public IOperationRequestHandler GetHandler(IItem item) => GetHandlers(item).FirstOrDefault();
-
         /// <summary>
         /// Invokes the operation on the target (which is also the request-handling item) through
         /// the first handler that returns a result; null when none does.

@@ -75,7 +75,6 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
     public sealed class TaskSummary
     {
         public string Fqn { get; internal set; }
-        public string Name { get; internal set; }
 
         /// <summary>Completed, Failed, Cancelled, or Running when the wait timed out.</summary>
         public string Status { get; internal set; }
@@ -137,7 +136,6 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
                 summaries.Add(new TaskSummary
                 {
                     Fqn = pair.Key.FullyQualifiedName,
-                    Name = pair.Key.DisplayName,
                     Status = finished ? pair.Value.Result.ToString() : "Running",
                     Progress = Convert.ToByte(pair.Key["Progress"]),
                     ProgressInfo = pair.Key["ProgressInfo"]?.ToString()

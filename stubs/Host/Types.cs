@@ -80,7 +80,6 @@ namespace TELVEVIO.InfoPlatform.Core
 
     public interface IParameterType
     {
-        string Name { get; }
         ParameterDirection Direction { get; set; }
     }
 
@@ -93,7 +92,6 @@ namespace TELVEVIO.InfoPlatform.Core
     {
         string Name { get; }
         string Description { get; set; }
-        IEnumerable<IParameterType> Parameters { get; }
         T CreateParameterType<T>(string name) where T : IParameterType;
     }
 
@@ -135,7 +133,6 @@ namespace TELVEVIO.InfoPlatform.Core
         public static IItemType Folder => ItemType.Get("Folder", Package);
         public static IItemType String => ItemType.Get("String", Package);
         public static IItemType Int16 => ItemType.Get("Int16", Package);
-        public static IItemType Int32 => ItemType.Get("Int32", Package);
         public static IItemType Boolean => ItemType.Get("Boolean", Package);
         public static IItemType ApplicationsBase => ItemType.Get("ApplicationsBase", Package);
     }
@@ -158,7 +155,6 @@ namespace TELVEVIO.InfoPlatform.Core
 
         public string Name { get; }
         public string PhysicalFqn { get; }
-        public StockImageEnum Icon { get; private set; }
 
         public event EventHandler<BeforeItemDeletedEventArgs> BeforeItemDeleted;
 
@@ -196,7 +192,10 @@ namespace TELVEVIO.InfoPlatform.Core
         public IItem CreateItem(IItem parent, string name, string displayName = null, string description = null, NamedValueBag info = null) =>
             Model.CreateItem(((ItemNode)parent).DefaultCollection, this, name, displayName, description, info);
 
-        public void SetIcon(StockImageEnum icon) => Icon = icon;
+        /// <summary>The host shows the icon; there is nothing to show here.</summary>
+        public void SetIcon(StockImageEnum icon)
+        {
+        }
 
         public T CreatePropertyType<T>(string name, object defaultValue = null) where T : IPropertyType
         {
@@ -314,8 +313,6 @@ namespace TELVEVIO.InfoPlatform.Core
 
     internal sealed class OperationTypeNode : IOperationType, IOperation
     {
-        private readonly List<IParameterType> _parameters = new List<IParameterType>();
-
         internal OperationTypeNode(string name)
         {
             Name = name;
@@ -323,24 +320,15 @@ namespace TELVEVIO.InfoPlatform.Core
 
         public string Name { get; }
         public string Description { get; set; }
-        public IEnumerable<IParameterType> Parameters => _parameters;
 
         public T CreateParameterType<T>(string name) where T : IParameterType
         {
-            IParameterType parameter = new ParameterTypeNode(name);
-            _parameters.Add(parameter);
-            return (T)parameter;
+            return (T)(IParameterType)new ParameterTypeNode();
         }
     }
 
     internal sealed class ParameterTypeNode : IStringParameterType, IBooleanParameterType, IInt32ParameterType, IInt64ParameterType
     {
-        internal ParameterTypeNode(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public ParameterDirection Direction { get; set; }
     }
 }

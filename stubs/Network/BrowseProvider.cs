@@ -11,8 +11,8 @@ namespace RSLEWrapper
     public class BrowseProvider
     {
         /// <summary>GetAllProperties error codes.</summary>
-        public const uint ErrorUnknownDevice = 1;
-        public const uint ErrorDeviceOffline = 2;
+        private const uint ErrorUnknownDevice = 1;
+        private const uint ErrorDeviceOffline = 2;
 
         public static BrowseProvider Instance { get; } = new BrowseProvider();
 

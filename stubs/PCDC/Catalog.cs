@@ -2,6 +2,7 @@
 //
 // The file is JSON (names match without regard to case):
 // {
+//   "limited": false,
 //   "products": [ {
 //     "productId": 1001, "name": "FX-C500", "description": "Controller",
 //     "lifecycle": { "status": "Active" },
@@ -25,6 +26,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.PCDC.Connector
 {
     internal class Catalog
     {
+        /// <summary>Whether answers are cut down, as for a user who is not signed in; absent = false.</summary>
+        public bool Limited { get; set; }
         public List<CatalogProduct> Products { get; set; } = new List<CatalogProduct>();
         [JsonProperty("compatibility")]
         public List<CompatibilityPair> Pairs { get; set; } = new List<CompatibilityPair>();

@@ -25,7 +25,6 @@ namespace TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes
         public bool Equals(CipKey other) => TypeId == other.TypeId && CodeId == other.CodeId;
         public override bool Equals(object obj) => obj is CipKey other && Equals(other);
         public override int GetHashCode() => TypeId * 65536 + CodeId;
-        public override string ToString() => $"{TypeId}:{CodeId}";
     }
 
     /// <summary>Lifecycle of a product, e.g. "Active" or "Discontinued".</summary>
@@ -40,8 +39,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.PCDC.DataTypes
         public List<int> ProductIds { get; } = new List<int>();
         public List<CipKey> CipKeys { get; } = new List<CipKey>();
 
-        /// <summary>Always false: the local catalogue needs no sign-in, so answers are never cut down.</summary>
-        public bool Limited => false;
+        /// <summary>True when the catalogue file says its answers are cut down ("limited": true).</summary>
+        public bool Limited => Connector.Catalog.Read(Connector.Request.CatalogFile)?.Limited ?? false;
 
         public ProductsRequest(IEnumerable<int> productIds)
         {

@@ -12,7 +12,6 @@ namespace Tests
     public class LoadTests
     {
         private const string PlugInFqn = "System.Applications.ControlFLASH Plus";
-        private const string Settings = @"Software\Fenlevio\ControlFLASH Plus\Settings";
 
         [Fact]
         public void LoadCreatesPlugInItemFoldersSettingsAndVendors()
@@ -69,14 +68,14 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "cfplus.icp"), "{}");
             // Mono caches a registry key in this process while a handle to it is open; deleting the
             // key drops that copy, so the value the example's own process writes is read back.
-            Registry.CurrentUser.DeleteSubKeyTree(Settings, false);
+            Registry.CurrentUser.DeleteSubKeyTree(TestHost.ProductKey, false);
 
             var output = RunExample(folder, "set MyEnterprise.Configuration.BrowsingFromPath Line1\nset MyEnterprise.Configuration.EnableLog true\n");
             Assert.Contains("ok", output);
             Assert.True(File.Exists(Path.Combine(folder, "cfplus.ipj")));
             Assert.False(File.Exists(Path.Combine(folder, "cfplus.icp")));
 
-            using (var key = Registry.CurrentUser.OpenSubKey(Settings))
+            using (var key = Registry.CurrentUser.OpenSubKey(TestHost.ProductKey))
             {
                 Assert.Equal(1, key?.GetValue("EnableLog"));
             }

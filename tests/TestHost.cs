@@ -21,7 +21,7 @@ namespace Tests
         public static readonly string Network = Path.Combine(Data, "network.json");
         public static readonly string Catalog = Path.Combine(Data, "catalog.json");
         private const string FudsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\ControlFLASH.exe";
-        private const string ProductKey = @"Software\Fenlevio\ControlFLASH Plus\Settings";
+        public const string ProductKey = @"Software\Fenlevio\ControlFLASH Plus\Settings";
 
         public static PlugIn Start(bool engineeringMode = false, params string[] args)
         {

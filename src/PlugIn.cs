@@ -159,7 +159,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
             {
                 // A missing key or value yields null, which falls through to the empty return
                 // below.
-                var folder = Registry.CurrentUser.OpenSubKey("Volatile Environment")?.GetValue("LOCALAPPDATA")?.ToString();
+                string folder;
+                using (var environment = Registry.CurrentUser.OpenSubKey("Volatile Environment"))
+                {
+                    folder = environment?.GetValue("LOCALAPPDATA")?.ToString();
+                }
+
                 if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
                 {
                     // An empty result makes DataFile, DataFileIpj and the firmware paths resolve

@@ -117,9 +117,10 @@ namespace Tests
         {
             StartWithKits();
             var devices = JArray.Parse(TestHost.Run("ManageFirmwares RequirePCDCData=true")).ToDictionary(d => (string)d["Name"]);
-            Assert.Equal("Active True 32.011/5002/SRID-C500-32011 33.011/5003/SRID-C500-33011", Summary(devices["FX-C500"]));
+            // Catalogue revisions not on disk stay listed when they can be downloaded (34.011 here).
+            Assert.Equal("Active True 32.011/5002/SRID-C500-32011 33.011/5003/SRID-C500-33011 34.011/5004/SRID-C500-34011", Summary(devices["FX-C500"]));
             // 33.011 (not on disk, downloadable) makes FX-C810S downloadable; the kit of 34.011 also serves FX-C8SP.
-            Assert.Equal("Active True 34.011/5102/SRID-C810S-34011", Summary(devices["FX-C810S"]));
+            Assert.Equal("Active True 34.011/5102/SRID-C810S-34011 33.011/5101/SRID-C810S-33011", Summary(devices["FX-C810S"]));
             Assert.Equal("Active Mature False 34.011/0/", Summary(devices["FX-C8SP"]));
             // 11.001 offers only release notes, 5.002 nothing: neither device is downloadable.
             Assert.Equal("Active Mature False 12.001/5302/SRID-EN300-12001", Summary(devices["FX-EN300"]));
@@ -150,15 +151,16 @@ namespace Tests
         public void SearchAsksTheCatalogueByCipKeyOrBySeriesAndFindsNothingWithoutLocalDataOffline()
         {
             StartWithKits();
-            // A catalogue that says its answers are cut down makes the search by CIP key say so.
-            Request.CatalogFile = Path.GetTempFileName();
-            File.WriteAllText(Request.CatalogFile, "{\"limited\":true," + File.ReadAllText(TestHost.Catalog).TrimStart().Substring(1));
+            // A catalogue that says its answers are cut down makes the search by CIP key or by series say so.
+            Request.CatalogFile = CatalogCopy(catalog => catalog["limited"] = true);
             var lines = TestHost.Run("Search Catalog=FX-C810S Vendor=1 ProductType=14 ProductCode=211 RequirePCDCData=true").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             Assert.Equal("IsLimited=True", lines[1]);
             // An export restricted firmware download counts as firmware.
             var device = JArray.Parse(lines[0]).Single();
             Assert.Equal("Active True 34.011/5102/SRID-C810S-34011 33.011/5101/SRID-C810S-33011", Summary(device));
-            device = JArray.Parse(FirstLine("Search Catalog=FX-C810S/A RequirePCDCData=true")).Single();
+            lines = TestHost.Run("Search Catalog=FX-C810S/A RequirePCDCData=true").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            Assert.Equal("IsLimited=True", lines[1]);
+            device = JArray.Parse(lines[0]).Single();
             Assert.Equal("FX-C810S/A Active True 33.011/5101/SRID-C810S-33011 34.011/5102/SRID-C810S-34011", device["Name"] + " " + Summary(device));
             Request.CatalogFile = null;
             Assert.Equal("[]", FirstLine("Search Catalog=FX-C500 RequirePCDCData=true RequireLocalData=false"));
@@ -171,6 +173,10 @@ namespace Tests
             var revisions = JArray.Parse(TestHost.Run("FlashTo DeviceFqn=RSLE.Line1.Devices.PLC_Main RequirePCDCData=true"));
             Assert.Equal("32.011/5002/SRID-C500-32011 33.011/5003/SRID-C500-33011 34.011/5004/SRID-C500-34011", Revisions(revisions));
             Assert.Equal(new[] { "Mature", "Current", "Current" }, revisions.Select(r => (string)r["LifeCycle"]));
+            // A status without the "Active - " prefix is kept whole.
+            Request.CatalogFile = CatalogCopy(catalog => catalog.SelectToken("$..versions[?(@.versionId == 5004)].status").Replace("Discontinued"));
+            revisions = JArray.Parse(TestHost.Run("FlashTo DeviceFqn=RSLE.Line1.Devices.PLC_Main RequirePCDCData=true"));
+            Assert.Equal(new[] { "Mature", "Current", "Discontinued" }, revisions.Select(r => (string)r["LifeCycle"]));
         }
 
         [Fact]
@@ -218,6 +224,16 @@ namespace Tests
         }
 
         private static JToken Device(string line, string name) => JArray.Parse(TestHost.Run(line)).Single(d => (string)d["Name"] == name);
+
+        /// <summary>A changed copy of the sample catalogue; returns its file.</summary>
+        private static string CatalogCopy(Action<JObject> change)
+        {
+            var catalog = JObject.Parse(File.ReadAllText(TestHost.Catalog));
+            change(catalog);
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, catalog.ToString());
+            return file;
+        }
 
         private static string FirstLine(string line) => TestHost.Run(line).Split(new[] { Environment.NewLine }, StringSplitOptions.None)[0];
 

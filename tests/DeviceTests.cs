@@ -5,6 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TELVEVIO.InfoPlatform.Core;
+using TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler;
 using Xunit;
 
 namespace Tests
@@ -183,6 +184,11 @@ namespace Tests
             Assert.Equal(Result(false, "Missing Device"), TestHost.Run($"Flash FWRevisionFQN={Kit33}"));
             Assert.Equal(Result(false, "Missing Revision"), TestHost.Run($"Flash DeviceFQN={Plc}"));
             Assert.Equal("32", TestHost.Run($"get {Plc}.MajorRevision"));
+
+            // A task that failed its checks answers a second run at once.
+            var task = new FlashTask(Item.GetInstance(Kit33), null, "RSLE.Line1.Devices.Missing");
+            Assert.ThrowsAny<Exception>(() => task.ExecuteAsyncThread().GetAwaiter().GetResult());
+            Assert.True(System.Threading.Tasks.Task.Run(() => task.ExecuteAsyncThread()).Wait(5000));
         }
 
         [Fact]
@@ -383,19 +389,17 @@ namespace Tests
         }
 
         [Fact]
-        public void FlashThreadRefusalsEndTheTaskFailedWithTheirReasonOrTheStartRace()
+        public void FlashThreadRefusalsEndTheTaskFailedWithTheirReason()
         {
             // Standard mode refuses a kit not made for the device, and a kit whose file is gone;
-            // both end the flash thread at once. ExecuteAsyncThread checks IsAlive right after
-            // Start, so such a quick end may be reported as the thread not starting (left as is).
+            // both end the flash thread at once, and the task keeps the thread's reason.
             var kits = Start();
-            const string race = "|Cannot start flash progress, not enough resources!";
             var task = Flash(Comm, Kit33);
-            Assert.Matches($"^{task} Failed 0% (Flash device failed - firmware is not compatible with chosen device{race})$", TestHost.Run("wait"));
+            Assert.Equal($"{task} Failed 0% Flash device failed - firmware is not compatible with chosen device", TestHost.Run("wait"));
             Assert.Equal("11", TestHost.Run($"get {Comm}.MajorRevision"));
             File.Delete($"{kits}/1/14/150/FX-C500_33.011.nvs");
             task = Flash(Plc, Kit33);
-            Assert.Matches($"^{task} Failed 0% (Flash device failed - firmware revision 33.011 not found on the disk{race})$", TestHost.Run("wait"));
+            Assert.Equal($"{task} Failed 0% Flash device failed - firmware revision 33.011 not found on the disk", TestHost.Run("wait"));
             Assert.Equal("32", TestHost.Run($"get {Plc}.MajorRevision"));
         }
 

@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using TELVEVIO.CFPlus.ActiveXWrapper;
 using TELVEVIO.InfoPlatform.Core;
+using TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory;
 using Xunit;
 
 namespace Tests
@@ -138,6 +143,19 @@ namespace Tests
             StartWithFuds();
             Assert.Equal("{\"result\":true,\"detail\":\"2\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150"));
             Assert.Equal(new[] { C500Old, C500New }, Kits());
+            // Without the device engine nothing is read, and the count of the load before does not stay.
+            var engineUsers = typeof(CCFActiveXWrapper).GetField("_mfcUsers", BindingFlags.Static | BindingFlags.NonPublic);
+            var users = engineUsers.GetValue(null);
+            engineUsers.SetValue(null, 0);
+            try
+            {
+                Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211"));
+            }
+            finally
+            {
+                engineUsers.SetValue(null, users);
+            }
+
             Assert.Equal("{\"result\":true,\"detail\":\"1\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211"));
             Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=0 ProductCode=150"));
             Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=x ProductType=14 ProductCode=150"));
@@ -280,6 +298,38 @@ namespace Tests
             Assert.Equal("{\"result\":true,\"detail\":\"Revisions Load from disk: 4\"}", TestHost.Run("LoadAllRevisionsOnDisk"));
             Assert.Equal(new[] { C500New, C810, "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" }, Kits());
             Assert.Equal($"{location}/FX-EN_Modules.dmk", TestHost.Run("get FirmWares.[FX-EN200_6.001.nvs].FilePath"));
+        }
+
+        [Fact]
+        public void FirmwareInventoryReadsOverlappingFoldersOnceAndEveryLoadAfresh()
+        {
+            TestHost.Start();
+            // The FUDS folder lies in a kit location that is scanned first, so the location has
+            // found the FUDS folder's bundle before the FUDS scan meets it ahead of its .nvs kits.
+            string location, fuds;
+            ConcurrentDictionary<string, bool> folders;
+            do
+            {
+                location = Path.Combine(Path.GetTempPath(), "location-" + Guid.NewGuid().ToString("N")).Replace('\\', '/');
+                fuds = location + "/fuds";
+                folders = new ConcurrentDictionary<string, bool>();
+                folders.TryAdd(fuds, true);
+                folders.TryAdd(location, false);
+            } while (folders.Keys.First() != location);
+
+            Directory.CreateDirectory(location);
+            Directory.Move(TestHost.CopyKits(), fuds);
+            using (var inventory = new FirmwareInventory())
+            {
+                inventory.Initialize(folders);
+                // Loading every file a second time gives the same kits again.
+                for (var load = 0; load < 2; load++)
+                {
+                    var scripts = inventory.LoadChangedFirmwareAsync(new Dictionary<string, string>(), new List<string>(), CancellationToken.None).Result;
+                    Assert.Equal(new[] { C500Old, C500New, C810, "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" },
+                        scripts.Select(script => script.nvsFileName).OrderBy(name => name, StringComparer.Ordinal));
+                }
+            }
         }
 
         [Fact]

@@ -22,8 +22,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
         private bool _isDisposed;
         private readonly List<FileStatusInfo> _filesInfo = new List<FileStatusInfo>();
         /// <summary>
-        /// Workers wait on this event. Once it is set it is never reset here, so workers keep
-        /// polling for files until they are disposed.
+        /// Workers wait on this event. Each load resets it and sets it once its file list is full;
+        /// workers then keep polling for files until they are disposed.
         /// </summary>
         public ManualResetEventSlim LoadingEvent = new ManualResetEventSlim();
         private ManualResetEventSlim _loadDoneEvent = new ManualResetEventSlim();
@@ -152,6 +152,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                 {
                     return;
                 }
+                // A load after an earlier one starts with both events unset again, so its workers
+                // wait for the full list and its wait lasts until its own files are done.
+                LoadingEvent.Reset();
+                _loadDoneEvent.Reset();
                 var taskList = new List<LoadFirmwareTask>();
                 for (int i = 0; i < _maxThread; i++)
                 {
@@ -222,11 +226,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
 
                     foreach (var file in folderFiles)
                     {
-                        if (file != null)
+                        // A path already found under another monitored folder, for example when
+                        // monitored folders overlap, keeps its first entry.
+                        if (file != null && !files.ContainsKey(file))
                         {
-                            // Dictionary.Add throws on a duplicate path, for example when
-                            // monitored folders overlap. The catch below then skips the rest of
-                            // that folder.
                             files.Add(file, bIsFusFolder);
                         }
                     }

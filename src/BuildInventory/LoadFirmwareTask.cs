@@ -60,13 +60,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                     // LoadFile catches its own errors, so a file that fails to parse is still
                     // marked Loaded and does not block the done signal.
                     var scripts = LoadFile(_activeXWrapper, file.FilePath, file.IsInFudsFolder);
-                    // The status is set to Loaded before the scripts are added.
-                    file.LoadStatus = Status.Loaded;
-
                     if (scripts != null)
                     {
                         file.RelatedScripts.AddRange(scripts);
                     }
+
+                    // The status is set to Loaded only after the scripts are added.
+                    file.LoadStatus = Status.Loaded;
                 }
             }
 

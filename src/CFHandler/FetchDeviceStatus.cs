@@ -74,8 +74,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
         }
 
         /// <summary>
-        /// Returns null for devices that are not controllers or have no path. On an exception the
-        /// partly filled data is still returned.
+        /// Returns null for devices that are not controllers or have no path, and on an exception.
         /// </summary>
         private static DeviceStatusData CreateDeviceStatusData(string deviceFqn)
         {
@@ -112,6 +111,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             {
                 var message = "Cannot create device status data for FQN: '" + deviceFqn + "'";
                 LogHelper.OutputLog(message, LogEventLevel.Error, e, true);
+                return null;
             }
 
             return deviceStatusData;

@@ -96,8 +96,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                 var deltaTime = endTime - startTime;
                 var msg = $"Total time of building whole firmware inventory is: '{deltaTime}'";
                 LogHelper.OutputLog(msg);
-                // _result is set by LoadAllFirmwares, which swallows its own exceptions, so the
-                // cleanup above still runs after a failed scan.
+                // _result is set by LoadAllFirmwares, which swallows its own exceptions. A failed
+                // scan empties the pending-delete set, so the cleanup above deletes nothing then.
                 return _result;
             }
             finally
@@ -217,6 +217,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             catch (Exception e)
             {
                 _result = false;
+                ItemDeleteCache.Clear();
                 LogHelper.OutputLog("Fetching of nvs scripts failed", LogEventLevel.Error, e);
             }
         }
@@ -235,9 +236,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             var productCodeInt = ToUshortOrNull(productType);
             var productTypeInt = ToUshortOrNull(productCode);
             // ToUshortOrNull returns 0 for null, unparsable or zero input, so a zero product means
-            // at least one key part was missing or invalid. The three values are promoted to int
-            // before multiplying, so the product cannot overflow.
-            if (vendorInt * productCodeInt * productTypeInt == 0)
+            // at least one key part was missing or invalid. The product is taken as a long, so
+            // large parts such as 32768 cannot overflow it to zero.
+            if ((long)vendorInt * productCodeInt * productTypeInt == 0)
             {
                 count = 0;
                 return false;
@@ -247,6 +248,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             try
             {
                 _result = true;
+                _count = 0;
                 Start(vendorInt, productCodeInt, productTypeInt);
                 count = _count;
                 FlashTo.FillCache();
@@ -296,13 +298,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             try
             {
                 api = GetCFActiveXWrapper();
-                // Execution continues after logging. api may be null here, so the calls below use
-                // ?. and simply yield no scripts.
+                // Execution continues after logging and the load counts as failed. api may be null
+                // here, so the calls below use ?. and simply yield no scripts.
                 if (api == null || !api.IsInitialized)
                 {
                     // there is not any controlflash device connected and initialized.
                     string err = $"The underlying ControlFlash ActiveX was not initialized - the error is {api?.LastError ?? uint.MaxValue:X} - no actions through ControlFlash ActiveX can be done";
                     LogHelper.OutputLog(err, LogEventLevel.Error);
+                    _result = false;
                 }
 
                 List<NVSScript> scripts;
@@ -310,7 +313,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                 // LoadOne has already rejected zero parts, so through that path the specific
                 // lookup is always taken. The all-scripts branch runs only when a zero part
                 // reaches this method.
-                if ((vendor * productCode * productType) == 0)
+                if (((long)vendor * productCode * productType) == 0)
                 {
                     scripts = api?.GetAllNVSScripts();
                 }
@@ -714,7 +717,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             if (folder == null) { throw new NullReferenceException("Error corrupted internal data model (cannot create firmware folder)"); }
             foreach (var script in folder.EnumerateItems())
             {
-                var path = script.Properties["FilePath"]?.ToString();
+                var path = script.Properties["FilePath"]?.Value?.ToString();
                 if (string.Compare(path, filePath, StringComparison.OrdinalIgnoreCase) != 0) continue;
                 // Keeps the most recently modified item for the path. MinValue as the seed means
                 // any real item wins.

@@ -112,8 +112,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
          var reportFilePathName = GetReportFilePathName();
          var createFile = CreateReportFile(reportFilePathName, requirePcdcData, ref errorMessage);
          // Doubled backslashes are collapsed so the stored path can be passed to Explorer with
-         // /select.
-         CurrentReportFilePathName = reportFilePathName?.Replace(@"\\", @"\");
+         // /select. The leading pair of a network path (\\server\share) is kept.
+         CurrentReportFilePathName = reportFilePathName == null ? null :
+            (reportFilePathName.StartsWith(@"\\") ? @"\" : string.Empty) + reportFilePathName.Replace(@"\\", @"\");
          return createFile;
       }
 
@@ -305,7 +306,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
          {
             foreach (var fReport in ReportList.Values)
             {
-               if (fReport.FinishDateTime > finishDateTime) { finishDateTime = fReport.FinishDateTime; }
+               // Unfinished jobs still hold MaxValue and are left out.
+               if (fReport.FinishDateTime != DateTimeOffset.MaxValue && fReport.FinishDateTime > finishDateTime) { finishDateTime = fReport.FinishDateTime; }
             }
          }
 
@@ -316,8 +318,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
       {
          var finishDateTime = GetFlashCompleteDateTime();
          var startDateTime = GetEarliestStartDateTime();
-         // Guards against the MaxValue/MinValue sentinels of an empty list and against unfinished
-         // jobs, which still hold MaxValue.
+         // Guards against the MaxValue/MinValue sentinels of an empty list or of a list with only
+         // unfinished jobs.
          if (startDateTime < finishDateTime) { return finishDateTime - startDateTime; }
          return TimeSpan.Zero;
       }
@@ -478,6 +480,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
          {
             var autoSaveReport = GetAutoSaveReportValue();
             directory = autoSaveReport ? GetReportsAutoSaveLocation() : GetReportsManualSaveLocation();
+            // Auto-saved reports go to the Documents fallback when no location is configured.
+            if (autoSaveReport && string.IsNullOrEmpty(directory))
+            {
+               directory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\ControlFLASH Plus\Reports";
+            }
          }
          else
          {

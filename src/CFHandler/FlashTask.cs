@@ -606,7 +606,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                     // relies on.
                     _staThread.SetApartmentState(ApartmentState.STA);
                     _staThread.Start();
-                    if (_staThread.IsAlive)
+                    // A flash thread that has already ended has set the wait handle with its own
+                    // result, so it is awaited as well.
+                    if (_staThread.IsAlive || _waitHandle.WaitOne(0))
                     {
                         // Set before awaiting, so the catch knows ProgressInfo already holds the
                         // flash thread's error text and keeps it instead of overwriting it.
@@ -647,6 +649,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             finally
             {
                 _done = true;
+                // Also set when no flash thread ran, so a second call does not wait forever.
+                _waitHandle?.Set();
             }
         }
 

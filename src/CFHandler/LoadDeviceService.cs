@@ -200,9 +200,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             catch (Exception ex)
             {
                 LogHelper.OutputLog($"Internal Error during connecting to '{deviceStatusData.DevicePath}'", LogEventLevel.Error, ex);
-                // Unlike the other failures, this returns a status that keeps its FQN, so
-                // LoadAllStatus keeps it with both flags false.
-                return returnDeviceStatus;
+                return default(DeviceStatus);
             } // catch
 
             try

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using TELVEVIO.CFPlus.CommonLibrary;
 using TELVEVIO.InfoPlatform.Core;
@@ -34,14 +35,20 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             LogHelper.OutputLog(outputMessage);
 
             // The caller blocks on Join until loading has finished, so the cache is filled when
-            // GetCrossCompatibility returns.
-            var threadGetCrossCompatibility = new Thread(() => GetCrossCompatibilityInfo(cipKeys))
+            // GetCrossCompatibility returns. A failure on the thread is raised again here.
+            ExceptionDispatchInfo error = null;
+            var threadGetCrossCompatibility = new Thread(() =>
+            {
+                try { GetCrossCompatibilityInfo(cipKeys); }
+                catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
+            })
             {
                 Name = "GetCrossCompatibility",
                 IsBackground = true
             };
             threadGetCrossCompatibility.Start();
             threadGetCrossCompatibility.Join();
+            error?.Throw();
 
             outputMessage = $"Finish to load compatibility data";
             LogHelper.OutputLog(outputMessage);

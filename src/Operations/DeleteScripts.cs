@@ -177,13 +177,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return strFqns;
             }
 
+            // Read first, so text that is not a JSON list fails before the backup deleter starts.
+            var fqns = JsonConvert.DeserializeObject<List<string>>(strFqns);
             ConcurrentQueue<string> deletedSourceFiles = new ConcurrentQueue<string>();
             bool bTaskEnd = false;
             // The backup deleter runs in parallel and drains source paths queued by DeleteScript;
             // it keeps running until bTaskEnd is set in the finally block below.
             Task.Run(() => { DeleteBackUpFiles(deletedSourceFiles, ref bTaskEnd); });
-
-            var fqns = JsonConvert.DeserializeObject<List<string>>(strFqns);
             FetchRevisions.FirmwaresReaderWriterLock.EnterWriteLock();
 
             var deleteResults = new Dictionary<string, string>();

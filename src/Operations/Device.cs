@@ -49,8 +49,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             if (compare == 0)
             {
                 // Equal names sort by descending major, then descending minor; equal revisions
-                // still give -1, so this is not a true equality ordering.
-                compare = x.Major == y.Major ? x.Minor < y.Minor ? 1 : -1 : x.Major < y.Major ? 1 : -1;
+                // give 0.
+                compare = x.Major == y.Major ? y.Minor.CompareTo(x.Minor) : y.Major.CompareTo(x.Major);
             }
 
             return compare;

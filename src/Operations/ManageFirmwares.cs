@@ -148,11 +148,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         {
                             FirmwareFound = true;
                         }
-                        // Removing at i and stepping i back keeps the next revision from being
-                        // skipped, since the list shifts down by one. Every revision not on disk
-                        // leaves the list, whether or not it has SRIDs.
-                        device.Revisions.RemoveAt(i);
-                        i--;
+                        else
+                        {
+                            // Removing at i and stepping i back keeps the next revision from being
+                            // skipped, since the list shifts down by one. Only revisions without
+                            // SRIDs leave the list; signed ones stay as downloadable.
+                            device.Revisions.RemoveAt(i);
+                            i--;
+                        }
                     }
                 }
                 if(FirmwareFound==false)

@@ -692,7 +692,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         /// </summary>
         /// <param name="productIds">ProductIds, can be null or empty</param>
         /// <returns>A list of products/modules</returns>
-        private static IEnumerable<ProductsResponse.Product> GetProducts(IReadOnlyCollection<int> productIds)
+        private IEnumerable<ProductsResponse.Product> GetProducts(IReadOnlyCollection<int> productIds)
         {
             if (productIds == null || productIds.Count == 0)
             {
@@ -739,8 +739,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return resultsFromCache;
             }
 
-            var pcdcService = new PcdcService();
-            var onlineProducts = pcdcService.GetProducts(pcdcService.GenerateProductsRequests(productIdsNotFromCache));
+            // This instance sends the request, so the caller reads its limited flag.
+            var onlineProducts = GetProducts(GenerateProductsRequests(productIdsNotFromCache));
 
             FillInProductsResult(resultsFromCache, onlineProducts?.ToList());
             return resultsFromCache;
@@ -783,8 +783,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                             // changed. Readers enumerating the old list never see it change. If
                             // another thread replaced the entry first, TryUpdate does not
                             // overwrite it and this product is not added to that entry.
-                            var temp = new List<ProductsResponse.Product>(ProductsCache[cachekey]) { onlineProduct };
-                            ProductsCache.TryUpdate(cachekey, temp, ProductsCache[cachekey]);
+                            var cached = ProductsCache[cachekey];
+                            var temp = new List<ProductsResponse.Product>(cached) { onlineProduct };
+                            ProductsCache.TryUpdate(cachekey, temp, cached);
                         }
                     }
                     else
@@ -879,6 +880,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 // fixed, and a failing request is logged without stopping the others.
                 var thisTask = Task.Run(() =>
                 {
+                    // Each task logs through its own message.
+                    string message;
                     try
                     {
                         message = $"Request hash code: '{request.GetHashCode()}' compatibility call request sent";

@@ -211,8 +211,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
             bool.TryParse(parameterValues["RequirePCDCData"].ToString(), out requirePcdcData);
           }
 
-          if (parameterValues.ContainsKey("RequireLocalData")) {
-            bool.TryParse(parameterValues["RequireLocalData"].ToString(), out requireLocalData);
+          // A value that is not a boolean keeps the default.
+          if (parameterValues.ContainsKey("RequireLocalData") && bool.TryParse(parameterValues["RequireLocalData"].ToString(), out var localData)) {
+            requireLocalData = localData;
           }
 
           var search = new Search(catalog, vendor, productType, productCode, true, requirePcdcData, requireLocalData);

@@ -106,10 +106,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         {
             VersionId = version.VersionId;
             Series = version.Series;
-            // Status is trimmed by the prefix length without checking the text starts with it:
-            // "Active - Mature" becomes "Mature", but any other status loses its first nine
-            // characters and one shorter than nine throws.
-            LifeCycle = version.Status?.Remove(0, LifeCyclePrefix.Length);
+            // The active prefix is cut off, so "Active - Mature" becomes "Mature"; any other status
+            // is kept as it is.
+            LifeCycle = version.Status != null && version.Status.StartsWith(LifeCyclePrefix) ? version.Status.Remove(0, LifeCyclePrefix.Length) : version.Status;
             // A disk revision keeps its package version name unless the caller drops the need for
             // local data, in which case the catalog name replaces it.
             if (OnDisk && !requireLocalData)

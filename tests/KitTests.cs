@@ -140,16 +140,19 @@ namespace Tests
         [Fact]
         public void CheckNewRevisionsOnDiskLoadsFudsKitsOfOneProduct()
         {
-            StartWithFuds();
+            var kits = StartWithFuds();
             Assert.Equal("{\"result\":true,\"detail\":\"2\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=150"));
             Assert.Equal(new[] { C500Old, C500New }, Kits());
-            // Without the device engine nothing is read, and the count of the load before does not stay.
+            // Without the device engine nothing is read, and neither the count nor the detail of the
+            // load before stays.
+            TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/FX-EN_Modules.dmk SilentMode=true");
             var engineUsers = typeof(CCFActiveXWrapper).GetField("_mfcUsers", BindingFlags.Static | BindingFlags.NonPublic);
             var users = engineUsers.GetValue(null);
             engineUsers.SetValue(null, 0);
             try
             {
                 Assert.Equal("{\"result\":false,\"detail\":\"0\"}", TestHost.Run("CheckNewRevisionsOnDisk Vendor=1 ProductType=14 ProductCode=211"));
+                Assert.Equal("{\"result\":false,\"detail\":\"\"}", TestHost.Run($"AddNewRevisionsFromFile FilePath={kits}/1/14/211/{C810}"));
             }
             finally
             {

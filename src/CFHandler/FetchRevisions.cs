@@ -646,6 +646,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             try
             {
                 _count = 0;
+                _info = string.Empty;
                 var fileTimeString = FileHelper.GetFileCreationTimeUtc(filePath) + @" + " + FileHelper.GetFileLastWriteTimeUtc(filePath);
                 var fileAlreadyExists = false;
                 var inventory = Item.GetInstance("FirmWares");

@@ -42,7 +42,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             CFHandler.FetchRevisions.FirmwaresReaderWriterLock.EnterReadLock();
             // One zero factor is enough, so vendor 1, productType 0, productCode 5 is still a
             // wildcard search.
-            var wildcard = vendor*productType*productCode == 0;
+            var wildcard = (long)vendor*productType*productCode == 0;
             try
             {
                 foreach (var device in Cache)

@@ -174,7 +174,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FlashFailsWithoutDeviceOrRevision()
+        public async System.Threading.Tasks.Task FlashFailsWithoutDeviceOrRevision()
         {
             Start();
             var noDevice = Flash("RSLE.Line1.Devices.Missing", Kit33);
@@ -187,8 +187,9 @@ namespace Tests
 
             // A task that failed its checks answers a second run at once.
             var task = new FlashTask(Item.GetInstance(Kit33), null, "RSLE.Line1.Devices.Missing");
-            Assert.ThrowsAny<Exception>(() => task.ExecuteAsyncThread().GetAwaiter().GetResult());
-            Assert.True(System.Threading.Tasks.Task.Run(() => task.ExecuteAsyncThread()).Wait(5000));
+            await Assert.ThrowsAnyAsync<Exception>(() => task.ExecuteAsyncThread());
+            var second = System.Threading.Tasks.Task.Run(() => task.ExecuteAsyncThread());
+            Assert.Same(second, await System.Threading.Tasks.Task.WhenAny(second, System.Threading.Tasks.Task.Delay(5000)));
         }
 
         [Fact]

@@ -304,7 +304,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FirmwareInventoryReadsOverlappingFoldersOnceAndEveryLoadAfresh()
+        public async System.Threading.Tasks.Task FirmwareInventoryReadsOverlappingFoldersOnceAndEveryLoadAfresh()
         {
             TestHost.Start();
             // The FUDS folder lies in a kit location that is scanned first, so the location has
@@ -328,7 +328,7 @@ namespace Tests
                 // Loading every file a second time gives the same kits again.
                 for (var load = 0; load < 2; load++)
                 {
-                    var scripts = inventory.LoadChangedFirmwareAsync(new Dictionary<string, string>(), new List<string>(), CancellationToken.None).Result;
+                    var scripts = await inventory.LoadChangedFirmwareAsync(new Dictionary<string, string>(), new List<string>(), CancellationToken.None);
                     Assert.Equal(new[] { C500Old, C500New, C810, "FX-EN200_6.001.nvs", "FX-EN300_12.001.nvs" },
                         scripts.Select(script => script.nvsFileName).OrderBy(name => name, StringComparer.Ordinal));
                 }

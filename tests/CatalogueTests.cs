@@ -153,12 +153,12 @@ namespace Tests
             StartWithKits();
             // A catalogue that says its answers are cut down makes the search by CIP key or by series say so.
             Request.CatalogFile = CatalogCopy(catalog => catalog["limited"] = true);
-            var lines = TestHost.Run("Search Catalog=FX-C810S Vendor=1 ProductType=14 ProductCode=211 RequirePCDCData=true").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            var lines = Lines("Search Catalog=FX-C810S Vendor=1 ProductType=14 ProductCode=211 RequirePCDCData=true");
             Assert.Equal("IsLimited=True", lines[1]);
             // An export restricted firmware download counts as firmware.
             var device = JArray.Parse(lines[0]).Single();
             Assert.Equal("Active True 34.011/5102/SRID-C810S-34011 33.011/5101/SRID-C810S-33011", Summary(device));
-            lines = TestHost.Run("Search Catalog=FX-C810S/A RequirePCDCData=true").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            lines = Lines("Search Catalog=FX-C810S/A RequirePCDCData=true");
             Assert.Equal("IsLimited=True", lines[1]);
             device = JArray.Parse(lines[0]).Single();
             Assert.Equal("FX-C810S/A Active True 33.011/5101/SRID-C810S-33011 34.011/5102/SRID-C810S-34011", device["Name"] + " " + Summary(device));
@@ -235,7 +235,9 @@ namespace Tests
             return file;
         }
 
-        private static string FirstLine(string line) => TestHost.Run(line).Split(new[] { Environment.NewLine }, StringSplitOptions.None)[0];
+        private static string[] Lines(string line) => TestHost.Run(line).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+
+        private static string FirstLine(string line) => Lines(line)[0];
 
         private static string Entity(string key, int current, bool locked, params int[] selectable) =>
             JsonConvert.SerializeObject(new { deviceKey = key, currentVersionId = current, locked, selectableVersionIds = selectable });

@@ -247,6 +247,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
          return true;
       }
 
+      /// <summary>Documents\ControlFLASH Plus\Reports, where reports are auto-saved when no location is configured.</summary>
+      private static string DefaultReportsAutoSaveLocation =>
+         Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\ControlFLASH Plus\Reports";
+
       private static string GetAutoSaveReportFilePathName()
       {
          var reportFilePathName = string.Empty;
@@ -255,8 +259,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
          {
             // Falls back to Documents\ControlFLASH Plus\Reports when no auto-save location is
             // configured.
-            autoSaveDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) +
-                                @"\ControlFLASH Plus\Reports";
+            autoSaveDirectory = DefaultReportsAutoSaveLocation;
          }
 
          if (!Directory.Exists(autoSaveDirectory))
@@ -483,7 +486,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             // Auto-saved reports go to the Documents fallback when no location is configured.
             if (autoSaveReport && string.IsNullOrEmpty(directory))
             {
-               directory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\ControlFLASH Plus\Reports";
+               directory = DefaultReportsAutoSaveLocation;
             }
          }
          else

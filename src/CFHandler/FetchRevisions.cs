@@ -229,16 +229,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
         public bool LoadOne(string vendor, string productType, string productCode, out int count)
         {
             var vendorInt = ToUshortOrNull(vendor);
-            // The parse results are swapped by name: productCodeInt holds the parsed productType
-            // and productTypeInt holds the parsed productCode. Start receives them in the order
-            // (vendor, productType, productCode), so each value still reaches its matching
-            // parameter.
-            var productCodeInt = ToUshortOrNull(productType);
-            var productTypeInt = ToUshortOrNull(productCode);
+            var productTypeInt = ToUshortOrNull(productType);
+            var productCodeInt = ToUshortOrNull(productCode);
             // ToUshortOrNull returns 0 for null, unparsable or zero input, so a zero product means
             // at least one key part was missing or invalid. The product is taken as a long, so
             // large parts such as 32768 cannot overflow it to zero.
-            if ((long)vendorInt * productCodeInt * productTypeInt == 0)
+            if ((long)vendorInt * productTypeInt * productCodeInt == 0)
             {
                 count = 0;
                 return false;
@@ -249,7 +245,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             {
                 _result = true;
                 _count = 0;
-                Start(vendorInt, productCodeInt, productTypeInt);
+                Start(vendorInt, productTypeInt, productCodeInt);
                 count = _count;
                 FlashTo.FillCache();
                 Search.FillCache();

@@ -280,12 +280,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                 return 0;
             }
 
-            if (!ushort.TryParse(entry.ToString(), out var multicastMode))
+            if (!ushort.TryParse(entry.ToString(), out var value))
             {
                 return 0;
             }
             
-            return multicastMode;
+            return value;
         }
         
         private void ReadNvs(ushort vendor, ushort productType, ushort productCode)

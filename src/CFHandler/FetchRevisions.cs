@@ -190,17 +190,17 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                         }
                     }
 
-                    var exitName = new List<string>();
+                    var existName = new List<string>();
                     foreach (var itemName in itemPathName.Values)
                     {
-                        exitName.AddRange(itemName);
+                        existName.AddRange(itemName);
                     }
                     var newItems = new List<IItem>();
                     Persistence.ExecuteInTransaction(() =>
                     {
                         foreach (var nvsScript in nvsScripts)
                         {
-                            var item = LoadNvs(nvsScript, exitName);
+                            var item = LoadNvs(nvsScript, existName);
                             if (item == null) continue;
                             newItems.Add(item);
                             _count++;
@@ -872,9 +872,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
 
             var inventory = new FirmwareInventory();            
             var monitoredFolders = KitLocations.GetAllMonitoredFolders();
-            var fusFolder = KitLocations.GetFudsFolder();
+            var fudsFolder = KitLocations.GetFudsFolder();
             ConcurrentDictionary<string, bool> folders = new ConcurrentDictionary<string, bool>();
-            monitoredFolders.ForEach(x => folders.TryAdd(x, x.Equals(fusFolder, StringComparison.OrdinalIgnoreCase)));
+            monitoredFolders.ForEach(x => folders.TryAdd(x, x.Equals(fudsFolder, StringComparison.OrdinalIgnoreCase)));
             inventory.Initialize(folders);
 
             var cancellationTokenSource = new CancellationTokenSource();

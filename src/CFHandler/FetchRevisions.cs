@@ -382,7 +382,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                     {"Version", string.IsNullOrEmpty(script.dialogNewRevision) ? script.newRevision.Trim() : script.dialogNewRevision.Trim()},
                     {"ValidateMask", script.validateMask},
                     {"FileEigenvalue", fileEigenValue},
-                    {"FwDataVersion", "1.4"},
+                    {"FwDataVersion", PackageContent.FwDataBaseVersion},
                     {"IsInBundle", script.isInBundle},
                     {"FileNameInBundle", script.fileNameInBundle },
                     {"HasSingleReset", script.hasSingleReset },
@@ -550,7 +550,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                     {
                         var eigenvalue = item.Properties["FileEigenvalue"]?.Value?.ToString();
                         if (string.Compare(eigenvalue, fileEigenValue, StringComparison.OrdinalIgnoreCase) == 0 && !script.isInBundle &&
-                            StringHelper.CompareVersion(fwDataVersion, "1.4") >= 0)
+                            StringHelper.CompareVersion(fwDataVersion, PackageContent.FwDataBaseVersion) >= 0)
                         {
                             // Removes the existing item from the pending-delete set so LoadAll
                             // keeps it.
@@ -900,7 +900,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                     ?.FirstOrDefault(
                         script => ((IPhysicalFqn)script.ItemType).PhysicalFqn == PackageContent.NvsTypeFqn &&
                                   StringHelper.CompareVersion(script.Properties["FwDataVersion"]?.Value?.ToString() ?? "",
-                                                              "1.4") < 0);
+                                                              PackageContent.FwDataBaseVersion) < 0);
             if (firmwareScript != null)
             {
                 result = true;

@@ -42,8 +42,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
 
         protected virtual CCFActiveXWrapper GetCFActiveXWrapper()
         {
-            var capi = CFConnector.Instance;
-            return capi.GetWrapper();
+            return CFConnector.Instance.GetWrapper();
         }
 
         #endregion

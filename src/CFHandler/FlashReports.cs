@@ -422,13 +422,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             catch { errorMessage = $"Folder '{directory}' not found."; return errorMessage; }
          }
 
-         using (var royalProcess = new Process())
+         using (var explorerProcess = new Process())
          {
             try
             {
-               royalProcess.StartInfo.FileName = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\explorer.exe";
-               royalProcess.StartInfo.Arguments = directory;
-               royalProcess.Start();
+               explorerProcess.StartInfo.FileName = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\explorer.exe";
+               explorerProcess.StartInfo.Arguments = directory;
+               explorerProcess.Start();
             }
             catch (Exception e) { errorMessage = e.Message; }
          }
@@ -500,16 +500,16 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             return message;
          }
 
-         using (var royalProcess = new Process())
+         using (var explorerProcess = new Process())
          {
             try
             {
                // Explorer opens with the last report selected if it still exists; otherwise only
                // the folder is opened.
-               royalProcess.StartInfo.Arguments = File.Exists(CurrentReportFilePathName) ?
+               explorerProcess.StartInfo.Arguments = File.Exists(CurrentReportFilePathName) ?
                   $"/select, \"{CurrentReportFilePathName}\"" : directory;
-               royalProcess.StartInfo.FileName = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\explorer.exe";
-               royalProcess.Start();
+               explorerProcess.StartInfo.FileName = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\explorer.exe";
+               explorerProcess.Start();
             }
             catch (Exception e)
             {

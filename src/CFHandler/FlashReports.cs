@@ -253,7 +253,6 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
 
       private static string GetAutoSaveReportFilePathName()
       {
-         var reportFilePathName = string.Empty;
          var autoSaveDirectory = GetReportsAutoSaveLocation();
          if (string.IsNullOrEmpty(autoSaveDirectory))
          {
@@ -273,8 +272,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             }
          }
 
-         reportFilePathName = $@"{autoSaveDirectory}\{ReportFileNamePrefix} {GetFormattedReportFileName()}";
-         return reportFilePathName;
+         return $@"{autoSaveDirectory}\{ReportFileNamePrefix} {GetFormattedReportFileName()}";
       }
 
       private static bool GetAutoSaveReportValue()

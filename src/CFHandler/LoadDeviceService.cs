@@ -94,9 +94,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                             string deviceID = devicePath.Substring(lastIndex + 1);
                             // A segment of 0 gives -1 here, which matches no path, so DevicePath
                             // stays unchanged.
-                            var deviceID_1 = FetchDeviceStatus.ToUShort(deviceID) - 1;
+                            var primaryDeviceID = FetchDeviceStatus.ToUShort(deviceID) - 1;
                             string head = devicePath.Substring(0, lastIndex);
-                            primaryCalcDevicePath = head + @"\" + deviceID_1;
+                            primaryCalcDevicePath = head + @"\" + primaryDeviceID;
                         }
 
                         // If no sibling has the computed path, the loop does nothing and the

@@ -22,13 +22,11 @@ internal static class ElectronicKey
    /// </summary>
    public static DotNetElectronicKey CreateFromIdentity(IItem item)
    {
-      IItem _item = item;
-
-      if (_item == null)
+      if (item == null)
          return null;
 
       // Throws InvalidCastException if the item type does not implement IPhysicalFqn.
-      string strType = ((IPhysicalFqn)_item.ItemType).PhysicalFqn;
+      string strType = ((IPhysicalFqn)item.ItemType).PhysicalFqn;
 
       if (strType != PackageContent.NvsIdentityTypeFqn)
          return null;
@@ -36,20 +34,20 @@ internal static class ElectronicKey
       var key =
                   new DotNetElectronicKey
                   {
-                     vendorID = ToUShort(_item.Properties["Vendor"].Value),            //! 2
-                     vendorIDMask = ToUShort(_item.Properties["VendorMask"].Value),    //! 2
+                     vendorID = ToUShort(item.Properties["Vendor"].Value),            //! 2
+                     vendorIDMask = ToUShort(item.Properties["VendorMask"].Value),    //! 2
       
-                     productType = ToUShort(_item.Properties["ProductType"].Value),    //! 2
-                     productTypeMask = ToUShort(_item.Properties["ProductTypeMask"].Value),  //! 2
+                     productType = ToUShort(item.Properties["ProductType"].Value),    //! 2
+                     productTypeMask = ToUShort(item.Properties["ProductTypeMask"].Value),  //! 2
       
-                     productCode = ToUShort(_item.Properties["ProductCode"].Value),    //! 2
-                     productCodeMask = ToUShort(_item.Properties["ProductCodeMask"].Value),  //! 2
+                     productCode = ToUShort(item.Properties["ProductCode"].Value),    //! 2
+                     productCodeMask = ToUShort(item.Properties["ProductCodeMask"].Value),  //! 2
       
-                     firmwareMajor = (byte)ToShort(_item.Properties["Major"].Value),    //! 1
-                     firmwareMinor = (byte)ToShort(_item.Properties["Minor"].Value),    //! 1
+                     firmwareMajor = (byte)ToShort(item.Properties["Major"].Value),    //! 1
+                     firmwareMinor = (byte)ToShort(item.Properties["Minor"].Value),    //! 1
       
-                     hardwareMajor = (byte)ToShort(_item.Properties["HwMajor"].Value),  //! 1
-                     hardwareMinor = (byte)ToShort(_item.Properties["HwMinor"].Value),  //! 1
+                     hardwareMajor = (byte)ToShort(item.Properties["HwMajor"].Value),  //! 1
+                     hardwareMinor = (byte)ToShort(item.Properties["HwMinor"].Value),  //! 1
                   };
 
       return key;
@@ -60,32 +58,30 @@ internal static class ElectronicKey
    /// </summary>
    public static DotNetElectronicKey CreateFromNode(IItem item)
    {
-      IItem _item = item;
-
-      if (_item == null)
+      if (item == null)
          return null;
 
-      string strType = ((IPhysicalFqn)_item.ItemType).PhysicalFqn;
+      string strType = ((IPhysicalFqn)item.ItemType).PhysicalFqn;
 
       if (strType != TELVEVIO.InfoPlatform.PlugIn.RSLinxEnt.PackageContent.NodeTypeFqn)
          return null;
 
       var key = new DotNetElectronicKey
       {
-         vendorID = ToUShort(_item.Properties["VendorID"].Value),
+         vendorID = ToUShort(item.Properties["VendorID"].Value),
          vendorIDMask = UInt16.MaxValue,
 
-         productType = ToUShort(_item.Properties["ProductType"].Value),
+         productType = ToUShort(item.Properties["ProductType"].Value),
          productTypeMask = UInt16.MaxValue,
 
-         productCode = ToUShort(_item.Properties["ProductCode"].Value),
+         productCode = ToUShort(item.Properties["ProductCode"].Value),
          productCodeMask = UInt16.MaxValue,
 
-         firmwareMajor = (byte)ToShort(_item.Properties["MajorRevision"].Value),
-         firmwareMinor = (byte)ToShort(_item.Properties["MinorRevision"].Value),
+         firmwareMajor = (byte)ToShort(item.Properties["MajorRevision"].Value),
+         firmwareMinor = (byte)ToShort(item.Properties["MinorRevision"].Value),
 
-         hardwareMajor = (byte)ToShort(_item.Properties["HwMajor"].Value),
-         hardwareMinor = (byte)ToShort(_item.Properties["HwMinor"].Value),
+         hardwareMajor = (byte)ToShort(item.Properties["HwMajor"].Value),
+         hardwareMinor = (byte)ToShort(item.Properties["HwMinor"].Value),
       };
 
       return key;

@@ -572,8 +572,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
             if (_flashResult < 2) //Done for now, but can't be disregarded finally until all devices are finished
                 return Task.FromResult(_done);
 
-            Exception ex = new Exception(ProgressInfo);
-            throw ex;
+            throw new Exception(ProgressInfo);
         }
 
         public async Task ExecuteAsyncThread()
@@ -618,14 +617,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.CFHandler
                     else
                     {
                         ProgressInfo = "Cannot start flash progress, not enough resources!";
-                        Exception ex = new Exception(ProgressInfo);
-                        await Task.FromException(ex);
+                        await Task.FromException(new Exception(ProgressInfo));
                     }
                 }
                 else
                 {
-                    Exception ex = new Exception(ProgressInfo);
-                    await Task.FromException(ex);
+                    await Task.FromException(new Exception(ProgressInfo));
                 }
             }
             catch (Exception ex)

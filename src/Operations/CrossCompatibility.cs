@@ -442,8 +442,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
             foreach (var infoEx in infoExs.Where(infoEx => !versionIds.Contains(infoEx.Info.VersionId)))
             {
-                var infoEx1 = infoEx;
-                versionIds.Add(infoEx1.Info.VersionId);
+                versionIds.Add(infoEx.Info.VersionId);
             }
             
             return versionIds;

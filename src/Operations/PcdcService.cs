@@ -33,8 +33,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     var p = Property.GetProperty("System.Applications.[PCDC.connector].PCDCAvailable");
                     // Returns true only when the property exists and its value is "true", ignoring
                     // case. A missing property or value counts as unavailable.
-                    var offline = p != null && p.Value != null && p.Value.ToString().Equals("true", StringComparison.InvariantCultureIgnoreCase);
-                    return offline;
+                    return p != null && p.Value != null && p.Value.ToString().Equals("true", StringComparison.InvariantCultureIgnoreCase);
                 }
             }
         }

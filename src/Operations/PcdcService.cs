@@ -126,9 +126,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     }
 
                     var isFind = false;
-                    foreach (var response in enumerable)
+                    foreach (var product in enumerable)
                     {
-                        var product = response;
                         if (product.CipKeys == null)
                         {
                             continue;
@@ -270,9 +269,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                 var enumerable = responses as IList<ProductsResponse.Product> ?? responses.ToList();
                 var revisionsIds = new List<int>();
-                foreach (var response in enumerable)
+                foreach (var product in enumerable)
                 {
-                    var product = response;
                     if (product.CipKeys == null)
                     {
                         continue;

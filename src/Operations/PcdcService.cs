@@ -116,7 +116,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 }
 
                 var revisionsIds = new List<int>();
-                var enumerable = responses as IList<ProductsResponse.Product> ?? responses.ToList();
+                var products = responses as IList<ProductsResponse.Product> ?? responses.ToList();
                 foreach (var devKey in devices.Keys)
                 {
                     var device = devices[devKey];
@@ -126,7 +126,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     }
 
                     var isFind = false;
-                    foreach (var product in enumerable)
+                    foreach (var product in products)
                     {
                         if (product.CipKeys == null)
                         {
@@ -189,14 +189,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     // Fallback: when no catalog-named key matched, a product is used only if
                     // exactly one product carries the device's type and code. An ambiguous or
                     // missing match leaves the device unchanged.
-                    var p = enumerable.Where(product => product.CipKeys != null && product.CipKeys.Any(cipKey => cipKey.TypeId == device.ProductType && cipKey.CodeId == device.ProductCode));
-                    var pros = p as IList<ProductsResponse.Product> ?? p.ToList();
+                    var matches = products.Where(product => product.CipKeys != null && product.CipKeys.Any(cipKey => cipKey.TypeId == device.ProductType && cipKey.CodeId == device.ProductCode));
+                    var matchingProducts = matches as IList<ProductsResponse.Product> ?? matches.ToList();
 
-                    if (pros.Count != 1) continue;
+                    if (matchingProducts.Count != 1) continue;
 
-                    device.Lifecycle = pros[0].Lifecycle.Status;
-                    device.ProductId.Add(pros[0].ProductId);
-                    var productVersions = pros[0].Series.SelectMany(series => series.Versions);
+                    device.Lifecycle = matchingProducts[0].Lifecycle.Status;
+                    device.ProductId.Add(matchingProducts[0].ProductId);
+                    var productVersions = matchingProducts[0].Series.SelectMany(series => series.Versions);
                     GenerateRevisionsIDs(device, devices, productVersions, revisionsIds);
                 }
 
@@ -267,9 +267,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     return limited;
                 }
 
-                var enumerable = responses as IList<ProductsResponse.Product> ?? responses.ToList();
+                var products = responses as IList<ProductsResponse.Product> ?? responses.ToList();
                 var revisionsIds = new List<int>();
-                foreach (var product in enumerable)
+                foreach (var product in products)
                 {
                     if (product.CipKeys == null)
                     {
@@ -374,8 +374,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 // version with no matching local revision is added as a new, downloadable
                 // revision.
                 var revisions = device.Revisions.Where(rev => rev.Fqn != null && VersionCompare(version.Name.Trim(), rev.Version, rev.Major, rev.Minor));
-                var enumerable = revisions as IList<Revision> ?? revisions.ToList();
-                if (!enumerable.Any())
+                var matchingRevisions = revisions as IList<Revision> ?? revisions.ToList();
+                if (!matchingRevisions.Any())
                 {
                     device.Downloadable = true;
                     device.Revisions.Add(new Revision(version));
@@ -389,7 +389,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                 // Matching local revisions take the catalog VersionId, so the revision results can
                 // later be attached by VersionId.
-                foreach (var rev in enumerable)
+                foreach (var rev in matchingRevisions)
                 {
                     rev.VersionId = version.VersionId;
                 }

@@ -218,17 +218,17 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 {
                     // Revision data goes to every device that recorded this product id, but only
                     // to revisions whose VersionId equals the returned version.
-                    var infoList = (from dev in devices where dev.Value.ProductId.Contains(version.ProductId) select dev.Key).ToList();
+                    var deviceKeys = (from dev in devices where dev.Value.ProductId.Contains(version.ProductId) select dev.Key).ToList();
 
-                    foreach (var info in infoList)
+                    foreach (var deviceKey in deviceKeys)
                     {
                         // Devices with no revision carrying this VersionId are skipped.
-                        if (devices[info]?.Revisions?.FirstOrDefault(rev => rev.VersionId == version.VersionId) == null)
+                        if (devices[deviceKey]?.Revisions?.FirstOrDefault(rev => rev.VersionId == version.VersionId) == null)
                         {
                             continue;
                         }
 
-                        var revisions = devices[info].Revisions.Where(rev => rev.VersionId == version.VersionId);
+                        var revisions = devices[deviceKey].Revisions.Where(rev => rev.VersionId == version.VersionId);
 
                         foreach (var revision in revisions)
                         {
@@ -276,12 +276,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         continue;
                     }
 
-                    foreach (var cipkey in product.CipKeys)
+                    foreach (var productCipKey in product.CipKeys)
                     {
                         // A device already keyed by the bare product name takes the versions of
                         // all series. Otherwise a device is created or updated for each matching
                         // "product/series" catalog.
-                        var key = Search.MakeKey(product.Name, (int)ManageFirmwares.Vendor.Fenlevio, cipkey.TypeId, cipkey.CodeId);
+                        var key = Search.MakeKey(product.Name, (int)ManageFirmwares.Vendor.Fenlevio, productCipKey.TypeId, productCipKey.CodeId);
                         if (devices.ContainsKey(key))
                         {
                             devices[key].Lifecycle = product.Lifecycle.Status;
@@ -293,21 +293,21 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                         foreach (var serie in product.Series)
                         {
-                            var catalog2 = string.IsNullOrEmpty(serie.Name) ? product.Name : product.Name + "/" + serie.Name;
+                            var seriesCatalog = string.IsNullOrEmpty(serie.Name) ? product.Name : product.Name + "/" + serie.Name;
                             // A series is accepted when the catalog had no series part, when the
                             // catalog is null, or when the series catalog contains the given
                             // catalog, ignoring case.
                             if (!(string.Compare(catalog, catalogWithoutSeries, StringComparison.OrdinalIgnoreCase) == 0
                                   || catalog == null
-                                  || catalog2.IndexOf(catalog, StringComparison.OrdinalIgnoreCase) >= 0))
+                                  || seriesCatalog.IndexOf(catalog, StringComparison.OrdinalIgnoreCase) >= 0))
                             {
                                 continue;
                             }
 
-                            key = Search.MakeKey(catalog2, (int)ManageFirmwares.Vendor.Fenlevio, cipkey.TypeId, cipkey.CodeId);
+                            key = Search.MakeKey(seriesCatalog, (int)ManageFirmwares.Vendor.Fenlevio, productCipKey.TypeId, productCipKey.CodeId);
                             if (!devices.ContainsKey(key))
                             {
-                                devices.Add(key, new Device(catalog2, cipkey));
+                                devices.Add(key, new Device(seriesCatalog, productCipKey));
                             }
 
                             devices[key].Lifecycle = product.Lifecycle.Status;
@@ -335,8 +335,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                 foreach (var version in pcdcVersions)
                 {
-                    var infoList = devices.Where(dev => dev.Value.ProductId.Contains(version.ProductId));
-                    var revisions = infoList.SelectMany(dev => dev.Value.Revisions.Where(rev => rev.VersionId == version.VersionId));
+                    var matchingDevices = devices.Where(dev => dev.Value.ProductId.Contains(version.ProductId));
+                    var revisions = matchingDevices.SelectMany(dev => dev.Value.Revisions.Where(rev => rev.VersionId == version.VersionId));
                     foreach (var revision in revisions)
                     {
                         revision.AddPcdcInfo(version, requireLocalData);

@@ -705,9 +705,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 // The cache is keyed by "TypeId:CodeId", not by product id, so every cached list
                 // is scanned. Only entries that carry CIP keys count as hits, which matches what
                 // FillInProductsResult stores.
-                foreach (var key in ProductsCache.Values)
+                foreach (var cachedProducts in ProductsCache.Values)
                 {
-                    var cachedProduct = key.FirstOrDefault(product => product.ProductId == productId && product.CipKeys != null && product.CipKeys.Count != 0);
+                    var cachedProduct = cachedProducts.FirstOrDefault(product => product.ProductId == productId && product.CipKeys != null && product.CipKeys.Count != 0);
                     // The product type is compared by its default here. A FirstOrDefault miss
                     // comes back with ProductId 0, so 0 is read as "not in this cache entry".
                     if (cachedProduct.ProductId == 0)
@@ -781,8 +781,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                             // another thread replaced the entry first, TryUpdate does not
                             // overwrite it and this product is not added to that entry.
                             var cached = ProductsCache[cachekey];
-                            var temp = new List<ProductsResponse.Product>(cached) { onlineProduct };
-                            ProductsCache.TryUpdate(cachekey, temp, cached);
+                            var updated = new List<ProductsResponse.Product>(cached) { onlineProduct };
+                            ProductsCache.TryUpdate(cachekey, updated, cached);
                         }
                     }
                     else
@@ -857,10 +857,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     var versionIds1 = VersionIdsGroup[0];
                     VersionIdsGroup.RemoveAt(0);
 
-                    foreach (var temp in VersionIdsGroup)
+                    foreach (var otherGroup in VersionIdsGroup)
                     {
                         var newVids = new List<int>(versionIds1);
-                        newVids.AddRange(temp);
+                        newVids.AddRange(otherGroup);
                         requests.Add(new CompatibilityRequest(newVids));
                     }
 
@@ -907,9 +907,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                             return;
                         }
 
-                        foreach (var temp in compatibilityVersions)
+                        foreach (var compatibilityVersion in compatibilityVersions)
                         {
-                            response.Add(temp);
+                            response.Add(compatibilityVersion);
                         }
                     }
                     catch (Exception ex)
@@ -976,9 +976,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                             return;
                         }
 
-                        foreach (var temp in products)
+                        foreach (var product in products)
                         {
-                            response.Add(temp);
+                            response.Add(product);
                         }
                     }
                     catch (Exception ex)

@@ -831,40 +831,40 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             // group, so one request carries at most 280 ids. For example, 300 ids give groups of
             // 140, 140 and 20, and the requests are group 1 with 2, group 1 with 3, and group 2
             // with 3, which is three requests. Only a single group is sent alone.
-            var VersionIdsGroup = new List<List<int>>();
+            var versionIdGroups = new List<List<int>>();
 
             do
             {
-                VersionIdsGroup.Add(idsList.Take(140).ToList());
+                versionIdGroups.Add(idsList.Take(140).ToList());
                 idsList.RemoveRange(0, idsList.Count > 140 ? 140 : idsList.Count);
 
             } while (idsList.Count > 0);
 
             // An empty id list still yields one empty group, because the do-while runs once, so
             // one request with no ids is sent.
-            if (VersionIdsGroup.Count == 1)
+            if (versionIdGroups.Count == 1)
             {
-                requests.Add(new CompatibilityRequest(VersionIdsGroup[0]));
+                requests.Add(new CompatibilityRequest(versionIdGroups[0]));
             }
 
-            else if (VersionIdsGroup.Count > 1)
+            else if (versionIdGroups.Count > 1)
             {
                 // Each pass takes the first remaining group and joins it to every later group. The
                 // loop stops when one group is left, because that group has already been paired
                 // with all the groups before it.
                 do
                 {
-                    var versionIds1 = VersionIdsGroup[0];
-                    VersionIdsGroup.RemoveAt(0);
+                    var firstGroup = versionIdGroups[0];
+                    versionIdGroups.RemoveAt(0);
 
-                    foreach (var otherGroup in VersionIdsGroup)
+                    foreach (var otherGroup in versionIdGroups)
                     {
-                        var newVids = new List<int>(versionIds1);
+                        var newVids = new List<int>(firstGroup);
                         newVids.AddRange(otherGroup);
                         requests.Add(new CompatibilityRequest(newVids));
                     }
 
-                } while (VersionIdsGroup.Count > 1);
+                } while (versionIdGroups.Count > 1);
             }
 
             var message = $"Compatibility calls number: '{requests.Count}'";

@@ -495,12 +495,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
             // Example: "C:\A\B\x\y\z\f.bin" has directory "C:\A\B\x\y\z"; 1+1+1+3 = 6 characters
             // are removed, giving "C:\A\B".
-            int lenFileMath = folders[folders.Length - 1].Length + folders[folders.Length - 2].Length +
+            int trailingFoldersLength = folders[folders.Length - 1].Length + folders[folders.Length - 2].Length +
                               folders[folders.Length - 3].Length + 3;
 
             var backupFolder = filedir.Substring(
                 0,
-                filedir.Length - lenFileMath);
+                filedir.Length - trailingFoldersLength);
 
             return backupFolder;
         }
@@ -572,9 +572,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                                 // The namespace item is included along with the search results for
                                 // archive paths, meaning paths not referenced by this key.
                                 var items = ns.Concat(ns.SearchForAll(sql));
-                                foreach (var ittt in items)
+                                foreach (var item in items)
                                 {
-                                    relatedDeletableSourceFiles.Add(ittt["path"].ToString());
+                                    relatedDeletableSourceFiles.Add(item["path"].ToString());
                                 }
                             }
                         };

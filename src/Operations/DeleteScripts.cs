@@ -498,11 +498,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             int trailingFoldersLength = folders[folders.Length - 1].Length + folders[folders.Length - 2].Length +
                               folders[folders.Length - 3].Length + 3;
 
-            var backupFolder = filedir.Substring(
+            return filedir.Substring(
                 0,
                 filedir.Length - trailingFoldersLength);
-
-            return backupFolder;
         }
 
         public static string ConvertSourceFilePathToBackupFilePath(string srcPath)
@@ -520,9 +518,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             // CFOldKits folder in Common Program Files.
             var relativeFile = srcPath.Substring(fudsFolder.Length).TrimStart('\\');
 
-            var backupFilePath = Path.Combine(backupFolder, relativeFile);
-
-            return backupFilePath;
+            return Path.Combine(backupFolder, relativeFile);
         }
 
         /// <summary>

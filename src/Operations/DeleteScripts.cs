@@ -143,11 +143,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                 // Related source files are computed once for all matches before any deletion, so
                 // removing one entry does not change the set found for the next.
-                var filesShoudBeDeleted = FilterAllRelatedSourceFiles(deletedNvsFqns);
+                var filesShouldBeDeleted = FilterAllRelatedSourceFiles(deletedNvsFqns);
 
                 foreach (var nvs in deletedNvsFqns)
                 {
-                    var deleteResult = DeleteScript(nvs, filesShoudBeDeleted, null);
+                    var deleteResult = DeleteScript(nvs, filesShouldBeDeleted, null);
                     if (deleteResult != null)
                     {
                         // The first failure stops the loop, leaving later entries undeleted; the
@@ -232,11 +232,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     nvs.Add(file);
                 }
 
-                var filesShoudBeDeleted = FilterAllRelatedSourceFiles(nvs);
+                var filesShouldBeDeleted = FilterAllRelatedSourceFiles(nvs);
 
                 foreach (var file in nvs)
                 {
-                    var deleteResult = DeleteScript(file, filesShoudBeDeleted, deletedSourceFiles);
+                    var deleteResult = DeleteScript(file, filesShouldBeDeleted, deletedSourceFiles);
                     // Only failures of the requested FQNs are reported; failures on other entries
                     // sharing the path are dropped.
                     if (deleteResult != null && fqns.Contains(file.PhysicalFqn))

@@ -11,10 +11,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         /// for the backup cleanup when a queue is given, then evicts the kit from the caches and
         /// deletes its item. Returns null on success, else the error text.
         /// </summary>
-        private static string DeleteScript(IItem nvs, List<string> filesShoudBeDeleted, ConcurrentQueue<string> deletedSourceFiles)
+        private static string DeleteScript(IItem nvs, List<string> filesShouldBeDeleted, ConcurrentQueue<string> deletedSourceFiles)
         {
             var files = new List<string> { nvs.Properties["FilePath"]?.Value?.ToString() };
-            files.AddRange(filesShoudBeDeleted);
+            files.AddRange(filesShouldBeDeleted);
             foreach (var file in files)
             {
                 var error = DeleteFile(file);

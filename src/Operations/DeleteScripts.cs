@@ -117,7 +117,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
             try
             {
-                var deletedNvsFqns = new List<IItem>();
+                var nvsToDelete = new List<IItem>();
 
                 var fwImg = Item.GetInstance("FirmWares");
                 if (fwImg == null)
@@ -132,20 +132,20 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         continue;
                     }
 
-                    var displayText = file.Properties["FilePath"]?.Value?.ToString();
+                    var itemFilePath = file.Properties["FilePath"]?.Value?.ToString();
                     // Every entry whose path matches, ignoring case, is collected, so several
                     // catalog entries sharing one file are all deleted.
-                    if (string.Compare(displayText, filePath, StringComparison.OrdinalIgnoreCase) == 0)
+                    if (string.Compare(itemFilePath, filePath, StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        deletedNvsFqns.Add(file);
+                        nvsToDelete.Add(file);
                     }
                 }
 
                 // Related source files are computed once for all matches before any deletion, so
                 // removing one entry does not change the set found for the next.
-                var filesShouldBeDeleted = FilterAllRelatedSourceFiles(deletedNvsFqns);
+                var filesShouldBeDeleted = FilterAllRelatedSourceFiles(nvsToDelete);
 
-                foreach (var nvs in deletedNvsFqns)
+                foreach (var nvs in nvsToDelete)
                 {
                     var deleteResult = DeleteScript(nvs, filesShouldBeDeleted, null);
                     if (deleteResult != null)
@@ -204,11 +204,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 fqns.ForEach(
                     fqn =>
                     {
-                        var fwFqn = Item.GetInstance(fqn);
-                        var dispInfo = fwFqn?.Properties["FilePath"]?.Value?.ToString();
-                        if (!string.IsNullOrWhiteSpace(dispInfo))
+                        var fwItem = Item.GetInstance(fqn);
+                        var itemFilePath = fwItem?.Properties["FilePath"]?.Value?.ToString();
+                        if (!string.IsNullOrWhiteSpace(itemFilePath))
                         {
-                            scriptFiles.Add(dispInfo);
+                            scriptFiles.Add(itemFilePath);
                         }
                     });
 
@@ -221,10 +221,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         continue;
                     }
 
-                    var displayText = file.Properties["FilePath"]?.Value?.ToString();
+                    var itemFilePath = file.Properties["FilePath"]?.Value?.ToString();
                     // The match is by file path, so entries not in fqns but sharing a path are
                     // deleted too.
-                    if (!scriptFiles.Contains(displayText))
+                    if (!scriptFiles.Contains(itemFilePath))
                     {
                         continue;
                     }
@@ -395,11 +395,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 fqns.ForEach(
                     fqn =>
                     {
-                        var fwFqn = Item.GetInstance(fqn);
-                        var dispInfo = fwFqn?.Properties["FilePath"]?.Value?.ToString();
-                        if (!string.IsNullOrEmpty(dispInfo) && !firmwaresPathList.Contains(dispInfo))
+                        var fwItem = Item.GetInstance(fqn);
+                        var itemFilePath = fwItem?.Properties["FilePath"]?.Value?.ToString();
+                        if (!string.IsNullOrEmpty(itemFilePath) && !firmwaresPathList.Contains(itemFilePath))
                         {
-                            firmwaresPathList.Add(dispInfo);
+                            firmwaresPathList.Add(itemFilePath);
                         }
                     });
 
@@ -412,8 +412,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         continue;
                     }
 
-                    var displayText = file.Properties["FilePath"]?.Value?.ToString();
-                    if (!firmwaresPathList.Contains(displayText))
+                    var itemFilePath = file.Properties["FilePath"]?.Value?.ToString();
+                    if (!firmwaresPathList.Contains(itemFilePath))
                     {
                         continue;
                     }

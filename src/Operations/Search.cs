@@ -311,13 +311,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                     foreach (var entry in keyItems)
                     {
-                        var pocuctCodeKey = entry.Properties["ProductCode"]?.Value;
-                        var pocuctTypeKey = entry.Properties["ProductType"]?.Value;
+                        var productCodeKey = entry.Properties["ProductCode"]?.Value;
+                        var productTypeKey = entry.Properties["ProductType"]?.Value;
                         var vendorKey = entry.Properties["Vendor"]?.Value;
                         var catalog = entry.Properties["Catalog"]?.ToString();
 
                         Cache.Add(new Tuple<string, string, object, object, object>(entry.PhysicalFqn, catalog, vendorKey,
-                            pocuctTypeKey, pocuctCodeKey));
+                            productTypeKey, productCodeKey));
                     }
                 }
             }
@@ -339,14 +339,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                     foreach (var entry in keyItems)
                     {
-                        var pocuctCodeKey = entry.Properties["ProductCode"]?.Value;
-                        var pocuctTypeKey = entry.Properties["ProductType"]?.Value;
+                        var productCodeKey = entry.Properties["ProductCode"]?.Value;
+                        var productTypeKey = entry.Properties["ProductType"]?.Value;
                         var vendorKey = entry.Properties["Vendor"]?.Value;
                         var catalog = entry.Properties["Catalog"]?.ToString();
 
                         Cache.Add(new Tuple<string, string, object, object, object>(entry.PhysicalFqn, catalog,
                             vendorKey,
-                            pocuctTypeKey, pocuctCodeKey));
+                            productTypeKey, productCodeKey));
 
 
                     }

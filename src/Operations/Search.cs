@@ -45,13 +45,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             var wildcard = (long)vendor*productType*productCode == 0;
             try
             {
-                foreach (var device in Cache)
+                foreach (var entry in Cache)
                 {
                     if (wildcard)
                     {
                         // An empty catalog matches every entry here, because IndexOf of an empty
                         // string returns 0.
-                        if (device.Item2.IndexOf(catalog, StringComparison.InvariantCultureIgnoreCase) == -1)
+                        if (entry.Item2.IndexOf(catalog, StringComparison.InvariantCultureIgnoreCase) == -1)
                         {
                             continue;
                         }
@@ -60,12 +60,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     {
                         // An exact search compares catalog only when one is given; an empty
                         // catalog matches on vendor, product type and product code alone.
-                        if ((!device.Item2.Equals(catalog, StringComparison.InvariantCultureIgnoreCase) &&
+                        if ((!entry.Item2.Equals(catalog, StringComparison.InvariantCultureIgnoreCase) &&
                              catalog.Length !=
                              0) ||
-                            productCode.CompareTo(device.Item5) != 0 ||
-                            productType.CompareTo(device.Item4) != 0 ||
-                            vendor.CompareTo(device.Item3) != 0)
+                            productCode.CompareTo(entry.Item5) != 0 ||
+                            productType.CompareTo(entry.Item4) != 0 ||
+                            vendor.CompareTo(entry.Item3) != 0)
                         {
                             continue;
                         }
@@ -73,8 +73,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                     // Entries that share catalog and identity fold into one Device, whatever their
                     // FQN.
-                    var key = MakeKey(device.Item2, device.Item3, device.Item4, device.Item5);
-                    var targetDevice = Item.GetInstance(device.Item1);
+                    var key = MakeKey(entry.Item2, entry.Item3, entry.Item4, entry.Item5);
+                    var targetDevice = Item.GetInstance(entry.Item1);
                     if (targetDevice != null)
                     {
                         if (!_devices.ContainsKey(key))
@@ -139,12 +139,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         {
             foreach (var dev in _devices)
             {
-                var rms = (from ff in _devices
-                    where ff.Key != dev.Key && ff.Value.Name == dev.Value.Name && ff.Value.Common(dev.Value)
-                    select ff.Key).ToList();
-                foreach (var rm in rms)
+                var duplicateKeys = (from other in _devices
+                    where other.Key != dev.Key && other.Value.Name == dev.Value.Name && other.Value.Common(dev.Value)
+                    select other.Key).ToList();
+                foreach (var duplicateKey in duplicateKeys)
                 {
-                    _devices.Remove(rm);
+                    _devices.Remove(duplicateKey);
                     return true;
                 }
             }

@@ -186,7 +186,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 }
 
                 // Only vendor ID 1 takes part in the CIP-key lookup.
-                deviceLifecycleData.IsVendorRa = vendorId == 1;
+                deviceLifecycleData.IsVendorRa = vendorId == (int)ManageFirmwares.Vendor.Fenlevio;
 
                 if (!ushort.TryParse(InfoPlatformHelper.GetItemPropertyValue(deviceFqn, "ProductType"), out ushort productType))
                 {

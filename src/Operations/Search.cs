@@ -96,7 +96,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             }
 
             // PCDC is queried only for vendor 0 (wildcard) or vendor 1.
-            if (requirePcdcData == false || !PcdcService.PcdcOnline || vendor!=0 && vendor != 1)
+            if (requirePcdcData == false || !PcdcService.PcdcOnline || vendor!=0 && vendor != (int)ManageFirmwares.Vendor.Fenlevio)
             {
                 return;
             }

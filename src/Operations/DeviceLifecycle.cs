@@ -45,7 +45,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             }
 
             string message;
-            List<string> catalogNumbersToCreditPcdc = new List<string>();
+            List<string> catalogNumbersToQueryPcdc = new List<string>();
             // The ContainsKey test reads the dictionary filled in this loop, so a repeated catalog
             // number, in any letter case, is handled only once.
             foreach (string catalogNumber in catalogNumbers.Where(catalogNumber => !string.IsNullOrEmpty(catalogNumber) && !deviceLifecycleDict.ContainsKey(catalogNumber)))
@@ -64,14 +64,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 {
                     // Different series of one catalog number reduce to the same key, so the online
                     // query asks for each base number only once.
-                    if (!catalogNumbersToCreditPcdc.Contains(catalogNumberWithoutSeries, StringComparer.OrdinalIgnoreCase))
+                    if (!catalogNumbersToQueryPcdc.Contains(catalogNumberWithoutSeries, StringComparer.OrdinalIgnoreCase))
                     {
-                        catalogNumbersToCreditPcdc.Add(catalogNumberWithoutSeries);
+                        catalogNumbersToQueryPcdc.Add(catalogNumberWithoutSeries);
                     }
                 }
             }
 
-            if (catalogNumbersToCreditPcdc.Count == 0)
+            if (catalogNumbersToQueryPcdc.Count == 0)
             {
                 message = "All device lifecycle data in cache";
                 LogHelper.OutputLog(message);
@@ -84,14 +84,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return deviceLifecycleDict;
             }
 
-            message = String.Format("Start to get product lifecycle from pcdc with '{0}' catalogNumbers", catalogNumbersToCreditPcdc.Count);
+            message = String.Format("Start to get product lifecycle from pcdc with '{0}' catalogNumbers", catalogNumbersToQueryPcdc.Count);
             LogHelper.OutputLog(message);
 
             PcdcService pcdcService = new PcdcService();
 
-            List<LifeCycleResponse.LifeCycleProducts> lifeCycleProductsList = pcdcService.GetProductLifecycle(catalogNumbersToCreditPcdc).ToList();
+            List<LifeCycleResponse.LifeCycleProducts> lifeCycleProductsList = pcdcService.GetProductLifecycle(catalogNumbersToQueryPcdc).ToList();
 
-            message = String.Format("Finish to get product lifecycle from pcdc with '{0}' catalogNumbers", catalogNumbersToCreditPcdc.Count);
+            message = String.Format("Finish to get product lifecycle from pcdc with '{0}' catalogNumbers", catalogNumbersToQueryPcdc.Count);
             LogHelper.OutputLog(message);
 
             // TryAdd keeps the first status when the response holds the same catalog number more

@@ -143,7 +143,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
         public Device(string catalogNumber, CipKey cipkey)
         {
-            VendorId = 1;
+            VendorId = (int)ManageFirmwares.Vendor.Fenlevio;
             VendorName = GetVendorName(VendorId.ToString());
             Name = catalogNumber;
             ProductType = cipkey.TypeId;

@@ -95,7 +95,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             }
 
             // Online enrichment only applies to vendor ID 1 devices.
-            if (deviceKey.vendorID != 1)
+            if (deviceKey.vendorID != (int)ManageFirmwares.Vendor.Fenlevio)
             {
                 return;
             }

@@ -503,17 +503,15 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
         }
 
         case "CheckConcurrentReset": {
-          // The cast to uint is redundant for the converter branch but gives the conditional a
-          // single type with the literal 0.
-          uint vendor = (uint)(parameterValues.ContainsKey("Vendor")
+          uint vendor = parameterValues.ContainsKey("Vendor")
               ? Device.ObjectToUInt(parameterValues["Vendor"])
-              : 0);
-          uint productType = (uint)(parameterValues.ContainsKey("ProductType")
+              : 0;
+          uint productType = parameterValues.ContainsKey("ProductType")
               ? Device.ObjectToUInt(parameterValues["ProductType"])
-              : 0);
-          uint productCode = (uint)(parameterValues.ContainsKey("ProductCode")
+              : 0;
+          uint productCode = parameterValues.ContainsKey("ProductCode")
               ? Device.ObjectToUInt(parameterValues["ProductCode"])
-              : 0);
+              : 0;
           string version = parameterValues.ContainsKey("Version")
               ? parameterValues["Version"]?.ToString()
               : "0.0";

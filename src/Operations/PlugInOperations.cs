@@ -256,17 +256,17 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
           catch (Exception ex) {
             message = "Cannot open file '" + filePath + "'";
             LogHelper.OutputLog(message, LogEventLevel.Warning, ex);
-            string str = "Failed to open file '" + filePath + "'. " + ex.Message;
+            string failureText = "Failed to open file '" + filePath + "'. " + ex.Message;
             // When the exception text already names the path, it is returned as-is so the path
             // does not appear twice in the message.
-            string result = !ex.Message.Contains(filePath) ? str : ex.Message;
+            string result = !ex.Message.Contains(filePath) ? failureText : ex.Message;
             return new JsonOperationResult(false, result, operation);
           }
         }
 
         case "CreateReport": {
           message = string.Empty;
-          bool flag = true;
+          bool created = true;
           // In simulation no report is created and the operation reports success with an empty
           // message.
           if (!Flash.Simulate) {
@@ -275,8 +275,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
               bool.TryParse(parameterValues["RequirePCDCData"].ToString(), out requirePcdcData);
             }
 
-            flag = FlashReports.CreateReport(requirePcdcData, ref message);
-            if (!flag && !string.IsNullOrEmpty(message)) {
+            created = FlashReports.CreateReport(requirePcdcData, ref message);
+            if (!created && !string.IsNullOrEmpty(message)) {
               string reportName = !string.IsNullOrEmpty(FlashReports.CurrentReportFilePathName)
                       ? "'" + FlashReports.CurrentReportFilePathName + "'"
                       : "report";
@@ -286,7 +286,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
             }
           }
 
-          return new JsonOperationResult(flag, message, operation);
+          return new JsonOperationResult(created, message, operation);
         }
 
         case "ShowReports": {
@@ -417,10 +417,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
           catch (Exception ex) {
             message = "Cannot open directory '" + folderPath + "'";
             LogHelper.OutputLog(message, LogEventLevel.Warning, ex);
-            string str = "Failed to open directory '" + folderPath + "'. " + ex.Message;
+            string failureText = "Failed to open directory '" + folderPath + "'. " + ex.Message;
             // Same rule as OpenFile: the path is not repeated if the exception message already
             // contains it.
-            string result = !ex.Message.Contains(folderPath) ? str : ex.Message;
+            string result = !ex.Message.Contains(folderPath) ? failureText : ex.Message;
             return new JsonOperationResult(false, result, operation);
           }
         }
@@ -645,26 +645,26 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations {
 
       try {
         foreach (var i in item.EnumerateItems()) {
-          var ipath = i?.Properties["Path"]?.Value?.ToString();
+          var itemPath = i?.Properties["Path"]?.Value?.ToString();
           // Substring match prunes the walk to children whose Path is contained in the target
           // path, so only ancestors of the target are descended into. Example: path "A\B\C" visits
           // "A\B" and then recurses, but skips "A\X".
-          if (string.IsNullOrEmpty(ipath) || !path.Contains(ipath)) {
+          if (string.IsNullOrEmpty(itemPath) || !path.Contains(itemPath)) {
             continue;
           }
 
           // An exact, case-insensitive match ends the search. The Contains test above is
           // case-sensitive, though, so a child differing only in case is skipped before reaching
           // this check.
-          if (string.Compare(path, ipath, StringComparison.OrdinalIgnoreCase) == 0) {
+          if (string.Compare(path, itemPath, StringComparison.OrdinalIgnoreCase) == 0) {
             return i.PhysicalFqn;
           }
 
           // Recursion goes depth-first into the first matching child. If that subtree holds no
           // exact match, the loop moves on to the next sibling.
-          var rst = FindItem(path, i.PhysicalFqn);
-          if (!string.IsNullOrEmpty(rst)) {
-            return rst;
+          var foundFqn = FindItem(path, i.PhysicalFqn);
+          if (!string.IsNullOrEmpty(foundFqn)) {
+            return foundFqn;
           }
         }
 

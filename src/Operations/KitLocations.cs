@@ -63,16 +63,16 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return;
             }
 
-            var subkeys = DynamicMonitoredFoldersKey.GetValueNames();
-            foreach (var subkey in subkeys)
+            var valueNames = DynamicMonitoredFoldersKey.GetValueNames();
+            foreach (var valueName in valueNames)
             {
                 // Registry values with no matching child item become new kit location items, and
                 // existing items are left alone.
-                var ckFqn = FQN.AppendNamePart(PackageContent.PlugInItemFqn, "FwKitLocations");
-                var ck = Item.GetInstance(FQN.AppendNamePart(ckFqn, subkey));
-                if (ck == null)
+                var kitLocationsFqn = FQN.AppendNamePart(PackageContent.PlugInItemFqn, "FwKitLocations");
+                var kitLocation = Item.GetInstance(FQN.AppendNamePart(kitLocationsFqn, valueName));
+                if (kitLocation == null)
                 {
-                    var result = FileHelper.GetFullPath(DynamicMonitoredFoldersKey.GetValue(subkey)?.ToString());
+                    var result = FileHelper.GetFullPath(DynamicMonitoredFoldersKey.GetValue(valueName)?.ToString());
 
                     // One trailing backslash is stripped so the stored path matches the form used
                     // in the monitored folder lists.
@@ -81,10 +81,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         result = result.Remove(result.Length - 1);
                     }
 
-                    ((IProperty)Property.GetProperty(ckFqn)).CreateItem(PackageCreator.KitLocItemType,
-                        subkey,
-                        subkey,
-                        subkey,
+                    ((IProperty)Property.GetProperty(kitLocationsFqn)).CreateItem(PackageCreator.KitLocItemType,
+                        valueName,
+                        valueName,
+                        valueName,
                         new NamedValueBag()
                         {
                             { "value", result }
@@ -185,12 +185,12 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 UpdateLastDownLoadFolder(downloadManagerFolder);
             }
 
-            string CommoneDocumentFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
-            string firmwareSearchFolder = string.IsNullOrEmpty(CommoneDocumentFolder)
+            string commonDocumentsFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+            string firmwareSearchFolder = string.IsNullOrEmpty(commonDocumentsFolder)
                 ? string.Empty
-                : CommoneDocumentFolder.EndsWith(@"\")
-                    ? CommoneDocumentFolder + @"Fenlevio Automation\Firmware Kits"
-                    : CommoneDocumentFolder + @"\Rockwell Automation\Firmware Kits";
+                : commonDocumentsFolder.EndsWith(@"\")
+                    ? commonDocumentsFolder + @"Fenlevio Automation\Firmware Kits"
+                    : commonDocumentsFolder + @"\Rockwell Automation\Firmware Kits";
 
             if (!string.IsNullOrEmpty(firmwareSearchFolder) && !monitoredFolders.Contains(firmwareSearchFolder, StringComparer.OrdinalIgnoreCase))
             {
@@ -242,17 +242,17 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return dynamicMonitoredFolders;
             }
 
-            foreach (var subKeyName in dynamicMonitoredFolderRegKey.GetValueNames())
+            foreach (var valueName in dynamicMonitoredFolderRegKey.GetValueNames())
             {
-                var subkey = dynamicMonitoredFolderRegKey.GetValue(subKeyName)?.ToString();
-                if (subkey?.EndsWith(@"\") == true)
+                var folder = dynamicMonitoredFolderRegKey.GetValue(valueName)?.ToString();
+                if (folder?.EndsWith(@"\") == true)
                 {
-                    subkey = subkey.Remove(subkey.Length - 1);
+                    folder = folder.Remove(folder.Length - 1);
                 }
 
-                if (!string.IsNullOrEmpty(subkey) && !dynamicMonitoredFolders.Contains(subkey, StringComparer.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(folder) && !dynamicMonitoredFolders.Contains(folder, StringComparer.OrdinalIgnoreCase))
                 {
-                    dynamicMonitoredFolders.Add(subkey);
+                    dynamicMonitoredFolders.Add(folder);
                 }
             }
 
@@ -275,15 +275,15 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     controlFlashKey = Registry.CurrentUser.OpenSubKey("Software", true)?.CreateSubKey("ControlFLASH", true);
                 }
 
-                var dynamicMonitoredFolders = controlFlashKey?.OpenSubKey("Settings", true);
-                if (dynamicMonitoredFolders == null)
+                var settingsKey = controlFlashKey?.OpenSubKey("Settings", true);
+                if (settingsKey == null)
                 {
-                    dynamicMonitoredFolders = controlFlashKey?.CreateSubKey("Settings", true);
+                    settingsKey = controlFlashKey?.CreateSubKey("Settings", true);
                 }
 
                 // GetValue has an empty default, so a missing value gives empty and the null check
                 // below only matters when the Settings key itself is null.
-                var lastDownLoadFolder = dynamicMonitoredFolders?.GetValue("LastDownloadManagerPath", string.Empty).ToString();
+                var lastDownLoadFolder = settingsKey?.GetValue("LastDownloadManagerPath", string.Empty).ToString();
                 if(lastDownLoadFolder == null)
                 {
                     return;
@@ -314,7 +314,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
                 // The new path is stored before the old one is archived, and an empty previous
                 // path is not archived.
-                dynamicMonitoredFolders.SetValue("LastDownloadManagerPath", currentDownLoadFolder);
+                settingsKey.SetValue("LastDownloadManagerPath", currentDownLoadFolder);
 
                 if(!string.IsNullOrWhiteSpace(lastDownLoadFolder))
                 {
@@ -350,7 +350,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
         internal static bool LoadDynamicKitlocations()
         {
-            if (!(PackageCreator.KitLocItemType is IItemTypeSystemAccess itsa))
+            if (!(PackageCreator.KitLocItemType is IItemTypeSystemAccess itemTypeSystemAccess))
                 return false;
 
             var firmwareLocationsFqn = FQN.AppendNamePart(PackageContent.PlugInItemFqn, "FwKitLocations");
@@ -360,7 +360,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
             // The handler is detached while the items are cleared, so rebuilding does not delete
             // the registry entries it reloads from.
-            itsa.BeforeItemDeleted -= KitLocations.BeforeItemDeleted;
+            itemTypeSystemAccess.BeforeItemDeleted -= KitLocations.BeforeItemDeleted;
             Persistence.ExecuteInTransaction(() =>
             {
                 if (firmwareLocations.Item != null)
@@ -371,7 +371,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     }
                 }
             });
-            itsa.BeforeItemDeleted += KitLocations.BeforeItemDeleted;
+            itemTypeSystemAccess.BeforeItemDeleted += KitLocations.BeforeItemDeleted;
 
             // Runs after the handler is reattached, and rebuilds the items from the registry.
             LoadExist();

@@ -60,11 +60,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         var vendor = item.Properties["Vendor"];
                         var productType = item.Properties["ProductType"];
                         var productCode = item.Properties["ProductCode"];
-                        var catagory = item.Properties["Catalog"]?.ToString();
+                        var catalog = item.Properties["Catalog"]?.ToString();
                         // Identities that share a key fold into one device, and the first identity
                         // seen builds the Device. For example, catalogue "X", vendor 1, type 2 and
                         // code 3 give the key "X-1:2:3".
-                        var key = MakeKey(vendor, productType, productCode, catagory);
+                        var key = MakeKey(vendor, productType, productCode, catalog);
                         if (!_devices.ContainsKey(key))
                         {
                             _devices.Add(key, new Device(item));
@@ -129,13 +129,13 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         /// </summary>
         private void UpdateDeviceDownloadableProp()
         {
-            foreach (string keyy in _devices.Keys)
+            foreach (string key in _devices.Keys)
             {
-                Device device = _devices[keyy];
+                Device device = _devices[key];
                 // Only off-disk revisions that carry at least one SRID set this flag. A device
                 // whose revisions are all on disk, or which has none, ends up with Downloadable
                 // false.
-                bool FirmwareFound = false;
+                bool firmwareFound = false;
                 for (int i = 0; i < device.Revisions.Count; i++)
                 {
                     Revision revision = device.Revisions[i];
@@ -146,7 +146,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         //---> downloading should not be allowed
                         if (revision.SRIDs != null && revision.SRIDs.Count > 0)
                         {
-                            FirmwareFound = true;
+                            firmwareFound = true;
                         }
                         else
                         {
@@ -158,7 +158,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         }
                     }
                 }
-                if(FirmwareFound==false)
+                if(firmwareFound==false)
                 {
                     device.Downloadable = false;
                 }

@@ -104,8 +104,8 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             {
                 if (PcdcService.PcdcOnline)
                 {
-                    var cipKeys = new CipKey(deviceKey.productType.ToString(), deviceKey.productCode.ToString());
-                    PcdcService.FlashToUpdate(cipKeys, ref _revisions);
+                    var cipKey = new CipKey(deviceKey.productType.ToString(), deviceKey.productCode.ToString());
+                    PcdcService.FlashToUpdate(cipKey, ref _revisions);
                     // Runs after the online update, which may add revisions not on disk that must
                     // be dropped unless they carry SRIDs.
                     RemoveUndownloadableRevisions();
@@ -170,9 +170,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     return;
                 }
 
-                foreach (var identity in scriptsRoot.EnumerateItems().Where(scrip => scrip.ItemType.PhysicalFqn == PackageContent.NvsTypeFqn))
+                foreach (var script in scriptsRoot.EnumerateItems().Where(item => item.ItemType.PhysicalFqn == PackageContent.NvsTypeFqn))
                 {
-                    Cache.Add(identity.FullyQualifiedName, identity
+                    Cache.Add(script.FullyQualifiedName, script
                         .EnumerateItems()
                         .Where(iden => iden.ItemType.PhysicalFqn == PackageContent.NvsIdentityTypeFqn)
                         .Select(ElectronicKey.CreateFromIdentity).ToList());
@@ -188,9 +188,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         {
             lock (Cache)
             {
-                foreach (var scripItem in scriptItems)
+                foreach (var scriptItem in scriptItems)
                 {
-                    Cache.Add(scripItem.FullyQualifiedName, scripItem
+                    Cache.Add(scriptItem.FullyQualifiedName, scriptItem
                         .EnumerateItems()
                         .Where(iden => iden.ItemType.PhysicalFqn == PackageContent.NvsIdentityTypeFqn)
                         .Select(ElectronicKey.CreateFromIdentity).ToList());

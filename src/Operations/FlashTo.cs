@@ -64,9 +64,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                         throw new TimeoutException("Check out compatibility timed out");
                     }
 
-                    var checkResult = task.Result;
-
-                    if (!checkResult)
+                    if (!task.Result)
                     {
                         continue;
                     }

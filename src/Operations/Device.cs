@@ -190,7 +190,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
             // This is one-directional: every revision here must have a match in obj, but obj may
             // have extra revisions.
-            return Revisions.All(rev => obj.Revisions.Any(gg => gg.Common(rev)));
+            return Revisions.All(rev => obj.Revisions.Any(other => other.Common(rev)));
         }
     }
 }

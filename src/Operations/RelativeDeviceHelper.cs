@@ -121,19 +121,19 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                     return null;
                 }
 
-                var deviceCipKeyVender = int.Parse(device.Properties["VendorID"].Value.ToString());
+                var deviceCipKeyVendor = int.Parse(device.Properties["VendorID"].Value.ToString());
                 var deviceCipKeyProductCode = int.Parse(device.Properties["ProductCode"].Value.ToString());
                 var deviceCipKeyProductType = int.Parse(device.Properties["ProductType"].Value.ToString());
                 // All three values zero means no usable identity. One nonzero value is enough to
                 // build a key.
-                if (deviceCipKeyVender == 0 && deviceCipKeyProductCode == 0 && deviceCipKeyProductType == 0)
+                if (deviceCipKeyVendor == 0 && deviceCipKeyProductCode == 0 && deviceCipKeyProductType == 0)
                 {
                     return null;
                 }
 
                 return new DeviceCipKey()
                 {
-                    Vendor = deviceCipKeyVender,
+                    Vendor = deviceCipKeyVendor,
                     ProductCode = deviceCipKeyProductCode,
                     ProductType = deviceCipKeyProductType
                 };

@@ -192,9 +192,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
                 return false;
             }
 
-            DeviceCipKey devicesCipKeys = RelativeDeviceHelper.GetDeviceCipKey(relativeDeviceFqn);
+            DeviceCipKey deviceCipKey = RelativeDeviceHelper.GetDeviceCipKey(relativeDeviceFqn);
 
-            if (devicesCipKeys == null)
+            if (deviceCipKey == null)
             {
                 return false;
             }
@@ -208,7 +208,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
 
             foreach (var nvsScriptCipKey in relativeCipKeys)
             {
-                if (devicesCipKeys.ValidateDeviceCipKey(nvsScriptCipKey))
+                if (deviceCipKey.ValidateDeviceCipKey(nvsScriptCipKey))
                 {
                     return true;
                 }

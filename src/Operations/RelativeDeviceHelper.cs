@@ -34,11 +34,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             // Distinct runs before the null filter, so a null result from several checkers
             // collapses to one entry and is then dropped. Duplicates are removed only as far as
             // the RelativeDevice equality allows.
-            var relativeDevices = relativeCipPathCheckers.Select(x => x.GetRelativeDevice())
-                                                         .Distinct()
-                                                         .Where(x => x != null)
-                                                         .ToList();
-            return relativeDevices;
+            return relativeCipPathCheckers.Select(x => x.GetRelativeDevice())
+                                          .Distinct()
+                                          .Where(x => x != null)
+                                          .ToList();
         }
 
         /// <summary>

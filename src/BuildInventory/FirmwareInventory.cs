@@ -214,14 +214,14 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                         continue;
                     }
 
-                    var bIsFusFolder = _monitoredFolders[folder];
+                    var isFudsFolder = _monitoredFolders[folder];
                     var folderFiles = from path in Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
                         select path;
 
                     folderFiles = from path in folderFiles
                         let fileInfo = new FileInfo(path)
                         let ext = fileInfo.Extension.Trim('.')
-                        where bIsFusFolder && ext.Equals("nvs", StringComparison.OrdinalIgnoreCase) || ext.Equals("dmk", StringComparison.OrdinalIgnoreCase)
+                        where isFudsFolder && ext.Equals("nvs", StringComparison.OrdinalIgnoreCase) || ext.Equals("dmk", StringComparison.OrdinalIgnoreCase)
                         select path;
 
                     foreach (var file in folderFiles)
@@ -230,7 +230,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                         // monitored folders overlap, keeps its first entry.
                         if (file != null && !files.ContainsKey(file))
                         {
-                            files.Add(file, bIsFusFolder);
+                            files.Add(file, isFudsFolder);
                         }
                     }
                 }
@@ -278,7 +278,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
         /// <returns></returns>
         private bool ContainValidFirmwareFile(List<string> files)
         {
-            bool rs = false;
+            bool found = false;
             if (files.Count == 0)
             {
                 return false;
@@ -298,7 +298,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                 {
                     var msg = $"There is unloaded script file '{unloadedFile}'";
                     LogHelper.OutputLog(msg, LogEventLevel.Warning, needZip: true);
-                    rs = true;
+                    found = true;
                 }
                 wrapper.destroyInstance();
             });
@@ -306,7 +306,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
             t.Start();
             t.Join();
 
-            return rs;
+            return found;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
     {
         private Thread _thread;
         private CCFActiveXWrapper _activeXWrapper;
-        private CancellationTokenSource _resource = new CancellationTokenSource();
+        private CancellationTokenSource _tokenSource = new CancellationTokenSource();
         private FirmwareInventory _firmwareInventory;
         private bool _isDisposed;
 
@@ -35,7 +35,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
         }
         private void TaskRun()
         {
-            var token = _resource.Token;
+            var token = _tokenSource.Token;
             while (!token.IsCancellationRequested)
             {
                 // If nothing is signaled within 100 ms, the wrapper is released so that no COM
@@ -72,7 +72,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
 
             FreeWrapper();
         }
-        private List<NVSScript> LoadFile(CCFActiveXWrapper wrapper, string filePath, bool bInFudsFolder)
+        private List<NVSScript> LoadFile(CCFActiveXWrapper wrapper, string filePath, bool isInFudsFolder)
         {
             var scripts = new List<NVSScript>();
             try
@@ -82,7 +82,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                     return scripts;
                 }
 
-                scripts = CreateScriptFromFile(wrapper, filePath, bInFudsFolder);
+                scripts = CreateScriptFromFile(wrapper, filePath, isInFudsFolder);
             }
             catch (Exception ex)
             {
@@ -97,9 +97,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
         /// </summary>
         /// <param name="wrapper"></param>
         /// <param name="file">Full path</param>
-        /// <param name="bInFudsFolder"></param>
+        /// <param name="isInFudsFolder"></param>
         /// <returns></returns>
-        public static List<NVSScript> CreateScriptFromFile(CCFActiveXWrapper wrapper, string file, bool bInFudsFolder)
+        public static List<NVSScript> CreateScriptFromFile(CCFActiveXWrapper wrapper, string file, bool isInFudsFolder)
         {
             if (wrapper == null)
             {
@@ -146,31 +146,31 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                     break;
                 case ".nvs":
                     {
-                        var unscripts = wrapper.GetNVSScriptsFromFile(file);
-                        if (unscripts == null)
+                        var nvsScripts = wrapper.GetNVSScriptsFromFile(file);
+                        if (nvsScripts == null)
                         {
                             break;
                         }
-                        foreach (var unscript in unscripts)
+                        foreach (var nvsScript in nvsScripts)
                         {
-                            if (bInFudsFolder)
+                            if (isInFudsFolder)
                             {
                                 // Scripts in FUDS folders are filtered to installed identities and
                                 // kept only if they pass validation. Scripts from other folders
                                 // are kept as they are.
-                                unscript.FilterIdentitiesForInstalledFile();
-                                if (unscript.ValidateInstalledScript())
+                                nvsScript.FilterIdentitiesForInstalledFile();
+                                if (nvsScript.ValidateInstalledScript())
                                 {
-                                    scripts.Add(unscript);
+                                    scripts.Add(nvsScript);
                                 }
                             }
                             else
                             {
-                                scripts.Add(unscript);
+                                scripts.Add(nvsScript);
                             }
                             // Every script frees its unmanaged part, even one that is not kept,
                             // and it stays in the result list after being freed.
-                            unscript.FreeUnmanagedScript();
+                            nvsScript.FreeUnmanagedScript();
                         }
                     }
                     break;
@@ -192,7 +192,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
         /// </summary>
         private void Dispose(bool disposing)
         {
-            _resource?.Cancel();
+            _tokenSource?.Cancel();
             DisposeHelper();
             _thread?.Join();
             if (_isDisposed)
@@ -210,10 +210,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
 
         private void DisposeHelper()
         {
-            if (_resource != null)
+            if (_tokenSource != null)
             {
-                _resource.Dispose();
-                _resource = null;
+                _tokenSource.Dispose();
+                _tokenSource = null;
             }
         }
 

@@ -75,7 +75,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
         {
             // This only detects changes. Files are parsed on an STA thread to test them, but
             // nothing is stored.
-            var isChanged = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var deleteFiles = new List<string>();
                 var addFiles = new List<string>();
@@ -97,8 +97,6 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                 return ContainValidFirmwareFile(addDmk) || ContainValidFirmwareFile(addNvs);
 
             }, token);
-
-            return isChanged;
         }
 
         /// <summary>

@@ -191,10 +191,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
 
         public static string GetHelpFilesLocation()
         {
-            string ultRAInstallDir = string.Empty;
+            string commonHelpDir = string.Empty;
             try
             {
-                ultRAInstallDir = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Fenlevio Software\\Setup\\Default\\Common", "RSICommonHelpDir", string.Empty)?.ToString();
+                commonHelpDir = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Fenlevio Software\\Setup\\Default\\Common", "RSICommonHelpDir", string.Empty)?.ToString();
             }
             catch (Exception exception)
             {
@@ -203,9 +203,9 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
 
             // Falls back to a folder beside the application when the registry value is absent,
             // empty or unreadable.
-            if (!string.IsNullOrEmpty(ultRAInstallDir))
+            if (!string.IsNullOrEmpty(commonHelpDir))
             {
-                return Path.Combine(ultRAInstallDir, "ControlFLASH Plus");
+                return Path.Combine(commonHelpDir, "ControlFLASH Plus");
             }
 
             return Path.Combine(AppContext.BaseDirectory, "ControlFLASH Plus");

@@ -513,10 +513,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
                 var searchRevisionForEngineeringModeOp = PlugInItemType.CreateOperation("SearchRevisionForEngineeringMode");
                 var searchRevisionForEngineeringModeOpDeviceKey = searchRevisionForEngineeringModeOp.CreateParameterType<IStringParameterType>("DeviceKey");
                 searchRevisionForEngineeringModeOpDeviceKey.Direction = ParameterDirection.In;
-                var searchRevisionForEngineeringModeOpDeviceDeviceFqn = searchRevisionForEngineeringModeOp.CreateParameterType<IStringParameterType>("DeviceFqn");
-                searchRevisionForEngineeringModeOpDeviceDeviceFqn.Direction = ParameterDirection.In;
-                var searchRevisionForEngineeringModeOpDeviceResult = searchRevisionForEngineeringModeOp.CreateParameterType<IStringParameterType>("Result");
-                searchRevisionForEngineeringModeOpDeviceResult.Direction = ParameterDirection.Out;
+                var searchRevisionForEngineeringModeOpDeviceFqn = searchRevisionForEngineeringModeOp.CreateParameterType<IStringParameterType>("DeviceFqn");
+                searchRevisionForEngineeringModeOpDeviceFqn.Direction = ParameterDirection.In;
+                var searchRevisionForEngineeringModeOpResult = searchRevisionForEngineeringModeOp.CreateParameterType<IStringParameterType>("Result");
+                searchRevisionForEngineeringModeOpResult.Direction = ParameterDirection.Out;
             }
             if (!PlugInItemType.Operations.ContainsKey("EmptyRevisionsForEngineeringMode"))
             {
@@ -676,11 +676,11 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus
             }
             if (!PlugInItemType.Operations.ContainsKey("GetCompatibilityChoices"))
             {
-                var GetCompatibilityChoicesOp = PlugInItemType.CreateOperation("GetCompatibilityChoices");
-                var jsonEntities = GetCompatibilityChoicesOp.CreateParameterType<IStringParameterType>("CompatibilityEntities");
+                var getCompatibilityChoicesOp = PlugInItemType.CreateOperation("GetCompatibilityChoices");
+                var jsonEntities = getCompatibilityChoicesOp.CreateParameterType<IStringParameterType>("CompatibilityEntities");
                 jsonEntities.Direction = ParameterDirection.In;
-                var GetCompatibilityChoicesResult = GetCompatibilityChoicesOp.CreateParameterType<IStringParameterType>("Result");
-                GetCompatibilityChoicesResult.Direction = ParameterDirection.Out;
+                var getCompatibilityChoicesResult = getCompatibilityChoicesOp.CreateParameterType<IStringParameterType>("Result");
+                getCompatibilityChoicesResult.Direction = ParameterDirection.Out;
             }
             if (!PlugInItemType.Operations.ContainsKey("LoadDeviceStatus"))
             {

@@ -25,10 +25,10 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
             [JsonProperty(PropertyName = "detail")]
             public string Detail;
 
-            public ResponseJson(bool isSuccessful, string returnObject)
+            public ResponseJson(bool isSuccessful, string detail)
             {
                 this.Result = isSuccessful;
-                this.Detail = returnObject;
+                this.Detail = detail;
             }
         }
 

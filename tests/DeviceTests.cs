@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Devices and flashing (issue 4): the jobs on the sample network, then rules they rest on.
+    /// Devices and flashing: the jobs on the sample network, then rules they rest on.
     /// </summary>
     public class DeviceTests
     {

@@ -180,7 +180,7 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.BuildInventory
                     LoadingEvent.Set();
                     // The loop waits in 1 s slices so a cancellation is seen within about a
                     // second.
-                    while (true && !token.IsCancellationRequested)
+                    while (!token.IsCancellationRequested)
                     {
                         if (_loadDoneEvent.Wait(1000))
                         {

@@ -132,20 +132,20 @@ namespace TELVEVIO.InfoPlatform.PlugIn.CFPlus.Operations
         /// </summary>
         public static List<DeviceLifecycleEntity> GetLifecycleEntities(List<DeviceLifecycleData> deviceLifecycleDataList)
         {
-            List<DeviceLifecycleEntity> deviceLifecyleEntities = new List<DeviceLifecycleEntity>();
+            List<DeviceLifecycleEntity> deviceLifecycleEntities = new List<DeviceLifecycleEntity>();
 
             if (deviceLifecycleDataList == null)
             {
-                return deviceLifecyleEntities;
+                return deviceLifecycleEntities;
             }
 
             deviceLifecycleDataList = FillLifecycleByCipKeys(deviceLifecycleDataList);
 
             deviceLifecycleDataList = FillLifecycleByCatalogNumbers(deviceLifecycleDataList);
 
-            deviceLifecyleEntities.AddRange(deviceLifecycleDataList.Select(deviceLifecycleData => new DeviceLifecycleEntity { DeviceFqn = deviceLifecycleData.DeviceFqn, Lifecycle = deviceLifecycleData.Lifecycle }));
+            deviceLifecycleEntities.AddRange(deviceLifecycleDataList.Select(deviceLifecycleData => new DeviceLifecycleEntity { DeviceFqn = deviceLifecycleData.DeviceFqn, Lifecycle = deviceLifecycleData.Lifecycle }));
 
-            return deviceLifecyleEntities;
+            return deviceLifecycleEntities;
         }
 
         public static List<DeviceLifecycleData> CreateDeviceLifecycleDataList(List<string> deviceFqnList)
